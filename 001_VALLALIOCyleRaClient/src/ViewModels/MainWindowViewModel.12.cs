@@ -1,0 +1,107 @@
+using System.Security.Cryptography;
+using VALLALIO.CyleRa.Client.Security;
+using VALLALIO.CyleRa.Client.Sync;
+using VALLALIO.CyleRa.Contracts;
+
+namespace VALLALIO.CyleRa.Client.ViewModels;
+
+public sealed partial class MainWindowViewModel :
+    ObservableObject, IDisposable
+{
+    private async Task<QwsBootstrapLaunch> OpenQwsEntryAsync(string entry)
+    {
+        if (!_configuration.Qws.Enabled || !QwsContract.TryResolveEntry(entry, out _, out _))
+            throw new InvalidOperationException("QWS integration is disabled or the entry is invalid.");
+        if (entry == "treasury" ? !CanAccessQwsTreasury : !CanAccessQwsLegal)
+            throw new UnauthorizedAccessException("QWS permission is not granted.");
+        var state = Convert.ToBase64String(RandomNumberGenerator.GetBytes(ExtendedManagePermissions))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var response = await _apiClient.CreateQwsBootstrapAsync(
+            entry, new CreateQwsBootstrapRequest("qws-native-sso/1", state), _shutdown.Token);
+        var observedAtUtc = DateTimeOffset.UtcNow;
+        QwsContract.TryResolveEntry(entry, out _, out var expectedRole);
+        var expiryAcceptable = QwsContract.IsBootstrapExpiryAcceptable(response.ExpiresAtUtc, observedAtUtc);
+        if (expiryAcceptable && !QwsContract.IsBootstrapExpiryWithinStrictWindow(response.ExpiresAtUtc, observedAtUtc))
+            QwsLaunchDiagnostics.Write("bootstrap-clock-skew-tolerated");
+        if (response.ContractVersion != "qws-native-sso/1" ||
+            response.Entry != entry ||
+            response.Role != expectedRole ||
+            response.NativeSessionId == Guid.Empty ||
+            !expiryAcceptable ||
+            string.IsNullOrWhiteSpace(response.BootstrapCode) ||
+            response.BootstrapCode.Length is < ExtendedManagePermissions or > 4096)
+        {
+            if (response.NativeSessionId != Guid.Empty) await TryRevokeUntrackedQwsSessionAsync(response.NativeSessionId);
+            throw new InvalidOperationException("CyleRa returned an invalid QWS bootstrap response.");
+        }
+        _qwsNativeSessions.Add(response.NativeSessionId);
+        return new QwsBootstrapLaunch(response, state);
+    }
+
+    public async Task OpenCellInBrowserAsync(AccessCellViewModel cell, nint ownerWindow)
+    {
+        if (!cell.CanOpenInBrowser || string.IsNullOrWhiteSpace(cell.Value))
+        {
+            MatrixStatus = L("EditorInvalidHttps");
+            return;
+        }
+        var browser = Blocks
+            .SingleOrDefault(block => block.Rows.Any(row => row.Cells.Contains(cell)))
+            ?.Rows.SingleOrDefault(item => item.FieldId == BankingDataIds.BrowserField)
+            ?.Cells.SingleOrDefault(item => item.Target == cell.Target)
+            ?.Value;
+        try
+        {
+            var host = await SafeBrowserLauncher.OpenFromMatrixAsync(cell.Value, browser, ownerWindow);
+            MatrixStatus = host is null
+                ? L("EditorBrowserSelectionCancelled")
+                : L("EditorOpenedHost", host);
+        }
+        catch (InvalidOperationException)
+        {
+            MatrixStatus = L("EditorLinkRejected");
+        }
+    }
+
+    private async Task<AccessCellViewModel?> ResolveNotificationCellAsync(NotificationTarget target)
+    {
+        Guid entryId;
+        Guid fieldId;
+        if (!CanAccessBanking ||
+            IsAuthenticationRequired ||
+            target.Module != "banking-access" ||
+            target.ObjectId is not { } resolvedEntryId ||
+            resolvedEntryId == Guid.Empty ||
+            target.FieldId is not { } resolvedFieldId ||
+            resolvedFieldId == Guid.Empty)
+            return null;
+        entryId = resolvedEntryId;
+        fieldId = resolvedFieldId;
+
+        var requestObjectId = CurrentObjectId;
+        var completed = await _apiClient.GetAccessEntryAsync(entryId, _shutdown.Token);
+
+        if (requestObjectId != CurrentObjectId ||
+            !CanAccessBanking ||
+            IsAuthenticationRequired ||
+            completed.Id != entryId)
+            return null;
+
+        var block = Blocks.FirstOrDefault(item => item.Entity.EntityId == completed.EntityId);
+        var cell = block?.Rows
+            .Where(row => row.FieldId == fieldId)
+            .SelectMany(row => row.Cells)
+            .FirstOrDefault(item => item.FieldId == fieldId);
+        if (block is null || cell is null || IsEditorOpen || cell.IsInlineEditing ||
+            !completed.Fields.Any(field => field.FieldId == fieldId))
+            return null;
+
+        // Optimistic concurrency follows the freshly fetched row, not the
+        // version embedded in the earlier notification.
+        cell.Target.Version = completed.Version;
+        ApplyMatrixValues(block, cell.Target, completed.Fields);
+        ClearMatrixView();
+        block.IsExpanded = true;
+        return cell;
+    }
+}

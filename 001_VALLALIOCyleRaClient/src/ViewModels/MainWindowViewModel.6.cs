@@ -1,0 +1,485 @@
+using System.ComponentModel;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using VALLALIO.CyleRa.Client.Api;
+using VALLALIO.CyleRa.Client.Security;
+using VALLALIO.CyleRa.Client.Sync;
+using VALLALIO.CyleRa.Client.Update;
+using VALLALIO.CyleRa.Contracts;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Threading;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Net.Http.Headers;
+using Microsoft.AspNetCore.SignalR.Client;
+
+namespace VALLALIO.CyleRa.Client.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
+{
+    private readonly ClientLocalization _localization;
+    private readonly ClientLayoutPreferenceService _layoutPreferences;
+    private readonly HttpClient _healthClient;
+    private readonly HttpClient _authenticatedApiClient;
+    private readonly CyleRaApiClient _apiClient;
+    private readonly ClipboardAutoClearService _clipboard;
+    private readonly ManualUpdateService _manualUpdate;
+    private BankingMatrixMetadataResponse? _matrixMetadata;
+    private ChangeSyncClient? _changeSyncClient;
+    private EntryEditSession? _editSession;
+    private bool _suppressEditorTracking;
+    private ConnectionState _connectionState = ConnectionState.Connecting;
+    private AccessTargetViewModel? _selectedTarget;
+    private MatrixFilterOption _selectedCompanyFilter;
+    private MatrixFilterOption _selectedBankFilter;
+    private MatrixSortOption _selectedMatrixSort;
+    private string? _pendingMetadataImportPath;
+    private MetadataImportPreviewResponse? _pendingMetadataImportPreview;
+    private Guid? _pendingMetadataImportOperationId;
+    private MetadataImportPreviewResponse? _lastMetadataImportIssuePreview;
+    private Guid? _pendingOperationId;
+    private bool _isUpdateChecking;
+    private int _activeServerRequests;
+    private readonly CancellationTokenSource _shutdown = new();
+    private readonly SemaphoreSlim _deltaGate = new(1, 1);
+    private string _matrixSearchText = string.Empty;
+
+    public double CompanyHeaderWidth => FieldColumnWidth + FieldColumnMinimumWidth;
+    public string SelectedBankName => SelectedBlock is not null &&
+        Banks.FirstOrDefault(item => item.Id == SelectedBlock.SourceBankId) is { } bank ? Display(bank.Name) : string.Empty;
+    public string EditorSubtitle => SelectedBankName;
+    public bool CanApplyMetadataImport => !IsUpdateChecking && !IsBusy && _pendingMetadataImportPath is not null &&
+        _pendingMetadataImportPreview?.IsValid == true && _pendingMetadataImportOperationId is not null;
+    public bool CanExportMetadataImportIssues => !IsUpdateChecking && !IsBusy && _lastMetadataImportIssuePreview?.IsValid == false;
+    public bool IsUpdateProgressVisible => IsUpdateChecking || IsUpdateReadyToInstall;
+    public bool CanCheckForUpdates => !IsUpdateChecking && !IsBusy;
+    public bool CanSaveEditor => !IsUpdateChecking && !IsBusy && IsEditorOpen && !IsDeleteMode && !HasEditorConflicts &&
+        Blocks.SelectMany(block => block.Rows).Any(row => row.RequiresValue ? row.IsDirty : row.IsDirty || !string.IsNullOrWhiteSpace(row.EditorValue));
+
+    public string MatrixSearchText { get => _matrixSearchText; set { if (SetProperty(ref _matrixSearchText, value)) ApplyMatrixView(); } }
+    public MatrixFilterOption SelectedCompanyFilter { get => _selectedCompanyFilter; set { if (SetProperty(ref _selectedCompanyFilter, value)) ApplyMatrixView(); } }
+    public MatrixFilterOption SelectedBankFilter { get => _selectedBankFilter; set { if (SetProperty(ref _selectedBankFilter, value)) ApplyMatrixView(); } }
+    public MatrixSortOption SelectedMatrixSort { get => _selectedMatrixSort; set { if (SetProperty(ref _selectedMatrixSort, value)) ApplyMatrixView(); } }
+    public bool IsServerRequestInProgress => _activeServerRequests > 0;
+    public bool IsUpdateChecking => _isUpdateChecking;
+    public bool IsBusy => IsServerRequestInProgress || IsUpdateChecking || IsUpdateReadyToInstall;
+    public string ConnectionText => L(_connectionState switch
+    {
+        ConnectionState.Connected => "ConnectionConnected",
+        ConnectionState.Disconnected => "ConnectionDisconnected",
+        _ => "ConnectionConnecting",
+    });
+    private readonly SemaphoreSlim _connectionWake = new(0, 1);
+    public string ConnectionDetails => ApiBaseAddressResolver.IsDevelopmentFallback
+        ? L("ConnectionDevelopmentStore")
+        : L("ConnectionStaticProduction");
+    public bool HasEditorConflicts => Blocks.SelectMany(block => block.Rows).Any(row => row.HasConflict);
+    public Brush ConnectionBrush => _connectionState switch
+    {
+        ConnectionState.Connected => Brushes.ForestGreen,
+        ConnectionState.Disconnected => Brushes.Firebrick,
+        _ => Brushes.Goldenrod,
+    };
+
+    public async Task ExportSelectedMatrixAsync(string path)
+    {
+        var selection = Dispatch(ResolveExportSelection);
+        if (selection is null) return;
+
+        MatrixStatus = L("MatrixExporting");
+        try
+        {
+            var workbook = await _apiClient.ExportMatrixAsync(
+                selection.BankIds,
+                selection.CompanyIds,
+                selection.RowIds,
+                _shutdown.Token);
+            await WriteExportFileAsync(path, workbook.Content, _shutdown.Token);
+            MatrixStatus = L("MatrixExported");
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException)
+        {
+            MatrixStatus = L("MatrixExportFailed");
+        }
+    }
+
+    private static async Task WriteExportFileAsync(string path, byte[] workbook, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(path) || workbook.Length == 0) throw new InvalidDataException("The export destination or workbook is empty.");
+        var file = Path.GetFullPath(path);
+        var parent = Path.GetDirectoryName(file);
+        if (string.IsNullOrWhiteSpace(parent) || !Directory.Exists(parent)) throw new DirectoryNotFoundException("The export destination folder does not exist.");
+        await using var stream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough | FileOptions.Asynchronous);
+        await stream.WriteAsync(workbook, cancellationToken);
+        await stream.FlushAsync(cancellationToken);
+        if (stream.Length != workbook.Length) throw new IOException("The exported workbook was not written completely.");
+    }
+
+    private void ClearExportSelection()
+    {
+        foreach (var bank in Banks) bank.IsExportSelected = false;
+        foreach (var block in Blocks)
+        {
+            block.IsExportSelected = false;
+            foreach (var row in block.Rows) row.IsExportSelected = false;
+        }
+    }
+
+    private MatrixExportSelection? ResolveExportSelection()
+    {
+        var visibleCompanies = Blocks.Where(item => item.IsVisible).ToArray();
+        var visibleBanks = Banks.Where(item => item.IsVisible).ToArray();
+        var requestedCompanies = visibleCompanies.Any(block => block.IsExportSelected ||
+            block.Rows.Any(row => row.IsMatrixVisible && row.IsExportSelected));
+        var requestedBanks = visibleBanks.Any(bank => bank.IsExportSelected);
+        if (!requestedCompanies && !requestedBanks) return null;
+
+        var companies = requestedCompanies
+            ? visibleCompanies.Where(block => block.IsExportSelected ||
+                block.Rows.Any(row => row.IsMatrixVisible && row.IsExportSelected)).ToArray()
+            : visibleCompanies;
+        var banks = requestedBanks ? visibleBanks.Where(bank => bank.IsExportSelected).ToArray() : visibleBanks;
+        var rows = companies.ToDictionary(block => block.CompanyId, block =>
+        {
+            var selected = block.Rows.Where(row => row.IsMatrixVisible && row.IsExportSelected).ToArray();
+            return selected.Length > 0 ? selected : block.Rows.Where(row => row.IsMatrixVisible).ToArray();
+        });
+        return companies.Length > 0 && banks.Length > 0 && !rows.Values.Any(values => values.Length == 0)
+            ? new MatrixExportSelection(companies, banks, rows)
+            : null;
+    }
+
+    public void ResizeFieldColumn(double horizontalChange)
+    {
+        FieldColumnWidth += horizontalChange;
+        OnPropertyChanged(nameof(CompanyHeaderWidth));
+    }
+
+    public void ResizeBankColumn(Guid bankId, double horizontalChange)
+    {
+        var bank = Banks.FirstOrDefault(item => item.Id == bankId);
+        if (bank is null) return;
+        bank.Width += horizontalChange;
+        foreach (var cell in Blocks.SelectMany(block => block.Rows).SelectMany(row => row.Cells).Where(cell => cell.BankId == bankId))
+            cell.ColumnWidth = bank.Width;
+        OnPropertyChanged(nameof(CompanyHeaderWidth));
+    }
+
+    public void SaveLayoutPreferences(double? windowWidth = null, double? windowHeight = null, bool? isWindowMaximized = null)
+    {
+        _layoutPreferences.Save(FieldColumnWidth,
+            Banks.ToDictionary(item => item.Id, item => item.Width),
+            windowWidth ?? _layoutPreferences.Settings.WindowWidth,
+            windowHeight ?? _layoutPreferences.Settings.WindowHeight,
+            isWindowMaximized ?? _layoutPreferences.Settings.IsWindowMaximized);
+    }
+
+    public void ClearMatrixView()
+    {
+        _matrixSearchText = string.Empty;
+        OnPropertyChanged(nameof(MatrixSearchText));
+        _selectedCompanyFilter = CompanyFilterOptions.FirstOrDefault();
+        OnPropertyChanged(nameof(SelectedCompanyFilter));
+        _selectedBankFilter = BankFilterOptions.FirstOrDefault();
+        OnPropertyChanged(nameof(SelectedBankFilter));
+        _selectedMatrixSort = MatrixSortOptions.FirstOrDefault();
+        OnPropertyChanged(nameof(SelectedMatrixSort));
+        ApplyMatrixView();
+    }
+
+    public async Task ExportMatrixMetadataAsync(string path)
+    {
+        MatrixStatus = L("MatrixMetadataExporting");
+        try
+        {
+            var workbook = await _apiClient.ExportMatrixMetadataAsync(_shutdown.Token);
+            await WriteExportFileAsync(path, workbook.Content, _shutdown.Token);
+            MatrixStatus = L("MatrixMetadataExported");
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException)
+        {
+            MatrixStatus = L("MatrixMetadataExportFailed");
+        }
+    }
+
+    public async Task PreviewMetadataImportAsync(string path)
+    {
+        ClearMetadataImportState();
+        MatrixStatus = L("MatrixMetadataValidating");
+        try
+        {
+            var sourcePath = Path.GetFullPath(path);
+            if (!File.Exists(sourcePath)) throw new FileNotFoundException("The selected import workbook does not exist.", sourcePath);
+            using var stream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan);
+            using var content = new MultipartFormDataContent();
+            using var file = new StreamContent(stream);
+            var extension = Path.GetExtension(sourcePath);
+            file.Headers.ContentType = new MediaTypeHeaderValue(extension.Equals(".xlsm", StringComparison.OrdinalIgnoreCase)
+                ? MetadataImportLimits.ClientXlsmContentType
+                : MetadataImportLimits.ClientXlsxContentType);
+            content.Add(file, "file", Path.GetFileName(sourcePath));
+            var operationId = NextSafeOperationId();
+            var response = await _authenticatedApiClient.PostAsync(
+                $"api/matrix/import/preview?operationId={Uri.EscapeDataString(operationId.ToString("N"))}",
+                content,
+                _shutdown.Token);
+            var body = await ApiResponses.ReadAsync(response, _shutdown.Token).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode) throw ApiClient.Map(response.StatusCode, body);
+            var preview = ApiClient.Deserialize<MetadataImportPreviewResponse>(body);
+            if (preview.OperationId != operationId) throw new InvalidDataException();
+            _lastMetadataImportIssuePreview = preview;
+            OnPropertyChanged(nameof(CanExportMetadataImportIssues));
+            if (!preview.IsValid)
+            {
+                MatrixStatus = L("MatrixMetadataInvalid", preview.Issues.Count, preview.IssuesTruncated ? "+" : string.Empty);
+                return;
+            }
+
+            _pendingMetadataImportOperationId = operationId;
+            _pendingMetadataImportPreview = preview;
+            _pendingMetadataImportPath = sourcePath;
+            OnPropertyChanged(nameof(CanApplyMetadataImport));
+            MatrixStatus = L("MatrixMetadataPreviewed", preview.ToCompanies.Count + preview.ToBanks.Count + preview.ToCells.Count, Path.GetFileName(sourcePath));
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException)
+        {
+            MatrixStatus = L("MatrixMetadataValidationFailed");
+        }
+    }
+
+    public async Task ExportMetadataImportIssuesAsync(string path)
+    {
+        if (!CanExportMetadataImportIssues || _lastMetadataImportIssuePreview is null) return;
+        byte[]? report = null;
+        try
+        {
+            report = MetadataImportIssueReport.BuildCsv(_lastMetadataImportIssuePreview);
+            await File.WriteAllBytesAsync(path, report, _shutdown.Token);
+            MatrixStatus = L("MatrixIssueReportSaved", _lastMetadataImportIssuePreview.Issues.Count,
+                _lastMetadataImportIssuePreview.IssuesTruncated ? "+" : string.Empty);
+        }
+        catch (Exception exception) when (exception is ArgumentException or IOException or UnauthorizedAccessException)
+        {
+            MatrixStatus = L("MatrixIssueReportFailed");
+        }
+        finally
+        {
+            if (report is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(report);
+        }
+    }
+
+    public async Task ApplyMetadataImportAsync()
+    {
+        if (!CanApplyMetadataImport || _pendingMetadataImportPath is null || _pendingMetadataImportPreview is null ||
+            _pendingMetadataImportOperationId is null) return;
+
+        MatrixStatus = L("MatrixMetadataApplying");
+        try
+        {
+            var path = _pendingMetadataImportPath;
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096,
+                FileOptions.SequentialScan);
+            using var content = new MultipartFormDataContent();
+            using var file = new StreamContent(stream);
+            var extension = Path.GetExtension(path);
+            file.Headers.ContentType = new MediaTypeHeaderValue(extension.Equals(".xlsm", StringComparison.OrdinalIgnoreCase)
+                ? MetadataImportLimits.ClientXlsmContentType
+                : MetadataImportLimits.ClientXlsxContentType);
+            content.Add(file, "file", Path.GetFileName(path));
+            var response = await _authenticatedApiClient.PostAsync(
+                $"api/matrix/import/apply?operationId={Uri.EscapeDataString(_pendingMetadataImportOperationId.Value.ToString("N"))}&previewToken={Uri.EscapeDataString(_pendingMetadataImportPreview.PreviewToken)}",
+                content,
+                _shutdown.Token);
+            var body = await ApiResponses.ReadAsync(response, _shutdown.Token).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode) throw ApiClient.Map(response.StatusCode, body);
+            var result = ApiClient.Deserialize<MetadataImportApplyResponse>(body);
+            if (!result.IsCommitted) throw new InvalidDataException();
+
+            ClearMetadataImportState();
+            MatrixStatus = L("MatrixMetadataApplied", result.AccountsCreated, result.AccountsArchived, result.RowChanges,
+                result.CellChanges, result.SchemaVersion);
+            await LoadAsync();
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException)
+        {
+            ClearPendingMetadataImport();
+            MatrixStatus = L("MatrixMetadataApplyFailed");
+        }
+    }
+
+    private void ClearPendingMetadataImport()
+    {
+        _pendingMetadataImportPath = null;
+        _pendingMetadataImportPreview = null;
+        _pendingMetadataImportOperationId = null;
+        OnPropertyChanged(nameof(CanApplyMetadataImport));
+    }
+
+    private void ClearMetadataImportState()
+    {
+        ClearPendingMetadataImport();
+        _lastMetadataImportIssuePreview = null;
+        OnPropertyChanged(nameof(CanExportMetadataImportIssues));
+    }
+
+    public void Dispose()
+    {
+        _localization.LanguageChanged -= OnLanguageChanged;
+        _shutdown.Cancel();
+        _clipboard.Dispose();
+        _manualUpdate.Dispose();
+        if (_changeSyncClient is not null)
+        {
+            try { _changeSyncClient.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(2)); }
+            catch (Exception exception) when (exception is AggregateException or OperationCanceledException) { }
+            _changeSyncClient = null;
+        }
+        _deltaGate.Dispose();
+        _shutdown.Dispose();
+        _healthClient.Dispose();
+        _authenticatedApiClient.Dispose();
+    }
+
+    private void StartEditSession(AccessEntryDto entry)
+    {
+        if (SelectedBlock is null) return;
+        var supported = SelectedBlock.Rows.Select(row => row.FieldId).ToArray();
+        _editSession = new EntryEditSession(entry, supported);
+        var serverFields = entry.Fields.ToDictionary(field => field.FieldId);
+        _suppressEditorTracking = true;
+        try
+        {
+            foreach (var row in SelectedBlock.Rows)
+            {
+                row.EditorValue = _editSession.GetLocalValue(row.FieldId);
+                row.LastChangedVersion = serverFields.GetValueOrDefault(row.FieldId)?.LastChangedVersion ?? 0;
+                row.IsDirty = false;
+                row.ClearConflict();
+                row.PropertyChanged += OnEditorRowPropertyChanged;
+            }
+        }
+        finally { _suppressEditorTracking = false; }
+        OnPropertyChanged(nameof(HasEditorConflicts));
+        OnPropertyChanged(nameof(CanSaveEditor));
+    }
+
+    private async Task LoadCreateRaceAsync(Guid entryId, IReadOnlyDictionary<Guid, string> localValues)
+    {
+        var entry = await _apiClient.GetAccessEntryAsync(entryId, _shutdown.Token);
+        StartEditSession(entry);
+        if (_editSession is null) return;
+        foreach (var pair in localValues) _editSession.SetLocalValue(pair.Key, pair.Value);
+        var fields = entry.Fields.ToDictionary(field => field.FieldId);
+        _editSession.ApplyConflict(new AccessEntryConflictResponse(entry.Id, entry.Version, false,
+            localValues.Keys.Select(fieldId => new ConflictingFieldDto(fieldId,
+                fields.GetValueOrDefault(fieldId)?.LastChangedVersion ?? entry.Version,
+                fields.GetValueOrDefault(fieldId)?.Value,
+                false)).ToArray()));
+        ApplySessionToEditorRows(null);
+        _pendingOperationId = null;
+        EditorStatus = L("EditorCreateRace");
+    }
+
+    private void CloseEditorCore()
+    {
+        if (SelectedBlock is not null)
+            foreach (var row in SelectedBlock.Rows)
+            {
+                row.PropertyChanged -= OnEditorRowPropertyChanged;
+                row.EditorValue = null;
+                row.IsDirty = false;
+                row.ClearConflict();
+            }
+        _editSession = null;
+        _selectedTarget = null;
+        _pendingOperationId = null;
+        EditorStatus = string.Empty;
+        IsEditorOpen = false;
+        SelectedBlock = null;
+        OnPropertyChanged(nameof(SelectedBankName));
+        OnPropertyChanged(nameof(EditorSubtitle));
+        OnPropertyChanged(nameof(HasEditorConflicts));
+        OnPropertyChanged(nameof(CanSaveEditor));
+        QueueDeferredSchemaRefresh();
+    }
+
+    private async Task MonitorConnectionAsync(CancellationToken cancellationToken)
+    {
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            SetConnectionState(ConnectionState.Connecting);
+            try
+            {
+                using var response = await _healthClient.GetAsync("health/live", cancellationToken);
+                SetConnectionState(response.IsSuccessStatusCode ? ConnectionState.Connected : ConnectionState.Disconnected);
+                if (response.IsSuccessStatusCode && !IsAuthenticationRequired)
+                    await EnsureChangeSyncConnectedAsync(cancellationToken);
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { break; }
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
+            {
+                SetConnectionState(ConnectionState.Disconnected);
+            }
+            try { await _connectionWake.WaitAsync(TimeSpan.FromSeconds(10), cancellationToken); }
+            catch (OperationCanceledException) { break; }
+        }
+    }
+
+    private void SetConnectionState(ConnectionState state)
+    {
+        _connectionState = state;
+        OnPropertyChanged(nameof(ConnectionText));
+        OnPropertyChanged(nameof(ConnectionDetails));
+        OnPropertyChanged(nameof(ConnectionBrush));
+    }
+
+    private void OnServerRequestActivityChanged(bool isStarting)
+    {
+        void Notify()
+        {
+            OnPropertyChanged(nameof(IsServerRequestInProgress));
+            OnPropertyChanged(nameof(IsBusy));
+        }
+
+        if (isStarting) Interlocked.Increment(ref _activeServerRequests);
+        else Interlocked.Decrement(ref _activeServerRequests);
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher is null || dispatcher.CheckAccess()) Notify();
+        else dispatcher.BeginInvoke(Notify);
+    }
+
+    private void SetUpdateChecking(bool value)
+    {
+        if (_isUpdateChecking == value) return;
+        _isUpdateChecking = value;
+        OnPropertyChanged(nameof(IsUpdateChecking));
+        OnPropertyChanged(nameof(IsUpdateProgressVisible));
+        OnPropertyChanged(nameof(IsBusy));
+        OnPropertyChanged(nameof(CanCheckForUpdates));
+    }
+
+
+    private void RebuildPermissionGrantRows()
+    {
+        var principals = Principals.ToDictionary(item => item.Id, item => item.DisplayName);
+        var groups = PermissionGroups.ToDictionary(item => item.Id, item => item.Name);
+        PermissionGrantRows.Clear();
+        foreach (var grant in PermissionGrants)
+        {
+            var principal = principals.GetValueOrDefault(grant.PrincipalId) ?? ShortId(grant.PrincipalId);
+            var scope = grant.ScopeId is { } scopeId
+                ? groups.GetValueOrDefault(scopeId)
+                    ?? _matrixMetadata?.Companies.FirstOrDefault(item => item.Id == scopeId)?.Name
+                    ?? _matrixMetadata?.Banks.FirstOrDefault(item => item.Id == scopeId)?.Name
+                    ?? ShortId(scopeId)
+                : L("PermissionEntireModule");
+            PermissionGrantRows.Add(new PermissionGrantRowViewModel(
+                principal, $"{LocalizePermissionScope(grant.ScopeType)} · {scope}",
+                FormatPermissionFlags(grant.Crud, grant.Extended),
+                L(grant.IsDeny ? "PermissionDenied" : "PermissionAllowed"), grant.IsArchived));
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace VALLALIO.CyleRa.Contracts;
+
+public sealed record AnalyzeDrawioDiagramRequest(
+    long Version,
+    string RequestedAnalysisType);

@@ -1,0 +1,7 @@
+namespace VALLALIO.CyleRa.Contracts;
+
+public sealed record CreateVpnEnrollmentGrantResponse(
+    string Grant,
+    DateTimeOffset ExpiresAt,
+    Guid VpnUserId,
+    long BindingVersion);

@@ -1,0 +1,3 @@
+namespace VALLALIO.CyleRa.Contracts;
+
+public sealed record VpnAccessResponse(bool Allowed, long PermissionRevision);

@@ -1,0 +1,6 @@
+namespace VALLALIO.CyleRa.Contracts;
+
+public static class VpnContract
+{
+    public const string Module = "corporate-vpn";
+}

@@ -22,11 +22,12 @@ public partial class DrawioAnalysisDialog : Window
         _handleError = handleError;
         _localization = App.LocalizationService.Localization;
         DiagramVersionText.Text = _localization.Get("DrawioAnalysisDiagramVersion", diagramName, version);
-        AnalysisTypeSelector.ItemsSource =
-        [
+        Title = _localization.Get("DrawioAnalysisTitle");
+        AnalysisTypeSelector.ItemsSource = new[]
+        {
             new AnalysisTypeOption("quality", _localization.Get("DrawioAnalysisQuality")),
             new AnalysisTypeOption("technical", _localization.Get("DrawioAnalysisTechnical"))
-        ];
+        };
         AnalysisTypeSelector.SelectedIndex = 0;
         Closing += (_, _) => _analysisCancellation?.Cancel();
     }

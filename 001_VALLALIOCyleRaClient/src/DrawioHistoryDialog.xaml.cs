@@ -8,6 +8,7 @@ public partial class DrawioHistoryDialog : Window
     public DrawioHistoryDialog(string diagramName, IReadOnlyList<DrawioDiagramHistoryVersionDto> versions)
     {
         InitializeComponent();
+        Title = App.LocalizationService.Localization.Get("DrawioHistoryTitle");
         DiagramTitle.Text = diagramName;
         HistoryGrid.ItemsSource = versions;
     }

@@ -8,6 +8,7 @@ public partial class DrawioNameDialog : Window
     public DrawioNameDialog(string title, string initialName = "")
     {
         InitializeComponent();
+        Title = title;
         DialogTitle.Text = title;
         NameTextBox.Text = initialName;
         Loaded += (_, _) =>

@@ -20,6 +20,7 @@ public partial class DrawioSharingDialog : Window
         InitializeComponent();
         _viewModel = viewModel;
         DataContext = viewModel;
+        Title = L("DrawioSharingTitle");
         App.LocalizationService.Localization.LanguageChanged += OnLanguageChanged;
         _accessValidationTimer.Tick += OnAccessValidationTick;
         Closed += (_, _) =>

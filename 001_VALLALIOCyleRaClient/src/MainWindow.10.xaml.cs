@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using VALLALIO.CyleRa.Client.Sync;
-using App.LocalizationService;
 using MessageBox = System.Windows.MessageBox;
 
 namespace VALLALIO.CyleRa.Client;
@@ -100,7 +99,7 @@ public partial class MainWindow
                 {
                     MessageBox.Show(
                         this,
-                        Localization.Get("QwsLaunchFailed"),
+                        App.LocalizationService.Localization.Get("QwsLaunchFailed"),
                         "QWS",
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);

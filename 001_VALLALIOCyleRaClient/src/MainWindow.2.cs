@@ -36,8 +36,8 @@ public partial class MainWindow
             VpnPolicyState.Ready when _vpnContentsValidated => VpnText("VpnStateProfilesValidated"),
             VpnPolicyState.Ready => VpnText("VpnStateReady"),
             VpnPolicyState.EnrollmentRequired => VpnText("VpnStateEnrollmentRequired"),
-            VpnPolicyState.Pending => VpnText("VpnStateWaiting"),
-            VpnPolicyState.FetchingProfiles => VpnText("VpnStateGettingConfiguration"),
+            VpnPolicyState.WaitingForApproval => VpnText("VpnStateWaiting"),
+            VpnPolicyState.GettingConfiguration => VpnText("VpnStateGettingConfiguration"),
             VpnPolicyState.Disabled => VpnText("VpnStateDisabled"),
             _ when !string.IsNullOrWhiteSpace(errorCode) => VpnText("VpnStateFailed", VpnErrorText(errorCode)),
             _ => VpnText("VpnStateUnavailable")
@@ -103,19 +103,19 @@ public partial class MainWindow
             if (tunnel.ServiceStatus?.RecoveryState == "waitingForAuthorization")
             {
                 VpnConnectionStatusText.Text = VpnText("VpnProgressRenewingAuthorization");
-                SetVpnProgress("VpnProgressRenewingAuthorization");
+                SetVpnProgress("VpnProgressRenewingAuthorization", false);
             }
             else
             {
                 SetVpnProgress(waitingForNetwork
                     ? "VpnProgressWaitingNetwork"
-                    : "VpnProgressStartingTunnel");
+                    : "VpnProgressStartingTunnel", false);
             }
         }
         else if (tunnel.State == VpnTunnelState.Disconnecting)
         {
             VpnConnectionStatusText.Text = VpnText("VpnDisconnectingAction");
-            SetVpnProgress("VpnProgressDisconnecting");
+            SetVpnProgress("VpnProgressDisconnecting", false);
         }
         else if (!_vpnBusy && !_vpnProfileSwitchInProgress)
         {
@@ -365,7 +365,7 @@ public partial class MainWindow
                     VpnText("VpnNotificationDisconnectedTitle"),
                     VpnText("VpnNotificationDisconnectedBody"));
                 break;
-            case VpnTransitionNotification.Unexpected:
+            case VpnTransitionNotification.UnexpectedlyDisconnected:
                 ShowVpnNotification(
                     VpnText("VpnNotificationUnexpectedTitle"),
                     VpnText("VpnNotificationUnexpectedBody"));

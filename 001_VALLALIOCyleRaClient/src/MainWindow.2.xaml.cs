@@ -29,7 +29,7 @@ public partial class MainWindow
                 _drawioOperationRevision = snapshotRevision;
                 changed = true;
                 if (_drawioPendingOperations.Count > 0)
-                    await ReapplyPendingDrawioOperationsAsync();
+                    await DrainDrawioPendingOperationsAsync();
             }
             else foreach (var operation in operations)
             {
@@ -328,7 +328,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            HandleDrawioOperationError(ex, "DrawioProfileApplyFailed", disableEditing: true);
+            HandleDrawioOperationError(ex, "DrawioProfileApplyFailed", revokeOnForbidden: true);
         }
     }
 
@@ -406,7 +406,6 @@ public partial class MainWindow
                 _drawioXml = mergedXml;
                 _drawioDirty = false;
                 UpdateDrawioEditorHeader();
-                UpdateDrawioEditorHeader();
                 _viewModel.SetDrawioOperationStatus("DrawioOperationMerged", _drawioOperationRevision);
                 return true;
             }
@@ -437,7 +436,6 @@ public partial class MainWindow
                 _openDrawioDiagram = current;
                 _drawioXml = current.Xml;
                 _drawioDirty = false;
-                UpdateDrawioEditorHeader();
                 UpdateDrawioEditorHeader();
                 _viewModel.SetDrawioCatalogStatus("DrawioConflictReloaded", current.CurrentVersion);
                 if (DrawioWebView.CoreWebView2 is { } core)

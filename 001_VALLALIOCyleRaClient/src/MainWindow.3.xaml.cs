@@ -2,7 +2,6 @@ using VALLALIO.CyleRa.Client.Diagnostics;
 using VALLALIO.CyleRa.Client.Startup;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Client.ViewModels;
-using VALLALIO.CyleRa.Client.Views;
 using VALLALIO.CyleRa.Contracts;
 using System;
 using System.Buffers;
@@ -171,7 +170,7 @@ public partial class MainWindow : Window
         var result = _applicationNotifications.Publish(new ApplicationNotification(item.Id, "drawio", "sharing",
             localization.Get("DrawioShareNotificationTitle"),
             localization.Get("DrawioShareNotificationMessage", item.SharedBy, item.DiagramName, localization.Get($"DrawioRole{item.Role}")),
-            DateTimeOffset.UtcNow.AddDays(7), NotificationChannels.SystemToast,
+            DateTimeOffset.UtcNow.AddDays(7), NotificationChannels.Windows,
             new NotificationTarget("drawio", item.DiagramId, null), null), DateTimeOffset.UtcNow);
         if (result != NotificationDelivery.Delivered)
             return;
@@ -302,8 +301,8 @@ public partial class MainWindow : Window
             Timeout = TimeSpan.FromSeconds(2)
         };
         return (await Task.WhenAll([
-            ProbeAsync("https://apps.service-host.example/cylera/health/live"),
-            ProbeAsync("https://www.gstatic.com/generate_204")
+            IsUrlReachableAsync(client, "https://apps.service-host.example/cylera/health/live", cancellationToken),
+            IsUrlReachableAsync(client, "https://www.gstatic.com/generate_204", cancellationToken)
         ])).Any(ok => ok);
     }
 
@@ -390,7 +389,7 @@ public partial class MainWindow : Window
         if (_viewModel.IsAuthenticationRequired || !_viewModel.CanAccessVpn)
             return;
         _applicationNotifications.Publish(new(Guid.NewGuid(), "vpn", "state", title, message, DateTimeOffset.UtcNow.AddHours(1),
-            NotificationChannels.InApp | NotificationChannels.SystemToast, new("vpn", null, null), "state"), DateTimeOffset.UtcNow);
+            NotificationChannels.InApp | NotificationChannels.Windows, new("vpn", null, null), "state"), DateTimeOffset.UtcNow);
     }
 
     internal async Task OpenPendingNotificationActivationAsync()

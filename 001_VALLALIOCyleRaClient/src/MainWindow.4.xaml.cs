@@ -20,8 +20,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using VALLALIO.CyleRa.Client.Api;
 using VALLALIO.CyleRa.Client.Authentication;
 using VALLALIO.CyleRa.Client.Configuration;
-using VALLALIO.CyleRa.Client.Extensions;
-using VALLALIO.CyleRa.Client.Logging;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Client.Diagnostics;
 using VALLALIO.CyleRa.Client.Vpn;
@@ -64,7 +62,7 @@ public partial class MainWindow
         {
             var report = await Task.Run(async () =>
             {
-                var sections = (await WindowsProblemDiagnostics.CaptureAsync(cancellationToken: _reportShutdown.Token)).ToList();
+                var sections = (await WindowsProblemDiagnostics.CaptureAsync(null, _reportShutdown.Token)).ToList();
                 try
                 {
                     var launchLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -309,7 +307,7 @@ private void DisposeProblemReporting()
         _vpnStatusTimer.Interval = TimeSpan.FromSeconds(1);
         _vpnStatusTimer.Tick += OnVpnStatusTimerTick;
         _vpnStatusTimer.Start();
-        ResetVpnMonitoring(useLastProfile: true);
+        ResetVpnMonitoring();
         AppendVpnLog(@"VpnLogReady");
         DetectVpnConflictsInBackgroundAsync();
         SetVpnPolicyState(VpnPolicyState.RequiresReauthentication);
@@ -358,7 +356,7 @@ private async void OnRefreshVpn(object sender, RoutedEventArgs e)
     await RunVpnOperationAsync(async cancellationToken =>
     {
         await RefreshVpnCoreAsync(cancellationToken, validateProfileContents: true);
-        if (_vpnPolicyState == VpnPolicyState.Enabled && _vpnSnapshot is not null && _vpnContentsValidated)
+        if (_vpnPolicyState == VpnPolicyState.Ready && _vpnSnapshot is not null && _vpnContentsValidated)
         {
             AppendVpnLog(@"VpnLogProfilesValidated", _vpnSnapshot.Profiles.Count);
         }
@@ -373,16 +371,8 @@ var requestDiagnosticAttempt = _vpnTunnel.Current.State != Sync.VpnTunnelState.C
 if (requestDiagnosticAttempt && MessageBox.Show(this, VpnText(@"VpnCheckAttemptPrompt"),
     VpnText(@"VpnCheckTitle"), MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.No) != MessageBoxResult.Yes)
     return;
-await RunVpnOperationAsync(async cancellationToken =>
-{
-    var report = await _vpnDiagnostics.CaptureAsync(requestDiagnosticAttempt, cancellationToken);
-    var status = _vpnTunnel.Current.ServiceStatus;
-    var checkLine = VpnDiagnosticsCoordinator.ConnectionCheckLine(report.Checks.Single(check => check.Identifier == VpnConnectionCheckId.Tunnel), status);
-    CheckVpnText.Text = checkLine;
-    AppendVpnLog(@"VpnLogHealthCheck", checkLine);
-    SetVpnWarnings(status?.Warnings);
-    await SaveVpnDiagnosticsAsync(report, cancellationToken);
-}, progressTextKey: @"VpnProgressCheckingConnection");
+await RunVpnOperationAsync(cancellationToken => RunVpnConnectionCheckAsync(requestDiagnosticAttempt, cancellationToken),
+    progressTextKey: @"VpnProgressCheckingConnection");
 }
 
 private async Task SaveVpnDiagnosticsAsync(VpnDiagnosticReport report, CancellationToken cancellationToken)
@@ -424,26 +414,9 @@ private async void OnToggleVpn(object sender, RoutedEventArgs e)
     if (state is Sync.VpnTunnelState.Busy or Sync.VpnTunnelState.Disconnecting && !serviceRecovering) return;
     await RunVpnOperationAsync(async cancellationToken =>
     {
-        if (state == Sync.VpnTunnelState.Connected || serviceRecovering)
-        {
-            await _vpnTunnel.DisconnectAsync(cancellationToken);
-            StopVpnNetworkMonitoring();
-            SetVpnPrimaryStatus(VpnText(@"VpnStatusDisconnected"));
-            return;
-        }
-
-        if (_vpnPolicyState != VpnPolicyState.Enabled || _vpnEnrollmentId is null || _viewModel.CurrentUser is null)
-        {
-            await RefreshVpnCoreAsync(cancellationToken);
-            if (_vpnPolicyState != VpnPolicyState.Enabled || _vpnEnrollmentId is null || _viewModel.CurrentUser is null) return;
-        }
-        var selectedProfileId = _selectedVpnProfileId
-            ?? ((VpnProfilesBox.SelectedItem as VpnPublishedProfile)?.ProfileId);
-        if (selectedProfileId is null) return;
-        await _vpnTunnel.ConnectAsync(selectedProfileId.Value,
-            new VpnLocalAccountDescriptor(_viewModel.CurrentUser.ObjectIdentifier, _viewModel.CurrentUser.UserPrincipalName),
-            _vpnAdapterGeneration, cancellationToken);
-        StartVpnNetworkMonitoring();
+        await ToggleVpnConnectionAsync(serviceRecovering, cancellationToken);
+        if (_vpnTunnel.Current.State == Sync.VpnTunnelState.Connected) StartVpnNetworkMonitoring();
+        else StopVpnNetworkMonitoring();
     }, progressTextKey: state == Sync.VpnTunnelState.Connected ? @"VpnProgressDisconnecting" : @"VpnProgressPreparing");
 }
 

@@ -17,7 +17,6 @@ using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using System.Windows.Shell;
 using VALLALIO.CyleRa.Client.Authentication;
-using VALLALIO.CyleRa.Client.Banking;
 using VALLALIO.CyleRa.Client.Configuration;
 using VALLALIO.CyleRa.Client.Security;
 using VALLALIO.CyleRa.Client.Sync;
@@ -55,6 +54,16 @@ public partial class MainWindow : Window
                 }
 
                 var result = await _usbCollectorRegistration!.ReportAsync(current, _vpnShutdown.Token);
+                if (result == UsbCollectorReportResult.Registered)
+                {
+                    _usbCollectorRegistrationFailureLogged = false;
+                    AppendVpnLog("VpnLogUsbMonitoringRegistered");
+                }
+                else if (result == UsbCollectorReportResult.Deferred && !_usbCollectorRegistrationFailureLogged)
+                {
+                    _usbCollectorRegistrationFailureLogged = true;
+                    AppendVpnLog("VpnLogUsbMonitoringUnavailable");
+                }
                 if (result != UsbCollectorReportResult.Deferred)
                 {
                     Interlocked.CompareExchange(ref _lastUsbCollectorDevices, current, previous);
@@ -158,7 +167,7 @@ public partial class MainWindow : Window
             VpnProfilesBox.ItemsSource = null;
             VpnLeaseText.Text = string.Empty;
             VpnModuleHost.Visibility = Visibility.Collapsed;
-            ResetVpnMonitoring(resetCounters: true);
+            ResetVpnMonitoring();
             AppendVpnLog("VpnLogAccessRevoked");
             SetVpnPolicyState(VpnPolicyState.Inactive, null);
         }, true, "VpnProgressRefreshing");
@@ -356,8 +365,7 @@ public partial class MainWindow : Window
         InitializeVpn(configuration, entra);
         InitializeApplicationNotifications();
         InitializeProblemReporting();
-        _updateCheckTimer.Tick += async (_, _) =>
-            await _viewModel.CheckForUpdateInBackgroundAsync();
+        _updateCheckTimer.Tick += OnBackgroundUpdateCheck;
     }
 
     private void OnLanguageSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -369,9 +377,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        var language = languageSelector.SelectedIndex == 0
+        var language = languageSelector.SelectedIndex == 1
             ? ClientLanguage.English
-            : ClientLanguage.Romanian;
+            : ClientLanguage.Russian;
         viewModel.SetLanguage(language, App.LocalizationService.SetLanguage(language));
         UpdateDrawioEditorHeader();
     }
@@ -562,7 +570,7 @@ public partial class MainWindow : Window
         CloseMatrixPreparationMenu();
         CancelAllPendingQwsLaunches();
         await CloseAllQwsAsync();
-        CloseDrawioForRevocation(persistCurrent: false);
+        CloseDrawioForRevocation(withdrewAccess: false);
         await _drawioRealtimeClient.DisposeAsync();
         DisposeVpn();
         _windowSource?.RemoveHook(OnWindowMessage);

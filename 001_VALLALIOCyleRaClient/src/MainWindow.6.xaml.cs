@@ -52,9 +52,9 @@ public partial class MainWindow
             !_viewModel.CanAccessDrawio)
         {
             if (Dispatcher.CheckAccess())
-                CloseDrawioForRevocation(synchronize: true);
+                CloseDrawioForRevocation(withdrewAccess: true);
             else
-                await Dispatcher.InvokeAsync(() => CloseDrawioForRevocation(synchronize: true));
+                await Dispatcher.InvokeAsync(() => CloseDrawioForRevocation(withdrewAccess: true));
             if (_viewModel.CanAccessBanking)
                 ActivateBankingModule();
         }

@@ -183,7 +183,4 @@ public partial class MainWindow : Window
         Guid Id, string DisplayName, IReadOnlyList<DrawioCorporateProfileOption> Profiles);
     private sealed record DrawioCorporateProfileOption(
         Guid Id, string DisplayName, string Style, long Version);
-    private sealed record PendingDrawioExport(
-        string RequestId, string Format,
-        TaskCompletionSource<DrawioExportResponse> Completion);
 }

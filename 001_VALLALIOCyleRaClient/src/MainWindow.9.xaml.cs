@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         string Format,
         TaskCompletionSource<DrawioExportResponse> Completion);
 
-    private sealed record DrawioExportResponse(string Data, string Xml);
+    private sealed record DrawioExportResponse(string? Data, string? Xml);
 
     private sealed record PendingDrawioOperation(
         Guid OperationId,
@@ -76,13 +76,13 @@ public partial class MainWindow : Window
                 if (profile is not null)
                     SelectVpnProfile(profile.ProfileId);
 
-                var authorization = profile is not null && _vpnSnapshot is not null && _vpnPolicyState == VpnPolicyState.Authorized
+                var authorization = profile is not null && _vpnSnapshot is not null && _vpnPolicyState == VpnPolicyState.Ready
                     ? _vpnSnapshot.CreateStartAuthorization(profile.ProfileId)
                     : null;
                 var reason = _vpnPolicyState switch
                 {
                     VpnPolicyState.EnrollmentRequired => "enrollment_required",
-                    VpnPolicyState.AwaitingApproval => "waiting_for_approval",
+                    VpnPolicyState.WaitingForApproval => "waiting_for_approval",
                     VpnPolicyState.Disabled => "access_disabled",
                     _ => "profile_not_authorized"
                 };

@@ -32,12 +32,12 @@ public partial class MainWindow : Window
     private bool _drawioConflictDialogOpen;
     private bool _drawioWindowClosePending;
     private bool _drawioWindowCloseApproved;
-    private readonly DispatcherTimer _drawioAccessValidationTimer;
+    private readonly DispatcherTimer _drawioAccessValidationTimer = new() { Interval = TimeSpan.FromSeconds(15) };
     private bool _drawioAccessValidationTimerInitialized;
     private bool _drawioAccessValidationRunning;
     private DrawioSharingDialog? _drawioSharingDialog;
     private IReadOnlyList<DrawioCorporatePaletteOption> _drawioCorporatePalettes = Array.Empty<DrawioCorporatePaletteOption>();
-    private readonly DrawioRealtimeClient _drawioRealtimeClient = new();
+    private readonly DrawioRealtimeClient _drawioRealtimeClient;
     private DrawioRealtimeSessionResponse? _drawioRealtimeSession;
     private Guid? _drawioRealtimePendingSessionId;
     private Guid? _drawioRealtimeOpenOperationId;
@@ -54,29 +54,29 @@ public partial class MainWindow : Window
     private bool _drawioCatchUpRunning;
     private bool _drawioInboxPolling;
     private readonly HashSet<Guid> _drawioWindowsItems = new();
-    private HashSet<(Guid DiagramId, string During, DrawioDiagramRole Role)>? _drawioInboxCatalogue;
+    private HashSet<(Guid Id, string DiagramName, DrawioDiagramRole Role)> _drawioInboxCatalogue = new();
     private bool _drawioNotificationOpening;
     private int _resumeUiPending;
-    private readonly SemaphoreSlim _networkRecoveryGate;
-    private readonly ApplicationNotificationService _applicationNotifications;
-    private readonly DispatcherTimer _notificationTimer;
+    private readonly SemaphoreSlim _networkRecoveryGate = new(1, 1);
+    private readonly ApplicationNotificationService _applicationNotifications = new(new Notifications.WindowsToastNotificationSink());
+    private readonly DispatcherTimer _notificationTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private bool _notificationPolling;
     private bool _notificationActivationOpening;
     private string? _notificationAccount;
     private PerformanceHistoryRecorder? _performanceHistory;
-    private readonly CancellationTokenSource _reportShutdown;
-    private readonly DispatcherTimer _reportTimer;
+    private readonly CancellationTokenSource _reportShutdown = new();
+    private readonly DispatcherTimer _reportTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private bool _problemReportInProgress;
     private bool _problemUploadInProgress;
     private int _reportTick;
-    private readonly SemaphoreSlim _vpnGate;
-    private readonly CancellationTokenSource _vpnShutdown;
-    private readonly DispatcherTimer _vpnStatusTimer;
+    private readonly SemaphoreSlim _vpnGate = new(1, 1);
+    private readonly CancellationTokenSource _vpnShutdown = new();
+    private readonly DispatcherTimer _vpnStatusTimer = new();
     private DateTimeOffset _nextVpnLeaseRenewalAttempt;
     private DateTimeOffset _vpnServiceLeaseValidUntil;
-    private readonly VpnActivityTracker _vpnActivity;
-    private readonly VpnUiLogBuffer _vpnUiLog;
-    private readonly VpnProfilePreferenceService _vpnProfilePreferences;
+    private readonly VpnActivityTracker _vpnActivity = new();
+    private readonly VpnUiLogBuffer _vpnUiLog = new();
+    private readonly VpnProfilePreferenceService _vpnProfilePreferences = new();
     private HttpClient? _vpnBrokerHttpClient;
     private HttpClient? _vpnControlPlaneHttpClient;
     private HttpClient? _vpnProfileHttpClient;
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
     private VpnDiagnosticsCoordinator? _vpnDiagnostics;
     private UsbCollectorRegistrationCoordinator? _usbCollectorRegistration;
     private VpnPolicySnapshot? _vpnSnapshot;
-    private VpnPolicyState? _vpnPolicyState;
+    private VpnPolicyState _vpnPolicyState;
     private Guid? _selectedVpnProfileId;
     private bool _vpnEnabled;
     private bool _vpnBusy;
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
     private string? _vpnProgressMessage;
     private int _usbCollectorRegistrationInProgress;
     private bool _usbCollectorRegistrationFailureLogged;
-    private readonly VpnRecoveryLog _vpnRecoveryLog;
+    private readonly VpnRecoveryLog _vpnRecoveryLog = new();
     private bool _vpnRepairInProgress;
     private const int WmMouseHorizontalWheel = 526;
 
@@ -220,20 +220,20 @@ public partial class MainWindow : Window
     private VALLALIO.CyleRa.Client.ViewModels.SchemaFieldRowViewModel _draggedSchemaField = null;
     private VALLALIO.CyleRa.Client.ViewModels.SchemaNamedRowViewModel _draggedSchemaNamedRow = null;
     private VALLALIO.CyleRa.Client.ViewModels.BankColumnViewModel _draggedBankColumn = null;
-    private readonly System.Collections.Generic.Dictionary<VALLALIO.CyleRa.Client.ViewModels.AccessCellViewModel, System.Threading.CancellationTokenSource> _pendingCellClicks = null;
-    private readonly VALLALIO.CyleRa.Client.Sync.QwsProfileSessions _qwsSessions = null;
-    private readonly System.Threading.SemaphoreSlim _qwsOperationGate = null;
-    private readonly System.Collections.Generic.Dictionary<Microsoft.Web.WebView2.Core.CoreWebView2, PendingQwsNavigation> _qwsPendingNavigations = null;
-    private readonly System.Collections.Generic.Dictionary<Microsoft.Web.WebView2.Core.CoreWebView2, string> _qwsEntriesByCore = null;
+    private readonly System.Collections.Generic.Dictionary<VALLALIO.CyleRa.Client.ViewModels.AccessCellViewModel, System.Threading.CancellationTokenSource> _pendingCellClicks = new();
+    private readonly VALLALIO.CyleRa.Client.Sync.QwsProfileSessions _qwsSessions = new();
+    private readonly System.Threading.SemaphoreSlim _qwsOperationGate = new(1, 1);
+    private readonly System.Collections.Generic.Dictionary<Microsoft.Web.WebView2.Core.CoreWebView2, PendingQwsNavigation> _qwsPendingNavigations = new();
+    private readonly System.Collections.Generic.Dictionary<Microsoft.Web.WebView2.Core.CoreWebView2, string> _qwsEntriesByCore = new();
     private System.Windows.Controls.ContextMenu _matrixPreparationMenu = null;
     private System.Windows.Controls.MenuItem _matrixPreparationMenuItem = null;
     private VALLALIO.CyleRa.Client.ViewModels.AccessCellViewModel _matrixPreparationCell = null;
     private System.Nullable<double> _matrixHeaderContentTop = null;
     private bool _isClosingQws = false;
-    private string _drawioXml = null;
+    private string _drawioXml = EmptyDrawioDocument;
     private bool _isWindowClosed = false;
     private bool _startupServicesInitialized = false;
-    private readonly System.Windows.Threading.DispatcherTimer _updateCheckTimer = null;
+    private readonly System.Windows.Threading.DispatcherTimer _updateCheckTimer = new() { Interval = TimeSpan.FromHours(6) };
     private System.Windows.Point _matrixDragStart;
     private VALLALIO.CyleRa.Client.ViewModels.AccessBlockViewModel _draggedCompanyBlock = null;
 
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
 
     private async void OnOpenDrawioCatalog(object sender, RoutedEventArgs e)
     {
-        await ShowDrawioCatalogAsync();
+        await OpenDrawioAsync();
     }
 
     private async void OnRefreshDrawioCatalog(object sender, RoutedEventArgs e)
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
 
         try
         {
-            var diagram = await _viewModel.CreateDrawioDiagramAsync(name, EmptyDrawioDocument, DrawioCreationKind.Blank);
+            var diagram = await _viewModel.CreateDrawioDiagramAsync(name, EmptyDrawioDocument, DrawioCreationKind.New);
             await OpenDrawioEditorAsync(diagram);
         }
         catch (Exception exception)

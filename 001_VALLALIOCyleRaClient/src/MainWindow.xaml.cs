@@ -301,7 +301,7 @@ public partial class MainWindow : Window
         catch (Exception exception)
         {
             HandleDrawioOperationError(exception, "DrawioOperationFailed",
-                closeEditor: true);
+                revokeOnForbidden: true);
         }
     }
 
@@ -536,7 +536,7 @@ public partial class MainWindow : Window
             _drawioRealtimePendingSessionId = null;
             _drawioRealtimeOpenOperationId = null;
             _drawioRealtimeHeartbeatOperationId = null;
-            await _viewModel.RefreshDrawioAccessibleAsync();
+            await _viewModel.RefreshDrawioAccessAsync();
             await MaintainDrawioRealtimeSessionAsync();
         });
     }

@@ -67,4 +67,7 @@ public interface IVpnServiceClient
         CancellationToken cancellationToken);
 
     Task<VpnServiceStatus> StopAsync(CancellationToken cancellationToken);
+
+    /// <summary>Drops the Service's policy snapshot before a new policy is trusted.</summary>
+    Task ClearPolicySnapshotAsync(CancellationToken cancellationToken);
 }

@@ -91,5 +91,5 @@ public static class VpnPresentationRules
         VpnTunnelState tunnelState) =>
         state == VpnPolicyState.Ready &&
         hasProfile &&
-        tunnelState is VpnTunnelState.Stopped or VpnTunnelState.Failed;
+        tunnelState is VpnTunnelState.Disconnected or VpnTunnelState.Failed;
 }

@@ -32,7 +32,7 @@ public sealed class VpnControlPlanePolicyClient(HttpClient httpClient) : IVpnCon
         return await ReadBoundedAsync<VpnControlPlaneProfile>(response, cancellationToken);
     }
 
-    private static async Task<T> ReadBoundedAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
+    internal static async Task<T> ReadBoundedAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         if (response.Content.Headers.ContentLength is > MaximumResponseBytes) throw CreateInvalidResponseException<T>();
         await using Stream input = await response.Content.ReadAsStreamAsync(cancellationToken);

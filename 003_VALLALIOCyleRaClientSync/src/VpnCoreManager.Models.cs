@@ -16,7 +16,8 @@ public sealed record VpnServiceStatus(
     string? LastError = null,
     string? RecoveryState = null,
     VpnRecoveryEvent[]? RecoveryEvents = null,
-    JsonElement? Diagnostics = null);
+    JsonElement? Diagnostics = null,
+    string[]? Warnings = null);
 
 public sealed record VpnRecoveryEvent(
     Guid Id,

@@ -38,7 +38,7 @@ public sealed partial class VpnPolicyCoordinator(
         {
             try { await service.ClearPolicySnapshotAsync(cancellationToken); }
             catch (VpnServiceClientException exception) when (exception.ErrorCode is VpnServiceErrorCodes.TunnelResolving or VpnServiceErrorCodes.TunnelRecovering or VpnServiceErrorCodes.TunnelCancelling)
-            { return new(VpnPolicyState.Failed, Error: exception.ErrorCode); }
+            { return new(VpnPolicyState.Failed, ErrorCode: exception.ErrorCode); }
         }
         VpnControlPlaneSyncResponse sync = await controlPlane.SyncAsync(identity, cancellationToken);
         VpnPolicyState? nonReadyState = ResolveNonReadyState(sync);
@@ -56,17 +56,17 @@ public sealed partial class VpnPolicyCoordinator(
         catch (VpnPolicyContractException)
         {
             await cache.ClearAsync(cancellationToken);
-            return new(VpnPolicyState.BadPolicy, Error: "VpnPolicyBad");
+            return new(VpnPolicyState.BadPolicy, ErrorCode: "VpnPolicyBad");
         }
         catch (VpnProfileContentException exception)
         {
             await cache.ClearAsync(cancellationToken);
-            return new(VpnPolicyState.Failed, Error: exception.ErrorCode);
+            return new(VpnPolicyState.Failed, ErrorCode: exception.ErrorCode);
         }
         catch (VpnServiceClientException exception)
         {
             await cache.ClearAsync(cancellationToken);
-            return new(VpnPolicyState.Failed, Error: exception.ErrorCode);
+            return new(VpnPolicyState.Failed, ErrorCode: exception.ErrorCode);
         }
     }
 

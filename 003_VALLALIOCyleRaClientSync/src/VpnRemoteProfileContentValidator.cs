@@ -40,6 +40,7 @@ public sealed class VpnRemoteProfileContentValidator(HttpClient httpClient) : IV
     {
         HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => "authDenied",
         HttpStatusCode.RequestTimeout => "timeout",
+        HttpStatusCode status when status is >= HttpStatusCode.MultipleChoices and < HttpStatusCode.BadRequest => "redirected",
         HttpStatusCode status when status >= HttpStatusCode.InternalServerError => "serverError",
         _ => "unreachable"
     };

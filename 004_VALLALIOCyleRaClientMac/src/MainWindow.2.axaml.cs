@@ -13,11 +13,6 @@ namespace VALLALIO.CyleRa.Client.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildLabelItem() =>
         new TextBlock
         {

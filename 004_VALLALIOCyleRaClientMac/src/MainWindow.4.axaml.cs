@@ -23,9 +23,8 @@ public sealed partial class MainWindow : Window
     private TextBox? _commitComment;
     private TextBlock? _statusText;
 
-    public MainWindow()
+    private void InitializeAdminControls()
     {
-        InitializeComponent();
         _btnLock = this.FindControl<Button>("BtnLock");
         _btnUnlock = this.FindControl<Button>("BtnUnlock");
         _btnSave = this.FindControl<Button>("BtnSave");

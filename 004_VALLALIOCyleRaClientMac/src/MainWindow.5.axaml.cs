@@ -10,12 +10,6 @@ namespace VALLALIO.CyleRa.Client.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeChromeRobustness();
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Each template ignores the item and builds the same control tree, so every value reaches the
     /// row only through bindings on its DataContext.

@@ -22,9 +22,12 @@ public sealed partial class MainWindow : Window
 
     public MainWindow()
     {
+        InitializeChromeRobustness();
         InitializeComponent();
+        InitializeItemTemplates();
         Opened += OnOpened;
         Closed += OnClosed;
+        InitializeAdminControls();
     }
 
     private async void OnOpened(object? sender, EventArgs e)

@@ -16,7 +16,7 @@ public sealed class PerformanceHistoryRecorder : IDisposable
     private readonly Queue<JsonElement> _samples = new();
     private ulong _idle, _kernel, _user; private long _lastSampleTick, _lastUiPulse = Environment.TickCount64;
     private readonly Dictionary<int,(double Cpu,long Read,long Write)> _previous=new();
-    public PerformanceHistoryRecorder(string directory){_path=Path.Combine(directory,"performance.jsonl");_worker=Task.Run(RunAsync);}
+    public PerformanceHistoryRecorder(string directory){Directory.CreateDirectory(directory);_path=Path.Combine(directory,"performance.jsonl");_worker=Task.Run(RunAsync);}
     public void PulseUi()=>Interlocked.Exchange(ref _lastUiPulse,Environment.TickCount64);
     public object Snapshot(DateTimeOffset eventAtUtc){lock(_sync)return new{SchemaVersion=2,MaximumSamples,EventAtUtc=eventAtUtc,StorageError=_storageError,Samples=_samples.ToArray(),Semantics="CPU is normalized to the whole PC. Missing counters mean unavailable. Gaps may include sleep or a stopped client. History exists only while CyleRa runs."};}
     private async Task RunAsync(){using var timer=new PeriodicTimer(TimeSpan.FromSeconds(1));using var counters=new NativeCounters();try{while(await timer.WaitForNextTickAsync(_shutdown.Token).ConfigureAwait(false)){var sample=Capture(counters);JsonElement[] samples;lock(_sync){if(_samples.Count==MaximumSamples)_samples.Dequeue();_samples.Enqueue(sample);samples=_samples.ToArray();} await File.WriteAllLinesAsync(_path,samples.Select(s=>s.GetRawText()),_shutdown.Token).ConfigureAwait(false);}}catch(OperationCanceledException){}catch{_storageError="The bounded performance history is unavailable.";}}

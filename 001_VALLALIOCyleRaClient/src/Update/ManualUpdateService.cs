@@ -50,7 +50,7 @@ internal static class AuthenticodeVerifier
         public nint Pointer { get; }
         public void Dispose() { Marshal.FreeCoTaskMem(Marshal.PtrToStructure<FileInfoStructure>(Pointer).FilePath); Marshal.FreeCoTaskMem(Pointer); }
     }
-    [DllImport("wintrust.dll", ExactSpelling = true)] private static extern int WinVerifyTrust(nint hwnd, [In] Guid actionId, ref WinTrustData data);
+    [DllImport("wintrust.dll", ExactSpelling = true)] private static extern int WinVerifyTrust(nint hwnd, ref Guid actionId, ref WinTrustData data);
 
     public static void Verify(string filePath, string expectedSpkiSha256)
     {
@@ -64,9 +64,10 @@ internal static class AuthenticodeVerifier
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Authenticode verification requires Windows.");
         using var fileInfo = new WinTrustFileInfo(filePath);
         var trustData = new WinTrustData(fileInfo.Pointer);
-        var result = WinVerifyTrust(nint.Zero, GenericVerifyV2, ref trustData);
+        var actionId = GenericVerifyV2;
+        var result = WinVerifyTrust(nint.Zero, ref actionId, ref trustData);
         trustData.StateAction = WinTrustDataStateAction.Close;
-        WinVerifyTrust(nint.Zero, GenericVerifyV2, ref trustData);
+        WinVerifyTrust(nint.Zero, ref actionId, ref trustData);
         if (result != 0) throw new Win32Exception(result, "Authenticode verification failed.");
         // WinTrust доверяет системному хранилищу. Строим корректный immutable-объект и для него проверяем публичный ключ SPKI
 #pragma warning disable SYSLIB0057

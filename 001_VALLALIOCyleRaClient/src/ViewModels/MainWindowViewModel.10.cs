@@ -6,15 +6,10 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Security.Principal;
 using VALLALIO.CyleRa.Client.Api;
-using VALLALIO.CyleRa.Client.Models;
-using VALLALIO.CyleRa.Client.Operations;
-using VALLALIO.CyleRa.Client.Realtime;
 using VALLALIO.CyleRa.Client.Startup;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Client.Update;
-using VALLALIO.CyleRa.Client.WebContainer;
 using VALLALIO.CyleRa.Contracts;
-using VALLALIO.CyleRa.Localization;
 
 namespace VALLALIO.CyleRa.Client.ViewModels;
 
@@ -79,7 +74,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     }
     public async Task<bool> RevalidateDrawioEditAccessAsync()
     {
-        await RefreshDrawioAccessAsync(suppressErrors: false);
+        await RefreshDrawioAccessAsync(preserveOnTransientFailure: false);
         return CanEditDrawioModule;
     }
     public DrawioSharingViewModel CreateDrawioSharingViewModel(Guid diagramId, string diagramName) =>

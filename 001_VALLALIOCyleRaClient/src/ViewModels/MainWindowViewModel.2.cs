@@ -709,7 +709,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 			ObserveUpdate(checkedUpdate.Decision);
 			UpdateProgressPercentage = 100;
 			UpdateReleaseNotes = checkedUpdate.Manifest.ReleaseNotes;
-			UpdateStatus = checkedUpdate.Decision.Availability == ManualUpdateAvailability.Current
+			UpdateStatus = checkedUpdate.Decision.Availability == ManualUpdateAvailability.UpToDate
 				? L("UpdateCurrent", checkedUpdate.Decision.CurrentVersion, checkedUpdate.Decision.CurrentBuild)
 				: L("UpdateAvailable", checkedUpdate.Manifest.Version, checkedUpdate.Manifest.Build);
 			return checkedUpdate;

@@ -1,13 +1,10 @@
 using System.ComponentModel;
+using System.IO;
 using System.Net.Http;
 using System.Windows;
 using Microsoft.AspNetCore.SignalR.Client;
 using VALLALIO.CyleRa.Client.Api;
-using VALLALIO.CyleRa.Client.Auth;
 using VALLALIO.CyleRa.Client.Localization;
-using VALLALIO.CyleRa.Client.Native;
-using VALLALIO.CyleRa.Client.Plugin;
-using VALLALIO.CyleRa.Client.Storage;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Contracts;
 
@@ -436,7 +433,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             return;
         }
         SelectedMatrixSort = MatrixSortOptions.Single(item =>
-            item.Value == MatrixCompanySort.PersonalOrder);
+            item.Value == MatrixCompanySort.Source);
         ApplyMatrixView();
     }
 

@@ -20,85 +20,22 @@ namespace VALLALIO.CyleRa.Client.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 {
-    private readonly ClientLocalization _localization;
-    private readonly ClientLayoutPreferenceService _layoutPreferences;
-    private readonly HttpClient _healthClient;
-    private readonly HttpClient _authenticatedApiClient;
-    private readonly CyleRaApiClient _apiClient;
-    private readonly ClipboardAutoClearService _clipboard;
-    private readonly ManualUpdateService _manualUpdate;
-    private BankingMatrixMetadataResponse? _matrixMetadata;
-    private ChangeSyncClient? _changeSyncClient;
-    private EntryEditSession? _editSession;
-    private bool _suppressEditorTracking;
-    private ConnectionState _connectionState = ConnectionState.Connecting;
-    private AccessTargetViewModel? _selectedTarget;
-    private MatrixFilterOption _selectedCompanyFilter;
-    private MatrixFilterOption _selectedBankFilter;
-    private MatrixSortOption _selectedMatrixSort;
-    private string? _pendingMetadataImportPath;
-    private MetadataImportPreviewResponse? _pendingMetadataImportPreview;
-    private Guid? _pendingMetadataImportOperationId;
-    private MetadataImportPreviewResponse? _lastMetadataImportIssuePreview;
-    private Guid? _pendingOperationId;
-    private bool _isUpdateChecking;
-    private int _activeServerRequests;
-    private readonly CancellationTokenSource _shutdown = new();
-    private readonly SemaphoreSlim _deltaGate = new(1, 1);
-    private string _matrixSearchText = string.Empty;
-
-    public double CompanyHeaderWidth => FieldColumnWidth + FieldColumnMinimumWidth;
-    public string SelectedBankName => SelectedBlock is not null &&
-        Banks.FirstOrDefault(item => item.Id == SelectedBlock.SourceBankId) is { } bank ? Display(bank.Name) : string.Empty;
-    public string EditorSubtitle => SelectedBankName;
-    public bool CanApplyMetadataImport => !IsUpdateChecking && !IsBusy && _pendingMetadataImportPath is not null &&
-        _pendingMetadataImportPreview?.IsValid == true && _pendingMetadataImportOperationId is not null;
-    public bool CanExportMetadataImportIssues => !IsUpdateChecking && !IsBusy && _lastMetadataImportIssuePreview?.IsValid == false;
-    public bool IsUpdateProgressVisible => IsUpdateChecking || IsUpdateReadyToInstall;
-    public bool CanCheckForUpdates => !IsUpdateChecking && !IsBusy;
-    public bool CanSaveEditor => !IsUpdateChecking && !IsBusy && IsEditorOpen && !IsDeleteMode && !HasEditorConflicts &&
-        Blocks.SelectMany(block => block.Rows).Any(row => row.RequiresValue ? row.IsDirty : row.IsDirty || !string.IsNullOrWhiteSpace(row.EditorValue));
-
-    public string MatrixSearchText { get => _matrixSearchText; set { if (SetProperty(ref _matrixSearchText, value)) ApplyMatrixView(); } }
-    public MatrixFilterOption SelectedCompanyFilter { get => _selectedCompanyFilter; set { if (SetProperty(ref _selectedCompanyFilter, value)) ApplyMatrixView(); } }
-    public MatrixFilterOption SelectedBankFilter { get => _selectedBankFilter; set { if (SetProperty(ref _selectedBankFilter, value)) ApplyMatrixView(); } }
-    public MatrixSortOption SelectedMatrixSort { get => _selectedMatrixSort; set { if (SetProperty(ref _selectedMatrixSort, value)) ApplyMatrixView(); } }
-    public bool IsServerRequestInProgress => _activeServerRequests > 0;
-    public bool IsUpdateChecking => _isUpdateChecking;
-    public bool IsBusy => IsServerRequestInProgress || IsUpdateChecking || IsUpdateReadyToInstall;
-    public string ConnectionText => L(_connectionState switch
-    {
-        ConnectionState.Connected => "ConnectionConnected",
-        ConnectionState.Disconnected => "ConnectionDisconnected",
-        _ => "ConnectionConnecting",
-    });
-    private readonly SemaphoreSlim _connectionWake = new(0, 1);
-    public string ConnectionDetails => ApiBaseAddressResolver.IsDevelopmentFallback
-        ? L("ConnectionDevelopmentStore")
-        : L("ConnectionStaticProduction");
-    public bool HasEditorConflicts => Blocks.SelectMany(block => block.Rows).Any(row => row.HasConflict);
-    public Brush ConnectionBrush => _connectionState switch
-    {
-        ConnectionState.Connected => Brushes.ForestGreen,
-        ConnectionState.Disconnected => Brushes.Firebrick,
-        _ => Brushes.Goldenrod,
-    };
-
     public async Task ExportSelectedMatrixAsync(string path)
     {
-        var selection = Dispatch(ResolveExportSelection);
-        if (selection is null) return;
+        if (!ValidateExportSelection()) return;
 
-        MatrixStatus = L("MatrixExporting");
         try
         {
-            var workbook = await _apiClient.ExportMatrixAsync(
-                selection.BankIds,
-                selection.CompanyIds,
-                selection.RowIds,
+            var workbook = await _apiClient.ExportMatrixMetadataAsync(
+                new ExportMatrixMetadataRequest(Guid.NewGuid()),
                 _shutdown.Token);
-            await WriteExportFileAsync(path, workbook.Content, _shutdown.Token);
+            await WriteExportFileAsync(path, workbook, _shutdown.Token);
+            CancelExportSelection();
             MatrixStatus = L("MatrixExported");
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.Forbidden)
+        {
+            MatrixStatus = L("MatrixExportForbidden");
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException)
         {
@@ -192,61 +129,79 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     public async Task ExportMatrixMetadataAsync(string path)
     {
-        MatrixStatus = L("MatrixMetadataExporting");
         try
         {
-            var workbook = await _apiClient.ExportMatrixMetadataAsync(_shutdown.Token);
-            await WriteExportFileAsync(path, workbook.Content, _shutdown.Token);
-            MatrixStatus = L("MatrixMetadataExported");
+            var metadata = await _apiClient.ExportMatrixMetadataAsync(
+                new ExportMatrixMetadataRequest(Guid.NewGuid()),
+                _shutdown.Token);
+            await WriteExportFileAsync(path, metadata, _shutdown.Token);
+            MatrixStatus = L("MatrixExported");
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.Forbidden)
+        {
+            MatrixStatus = L("MatrixExportForbidden");
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException)
         {
-            MatrixStatus = L("MatrixMetadataExportFailed");
+            MatrixStatus = L("MatrixExportFailed");
         }
+    }
+
+    /// <summary>Reads a metadata CSV within the import limit; null when it is empty or too large.</summary>
+    private static async Task<byte[]?> ReadMetadataImportAsync(string path, CancellationToken cancellationToken)
+    {
+        var file = new FileInfo(path);
+        if (!file.Exists || file.Length == 0 || file.Length > MaximumMetadataImportBytes) return null;
+        var content = await File.ReadAllBytesAsync(file.FullName, cancellationToken);
+        return content.Length is > 0 and <= MaximumMetadataImportBytes ? content : null;
     }
 
     public async Task PreviewMetadataImportAsync(string path)
     {
         ClearMetadataImportState();
-        MatrixStatus = L("MatrixMetadataValidating");
         try
         {
-            var sourcePath = Path.GetFullPath(path);
-            if (!File.Exists(sourcePath)) throw new FileNotFoundException("The selected import workbook does not exist.", sourcePath);
-            using var stream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan);
-            using var content = new MultipartFormDataContent();
-            using var file = new StreamContent(stream);
-            var extension = Path.GetExtension(sourcePath);
-            file.Headers.ContentType = new MediaTypeHeaderValue(extension.Equals(".xlsm", StringComparison.OrdinalIgnoreCase)
-                ? MetadataImportLimits.ClientXlsmContentType
-                : MetadataImportLimits.ClientXlsxContentType);
-            content.Add(file, "file", Path.GetFileName(sourcePath));
-            var operationId = NextSafeOperationId();
-            var response = await _authenticatedApiClient.PostAsync(
-                $"api/matrix/import/preview?operationId={Uri.EscapeDataString(operationId.ToString("N"))}",
-                content,
-                _shutdown.Token);
-            var body = await ApiResponses.ReadAsync(response, _shutdown.Token).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode) throw ApiClient.Map(response.StatusCode, body);
-            var preview = ApiClient.Deserialize<MetadataImportPreviewResponse>(body);
-            if (preview.OperationId != operationId) throw new InvalidDataException();
-            _lastMetadataImportIssuePreview = preview;
-            OnPropertyChanged(nameof(CanExportMetadataImportIssues));
-            if (!preview.IsValid)
+            var content = await ReadMetadataImportAsync(path, _shutdown.Token);
+            if (content is null)
             {
-                MatrixStatus = L("MatrixMetadataInvalid", preview.Issues.Count, preview.IssuesTruncated ? "+" : string.Empty);
+                MatrixStatus = L("MatrixPreviewSize");
                 return;
             }
 
-            _pendingMetadataImportOperationId = operationId;
-            _pendingMetadataImportPreview = preview;
-            _pendingMetadataImportPath = sourcePath;
-            OnPropertyChanged(nameof(CanApplyMetadataImport));
-            MatrixStatus = L("MatrixMetadataPreviewed", preview.ToCompanies.Count + preview.ToBanks.Count + preview.ToCells.Count, Path.GetFileName(sourcePath));
+            var preview = await _apiClient.PreviewMetadataImportAsync(content, _shutdown.Token);
+            _lastMetadataImportIssuePreview = preview.Issues.Count > 0 ? preview : null;
+            var summary = L("MatrixPreviewSummary", preview.RowCount,
+                preview.Companies.WouldCreate, preview.Companies.WouldUpdate, preview.Companies.WouldRestore, preview.Companies.Unchanged,
+                preview.Banks.WouldCreate, preview.Banks.WouldUpdate, preview.Banks.WouldRestore, preview.Banks.Unchanged,
+                preview.FieldDefinitions.WouldCreate, preview.FieldDefinitions.WouldUpdate, preview.FieldDefinitions.WouldRestore, preview.FieldDefinitions.Unchanged);
+            if (preview.Issues.Count > 0)
+            {
+                summary += L("MatrixPreviewIssues", preview.Issues.Count, preview.IssuesTruncated ? "+" : string.Empty,
+                    string.Join("; ", preview.Issues.Take(3).Select(issue => L("MatrixPreviewIssue", issue.RowNumber, issue.Column, issue.Code))));
+            }
+
+            if (preview is { IsValid: true, HasProposedChanges: true })
+            {
+                _pendingMetadataImportPath = Path.GetFullPath(path);
+                _pendingMetadataImportPreview = preview;
+                _pendingMetadataImportOperationId = Guid.NewGuid();
+                summary += L("MatrixPreviewApplyReady");
+            }
+
+            MatrixStatus = summary;
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.Forbidden)
+        {
+            MatrixStatus = L("MatrixPreviewForbidden");
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException)
         {
-            MatrixStatus = L("MatrixMetadataValidationFailed");
+            MatrixStatus = L("MatrixPreviewFailed");
+        }
+        finally
+        {
+            OnPropertyChanged(nameof(CanApplyMetadataImport));
+            OnPropertyChanged(nameof(CanExportMetadataImportIssues));
         }
     }
 
@@ -273,40 +228,41 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     public async Task ApplyMetadataImportAsync()
     {
-        if (!CanApplyMetadataImport || _pendingMetadataImportPath is null || _pendingMetadataImportPreview is null ||
-            _pendingMetadataImportOperationId is null) return;
+        if (!CanApplyMetadataImport || _pendingMetadataImportPath is not { } path ||
+            _pendingMetadataImportPreview is not { } preview || _pendingMetadataImportOperationId is not { } operationId) return;
 
-        MatrixStatus = L("MatrixMetadataApplying");
         try
         {
-            var path = _pendingMetadataImportPath;
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096,
-                FileOptions.SequentialScan);
-            using var content = new MultipartFormDataContent();
-            using var file = new StreamContent(stream);
-            var extension = Path.GetExtension(path);
-            file.Headers.ContentType = new MediaTypeHeaderValue(extension.Equals(".xlsm", StringComparison.OrdinalIgnoreCase)
-                ? MetadataImportLimits.ClientXlsmContentType
-                : MetadataImportLimits.ClientXlsxContentType);
-            content.Add(file, "file", Path.GetFileName(path));
-            var response = await _authenticatedApiClient.PostAsync(
-                $"api/matrix/import/apply?operationId={Uri.EscapeDataString(_pendingMetadataImportOperationId.Value.ToString("N"))}&previewToken={Uri.EscapeDataString(_pendingMetadataImportPreview.PreviewToken)}",
-                content,
-                _shutdown.Token);
-            var body = await ApiResponses.ReadAsync(response, _shutdown.Token).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode) throw ApiClient.Map(response.StatusCode, body);
-            var result = ApiClient.Deserialize<MetadataImportApplyResponse>(body);
-            if (!result.IsCommitted) throw new InvalidDataException();
+            // The server compares the file with the previewed fingerprints, so a changed file is refused.
+            var content = await ReadMetadataImportAsync(path, _shutdown.Token);
+            if (content is null)
+            {
+                ClearPendingMetadataImport();
+                MatrixStatus = L("MatrixApplyFileRejected");
+                return;
+            }
 
+            var result = await _apiClient.ApplyMetadataImportAsync(content, operationId, preview, _shutdown.Token);
             ClearMetadataImportState();
-            MatrixStatus = L("MatrixMetadataApplied", result.AccountsCreated, result.AccountsArchived, result.RowChanges,
-                result.CellChanges, result.SchemaVersion);
-            await LoadAsync();
+            _syncCursor.Advance(result.Cursor);
+            MatrixStatus = L("MatrixApplySuccess", result.ChangedEntityCount, result.Cursor, result.IsReplay ? L("MatrixReplaySuffix") : string.Empty);
+            await LoadMatrixAsync();
+            if (IsSchemaOpen) await ReloadSchemaAsync();
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.Forbidden)
+        {
+            ClearPendingMetadataImport();
+            MatrixStatus = L("MatrixApplyForbidden");
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode is System.Net.HttpStatusCode.Conflict or System.Net.HttpStatusCode.PreconditionFailed)
+        {
+            ClearPendingMetadataImport();
+            MatrixStatus = L("MatrixApplyStale");
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException)
         {
             ClearPendingMetadataImport();
-            MatrixStatus = L("MatrixMetadataApplyFailed");
+            MatrixStatus = L("MatrixApplyFailed");
         }
     }
 

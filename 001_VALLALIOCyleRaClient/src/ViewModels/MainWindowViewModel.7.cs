@@ -15,7 +15,6 @@ using VALLALIO.CyleRa.Client.Configuration;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Contracts;
 using Microsoft.AspNetCore.SignalR.Client;
-using VALLALIO.CyleRa.Client.Protocol;
 
 namespace VALLALIO.CyleRa.Client.ViewModels;
 
@@ -66,7 +65,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
                 return;
             }
-            if (permission is UserPermissionKind.Drawio or UserPermissionKind.CorporateVpn)
+            if (permission is UserPermissionKind.Drawio or UserPermissionKind.Vpn)
             {
                 var moduleKey = permission == UserPermissionKind.Drawio ? "drawio" : "corporate-vpn";
                 var current = permission == UserPermissionKind.Drawio ? row.DrawioGrant : row.VpnGrant;

@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Identity.Client;
 using Microsoft.Win32;
+using VALLALIO.CyleRa.Client.Hubs;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Contracts;
 using WebView2CoreEnvironment = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
@@ -67,7 +68,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 var company = metadata.Companies[companyIndex];
                 var targets = metadata.Banks.Select(bank => new AccessTargetViewModel(bank.Id, company.Id, bank.Name, true)).ToArray();
                 var block = new AccessBlockViewModel(company.Id, company.Name, targets, true);
-                foreach (var field in metadata.FieldDefinitions.Where(f => f.CompanyId is null || f.CompanyId == company.Id).OrderBy(field => field.DisplayOrder))
+                foreach (var field in metadata.FieldDefinitions.Where(f => f.CompanyId == company.Id).OrderBy(field => field.DisplayOrder))
                 {
                     block.Rows.Add(new AccessRowViewModel(field.Id, LocalizedFieldName(field), field.DataType, field.IsSensitive, targets.Select(target => new AccessCellViewModel { Target = target }), _localization));
                 }
@@ -439,7 +440,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
     }
 
-    private async Task RefreshDrawioAccessAsync(bool preserveOnTransientFailure = true, Task<DrawioAccessResponse>? pending = null)
+    public async Task RefreshDrawioAccessAsync(bool preserveOnTransientFailure = true, Task<DrawioAccessResponse>? pending = null)
     {
         if (string.IsNullOrWhiteSpace(_currentObjectId))
         {

@@ -143,8 +143,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         MatrixSortOptions.Clear();
         MatrixSortOptions.Add(new MatrixSortOption(MatrixCompanySort.Source, L("SortSource")));
-        MatrixSortOptions.Add(new MatrixSortOption(MatrixCompanySort.Ascending, L("SortAscending")));
-        MatrixSortOptions.Add(new MatrixSortOption(MatrixCompanySort.Descending, L("SortDescending")));
+        MatrixSortOptions.Add(new MatrixSortOption(MatrixCompanySort.NameAscending, L("SortAscending")));
+        MatrixSortOptions.Add(new MatrixSortOption(MatrixCompanySort.NameDescending, L("SortDescending")));
         _selectedMatrixSort = MatrixSortOptions.Single(item => item.Value == selected);
         OnPropertyChanged(nameof(SelectedMatrixSort));
     }
@@ -413,7 +413,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         finally { IsDrawioCatalogLoading = false; }
     }
 
-    public async Task<DrawioDiagramDto> CreateDrawioDiagramAsync(string name, string xml, DrawioCreationKind kind = DrawioCreationKind.Plain)
+    public async Task<DrawioDiagramDto> CreateDrawioDiagramAsync(string name, string xml, DrawioCreationKind kind = DrawioCreationKind.New)
     {
         IsDrawioCatalogLoading = true;
         try

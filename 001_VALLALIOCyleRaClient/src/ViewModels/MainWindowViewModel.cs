@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using VALLALIO.CyleRa.Client.Api;
 using VALLALIO.CyleRa.Client.Authentication;
 using VALLALIO.CyleRa.Client.Configuration;
+using VALLALIO.CyleRa.Client.Hubs;
 using VALLALIO.CyleRa.Client.Security;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Client.Update;
@@ -161,7 +162,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private ChangeSyncState _changeSyncState = ChangeSyncState.Disconnected;
     private EntryEditSession? _editSession;
     private bool _suppressEditorTracking;
-    private ConnectionState _connectionState;
+    private ConnectionState _connectionState = ConnectionState.Connecting;
+    private static readonly System.Windows.Media.Brush ConnectedBrush = Freeze(new(System.Windows.Media.Colors.ForestGreen));
+    private static readonly System.Windows.Media.Brush DisconnectedBrush = Freeze(new(System.Windows.Media.Colors.Firebrick));
+    private static readonly System.Windows.Media.Brush ConnectingBrush = Freeze(new(System.Windows.Media.Colors.Goldenrod));
     private AccessBlockViewModel? _selectedBlock;
     private AccessTargetViewModel? _selectedTarget;
     private bool _isEditorOpen;
@@ -209,7 +213,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private string _schemaBankNameEn = string.Empty;
     private string _schemaFieldNameRu = string.Empty;
     private string _schemaFieldNameEn = string.Empty;
-    private string _schemaFieldDataType = SchemaFieldDataType.Text;
+    private string _schemaFieldDataType = Sync.SchemaFieldDataType.Text;
     private string _schemaNamePromptEntityType = string.Empty;
     private string _schemaNamePromptValue = string.Empty;
     private long _permissionRevision;
@@ -297,13 +301,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     public ObservableCollection<SchemaFieldRowViewModel> SchemaFields { get; } = [];
     public ObservableCollection<SchemaCompanyChoiceViewModel> SchemaFieldCompanyChoices { get; } = [];
     public IReadOnlyList<string> SchemaFieldDataTypes { get; } = [
-        SchemaFieldDataType.Text,
-        SchemaFieldDataType.Url,
-        SchemaFieldDataType.Email,
-        SchemaFieldDataType.Phone,
-        SchemaFieldDataType.Identifier,
-        SchemaFieldDataType.Choice,
-        SchemaFieldDataType.Secret];
+        Sync.SchemaFieldDataType.Text,
+        Sync.SchemaFieldDataType.Url,
+        Sync.SchemaFieldDataType.Email,
+        Sync.SchemaFieldDataType.Phone,
+        Sync.SchemaFieldDataType.Identifier,
+        Sync.SchemaFieldDataType.Choice,
+        Sync.SchemaFieldDataType.Secret];
     public ObservableCollection<AuditEventViewModel> AuditEvents { get; } = [];
     public ObservableCollection<ClientNotificationViewModel> Notifications { get; } = [];
     public ObservableCollection<SchemaManagementOption> VisibleSettingsBanks { get; } = [];
@@ -376,7 +380,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             securityPreferences.Settings);
         _fieldColumnWidth = layoutPreferences.Settings.FieldColumnWidth;
         _editInCellEnabled = layoutPreferences.Settings.EditInCellEnabled;
-        RebuildMatrixSortOptions(MatrixCompanySort.Alphabetical);
+        RebuildMatrixSortOptions(MatrixCompanySort.NameAscending);
         _authenticationStatus = L("AuthChecking");
         _matrixStatus = L("MatrixSignIn");
         _currentUserName = L("SignedOutUser");
@@ -435,7 +439,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     public string SelectedBankName => _selectedTarget?.BankName ?? string.Empty;
     public string EditorSubtitle => L("EditorSubtitleFormat", SelectedBankName);
     public int CurrentLanguageIndex =>
-        _localization.Language == AppLanguage.English ? 1 : 0;
+        _localization.Language == ClientLanguage.English ? 1 : 0;
     public bool IsEditorOpen
     {
         get => _isEditorOpen;

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using VALLALIO.CyleRa.Client.Services;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Contracts;
 

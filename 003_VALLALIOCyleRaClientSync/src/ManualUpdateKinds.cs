@@ -1,0 +1,13 @@
+namespace VALLALIO.CyleRa.Client.Sync;
+
+public enum ManualUpdateAvailability
+{
+    UpToDate,
+    UpdateAvailable
+}
+
+public enum ManualUpdateArtifact
+{
+    WindowsSetup,
+    MacDmg
+}

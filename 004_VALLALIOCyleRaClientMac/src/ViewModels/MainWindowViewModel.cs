@@ -1,0 +1,639 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using VALLALIO.CyleRa.Client.Api;
+using VALLALIO.CyleRa.Client.Sync;
+using VALLALIO.CyleRa.Contracts;
+
+namespace VALLALIO.CyleRa.Client.Mac.ViewModels;
+
+public sealed record QwsBootstrapLaunch(CreateQwsBootstrapResponse Response, string ClientNonce);
+
+/// <summary>One access entry in the entry list: the bank, its company and the stored version.</summary>
+public sealed record EntrySummaryItem(Guid Id, string Title, string Subtitle, string Detail);
+
+public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposable
+{
+    private const int CrudEdit = 4;
+    private const int ExtendedCopy = 128;
+    private const int BootstrapNonceBytes = 32;
+    private readonly CyleRaApiClient _apiClient;
+    private readonly MacClientSettings _settings;
+    private readonly ClientLocalization _localization = new(ClientLanguage.Russian);
+    private readonly CancellationTokenSource _shutdown = new();
+    private readonly HashSet<Guid> _qwsNativeSessions = [];
+    private readonly Dictionary<Guid, EntryDraft> _drafts = [];
+    private readonly TaskCompletionSource _disposed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private IReadOnlyList<FieldDefinitionDto> _fieldDefinitions = [];
+    private HashSet<Guid> _requiredFieldIds = [];
+    private EntryDraft? _draft;
+    private EntrySummaryItem? _selectedEntry;
+    private HistoryVersionItem? _selectedHistoryVersion;
+    private string _status = string.Empty;
+    private string _historyStatus = string.Empty;
+    private bool _canEdit;
+    private bool _canCopy;
+    private bool _canAccessQwsTreasury;
+    private bool _canAccessQwsLegal;
+
+    public MainWindowViewModel(CyleRaApiClient apiClient, MacClientSettings settings)
+    {
+        _apiClient = apiClient;
+        _settings = settings;
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    /// <summary>Asks the window to close a QWS entry, or every entry when null.</summary>
+    public event Func<string?, Task>? QwsCloseRequested;
+
+    public ObservableCollection<EntrySummaryItem> Entries { get; } = [];
+
+    public ObservableCollection<EditorFieldItem> EditorFields { get; } = [];
+
+    public ObservableCollection<HistoryVersionItem> HistoryVersions { get; } = [];
+
+    public ObservableCollection<HistoryDiffFieldItem> HistoryDiffFields { get; } = [];
+
+    public ObservableCollection<AuditEventItem> AuditEvents { get; } = [];
+
+    public EntrySummaryItem? SelectedEntry { get => _selectedEntry; set => Set(ref _selectedEntry, value); }
+
+    public HistoryVersionItem? SelectedHistoryVersion { get => _selectedHistoryVersion; set => Set(ref _selectedHistoryVersion, value); }
+
+    public string Status { get => _status; private set => Set(ref _status, value); }
+
+    public string HistoryStatus { get => _historyStatus; private set => Set(ref _historyStatus, value); }
+
+    public bool CanEdit { get => _canEdit; private set => Set(ref _canEdit, value); }
+
+    public bool CanCopy { get => _canCopy; private set => Set(ref _canCopy, value); }
+
+    public bool CanAccessQwsTreasury
+    {
+        get => _canAccessQwsTreasury;
+        private set
+        {
+            if (Set(ref _canAccessQwsTreasury, value) && !value)
+            {
+                _ = QwsCloseRequested?.Invoke("treasury");
+            }
+        }
+    }
+
+    public bool CanAccessQwsLegal
+    {
+        get => _canAccessQwsLegal;
+        private set
+        {
+            if (Set(ref _canAccessQwsLegal, value) && !value)
+            {
+                _ = QwsCloseRequested?.Invoke("legal");
+            }
+        }
+    }
+
+    public int ClipboardClearSeconds => _settings.ClipboardClearSeconds;
+
+    public Uri QwsPublicOrigin => _settings.QwsPublicOrigin;
+
+    public string ExportLabel => L("ExportCsv");
+
+    public string ImportLabel => L("ApplyConfirmationTitle");
+
+    public string ExportAuditLabel => L("AuditTitle");
+
+    /// <summary>The last CSV whose preview the server found valid, with that preview; Save applies it.</summary>
+    internal (byte[] Csv, MetadataImportPreviewResponse Preview)? LastPreviewedImport { get; private set; }
+
+    /// <summary>Completes once DisposeAsync has run, so the app can exit after the window's cleanup.</summary>
+    internal Task Disposed => _disposed.Task;
+
+    public async Task InitializeAsync()
+    {
+        try
+        {
+            var capabilities = await _apiClient.GetCurrentCapabilitiesAsync(_shutdown.Token);
+            CanEdit = (capabilities.Crud & CrudEdit) != 0;
+            CanCopy = (capabilities.Extended & ExtendedCopy) != 0;
+            var matrix = await _apiClient.GetMatrixAsync(0, 500, _shutdown.Token);
+            _fieldDefinitions = matrix.FieldDefinitions;
+            try
+            {
+                var schema = await _apiClient.GetSchemaAsync(_shutdown.Token);
+                _requiredFieldIds = schema.FieldDefinitions.Where(field => field.IsRequired).Select(field => field.Id).ToHashSet();
+            }
+            catch (HttpRequestException)
+            {
+                // Without the schema no field is marked required; the values still load.
+                _requiredFieldIds = [];
+            }
+
+            var companies = matrix.Companies.ToDictionary(company => company.Id, company => company.Name);
+            var banks = matrix.Banks.ToDictionary(bank => bank.Id, bank => bank.Name);
+            Entries.Clear();
+            foreach (var entry in matrix.Entries)
+            {
+                Entries.Add(new EntrySummaryItem(
+                    entry.Id,
+                    banks.GetValueOrDefault(entry.BankId, L("NoEntry")),
+                    companies.GetValueOrDefault(entry.CompanyId, L("NoEntry")),
+                    L("EditorVersion", entry.Version)));
+            }
+
+            Status = L("ConnectionStorage");
+        }
+        catch (HttpRequestException)
+        {
+            CanEdit = CanCopy = false;
+            Status = L("ConnectionDisconnected");
+        }
+
+        await LoadAuditAsync();
+        await RefreshQwsAccessAsync();
+    }
+
+    public async Task RefreshQwsAccessAsync()
+    {
+        try
+        {
+            var response = await _apiClient.GetQwsAccessAsync(_shutdown.Token);
+            CanAccessQwsTreasury = response.Entries.Any(item => item.Id == "treasury" && item.Allowed);
+            CanAccessQwsLegal = response.Entries.Any(item => item.Id == "legal" && item.Allowed);
+        }
+        catch (HttpRequestException)
+        {
+            CanAccessQwsTreasury = CanAccessQwsLegal = false;
+        }
+    }
+
+    public async Task LoadSelectedEntryAsync()
+    {
+        if (SelectedEntry is not { } selected)
+        {
+            return;
+        }
+
+        Status = L("EditorLoading");
+        try
+        {
+            var entry = await _apiClient.GetAccessEntryAsync(selected.Id, _shutdown.Token);
+            if (SelectedEntry != selected)
+            {
+                return;
+            }
+
+            var values = entry.Fields.ToDictionary(field => field.FieldId);
+            var conflicts = 0;
+            if (!_drafts.TryGetValue(entry.Id, out var draft))
+            {
+                draft = new EntryDraft(entry.Id, entry.Version, _fieldDefinitions
+                    .Where(field => field.CompanyId == entry.CompanyId || values.ContainsKey(field.Id))
+                    .OrderBy(field => field.DisplayOrder)
+                    .Select(field => new EditorFieldItem(field, values.GetValueOrDefault(field.Id), _requiredFieldIds.Contains(field.Id)))
+                    .ToList());
+                _drafts.Add(entry.Id, draft);
+            }
+            else
+            {
+                // A field the user edited is a conflict when the server changed it since the draft
+                // was loaded; unedited fields simply take the server's value.
+                foreach (var item in draft.Fields)
+                {
+                    if (!values.TryGetValue(item.FieldId, out var server))
+                    {
+                        continue;
+                    }
+
+                    if (item.IsEdited && server.LastChangedVersion > item.LastChangedVersion &&
+                        !string.Equals(server.Value ?? string.Empty, item.Value, StringComparison.Ordinal))
+                    {
+                        MarkConflict(item, server.Value, entry.Version);
+                        conflicts++;
+                    }
+                    else if (!item.IsEdited)
+                    {
+                        item.BaseValue = item.Value = server.Value ?? string.Empty;
+                        item.LastChangedVersion = server.LastChangedVersion;
+                    }
+                }
+
+                draft.Version = entry.Version;
+            }
+
+            _draft = draft;
+            EditorFields.Clear();
+            foreach (var item in draft.Fields)
+            {
+                EditorFields.Add(item);
+            }
+
+            Status = conflicts > 0 || draft.Fields.Any(item => item.HasConflict)
+                ? L("EditorConflict")
+                : L("EditorVersion", entry.Version);
+            await LoadHistoryAsync(entry.Id);
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Forbidden)
+        {
+            Status = L("EditorForbidden");
+        }
+        catch (HttpRequestException)
+        {
+            Status = L("EditorLoadFailed");
+        }
+    }
+
+    public async Task<string?> GetClipboardValueAsync(EditorFieldItem field)
+    {
+        if (!CanCopy || _draft is null)
+        {
+            return null;
+        }
+
+        if (!field.IsSecret)
+        {
+            Status = L("MatrixCellCopied");
+            return field.Value;
+        }
+
+        // Only the saved server value of a secret is copied, never an unsaved draft.
+        if (field.IsEdited)
+        {
+            Status = L("EditorSaveSecretFirst");
+            return null;
+        }
+
+        try
+        {
+            var response = await _apiClient.CopySecretAsync(
+                _draft.EntryId,
+                new CopySecretRequest(Guid.NewGuid(), field.FieldId, _draft.Version),
+                _shutdown.Token);
+            Status = L("EditorSecretCopied", ClipboardClearSeconds);
+            return response.Value;
+        }
+        catch (HttpRequestException exception)
+        {
+            Status = exception.StatusCode switch
+            {
+                HttpStatusCode.Conflict => L("EditorCopyStale"),
+                HttpStatusCode.Forbidden => L("EditorCopyForbidden"),
+                _ => L("EditorCopyFailed")
+            };
+            return null;
+        }
+    }
+
+    public Task AcceptServerConflictAsync(EditorFieldItem field)
+    {
+        if (!field.HasConflict || _draft is null)
+        {
+            return Task.CompletedTask;
+        }
+
+        if (field.ServerValue is null && field.IsSecret)
+        {
+            Status = L("EditorServerValueRedacted");
+            return Task.CompletedTask;
+        }
+
+        field.BaseValue = field.Value = field.ServerValue ?? string.Empty;
+        field.LastChangedVersion = _draft.Version;
+        field.HasConflict = false;
+        Status = L("EditorServerAccepted");
+        return Task.CompletedTask;
+    }
+
+    public async Task KeepLocalConflictAsync(EditorFieldItem field)
+    {
+        if (!field.HasConflict || _draft is not { } draft)
+        {
+            return;
+        }
+
+        try
+        {
+            var result = await _apiClient.PatchAccessEntryAsync(
+                draft.EntryId,
+                new PatchAccessEntryRequest(Guid.NewGuid(), draft.Version, [new FieldChangeDto(field.FieldId, field.Value)], KeepLocal: true),
+                _shutdown.Token);
+            draft.Version = result.Version;
+            field.BaseValue = field.Value;
+            field.LastChangedVersion = result.Version;
+            field.HasConflict = false;
+            Status = L("EditorKeepLocalSaved", result.Version);
+        }
+        catch (AccessEntryConflictException exception)
+        {
+            if (exception.Conflict is { } conflict)
+            {
+                draft.Version = conflict.CurrentVersion;
+                foreach (var server in conflict.Conflicts)
+                {
+                    if (draft.Fields.FirstOrDefault(item => item.FieldId == server.FieldId) is { } item)
+                    {
+                        MarkConflict(item, server.IsRedacted ? null : server.ServerValue, conflict.CurrentVersion);
+                    }
+                }
+            }
+
+            Status = L("EditorKeepLocalStale");
+        }
+        catch (HttpRequestException)
+        {
+            Status = L("EditorConflictSendFailed");
+        }
+    }
+
+    public async Task LoadSelectedHistoryDiffAsync()
+    {
+        if (_draft is null || SelectedHistoryVersion is not { } version)
+        {
+            HistoryStatus = L("HistorySelectDiff");
+            return;
+        }
+
+        HistoryStatus = L("HistoryDiffLoading");
+        HistoryDiffFields.Clear();
+        try
+        {
+            var diff = await _apiClient.GetHistoryDiffAsync(_draft.EntryId, version.PreviousVersion, version.Version, _shutdown.Token);
+            foreach (var field in diff.Fields)
+            {
+                HistoryDiffFields.Add(new HistoryDiffFieldItem(field));
+            }
+
+            HistoryStatus = HistoryDiffFields.Count == 0
+                ? L("HistoryDiffSame")
+                : L("HistoryDiffLoaded", diff.FromVersion, diff.ToVersion);
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Forbidden)
+        {
+            HistoryStatus = L("HistoryDiffForbidden");
+        }
+        catch (HttpRequestException)
+        {
+            HistoryStatus = L("HistoryDiffFailed");
+        }
+    }
+
+    public async Task ExportMatrixMetadataAsync(string path)
+    {
+        try
+        {
+            var csv = await _apiClient.ExportMatrixMetadataAsync(new ExportMatrixMetadataRequest(Guid.NewGuid()), _shutdown.Token);
+            await File.WriteAllBytesAsync(path, csv, _shutdown.Token);
+            Status = L("MatrixExported");
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Forbidden)
+        {
+            Status = L("MatrixExportForbidden");
+        }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or UnauthorizedAccessException)
+        {
+            Status = L("MatrixExportFailed");
+        }
+    }
+
+    public async Task PreviewMetadataImportAsync(string path)
+    {
+        LastPreviewedImport = null;
+        try
+        {
+            var csv = await File.ReadAllBytesAsync(path, _shutdown.Token);
+            if (csv.Length is 0 or > 512 * 1024)
+            {
+                Status = L("MatrixPreviewSize");
+                return;
+            }
+
+            var preview = await _apiClient.PreviewMetadataImportAsync(csv, _shutdown.Token);
+            var summary = L(
+                "MatrixPreviewSummary",
+                preview.RowCount,
+                preview.Companies.WouldCreate, preview.Companies.WouldUpdate, preview.Companies.WouldRestore, preview.Companies.Unchanged,
+                preview.Banks.WouldCreate, preview.Banks.WouldUpdate, preview.Banks.WouldRestore, preview.Banks.Unchanged,
+                preview.FieldDefinitions.WouldCreate, preview.FieldDefinitions.WouldUpdate, preview.FieldDefinitions.WouldRestore, preview.FieldDefinitions.Unchanged);
+            if (preview.Issues.Count > 0)
+            {
+                summary += L(
+                    "MatrixPreviewIssues",
+                    preview.Issues.Count,
+                    preview.IssuesTruncated ? "+" : string.Empty,
+                    string.Join("; ", preview.Issues.Select(issue => L("MatrixPreviewIssue", issue.RowNumber, issue.Column, issue.Code))));
+            }
+
+            if (preview.IsValid)
+            {
+                LastPreviewedImport = (csv, preview);
+                summary += L("MatrixPreviewApplyReady");
+            }
+
+            Status = summary;
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Forbidden)
+        {
+            Status = L("MatrixPreviewForbidden");
+        }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or UnauthorizedAccessException)
+        {
+            Status = L("MatrixPreviewFailed");
+        }
+    }
+
+    public async Task ExportAuditAsync(string path)
+    {
+        try
+        {
+            var csv = await _apiClient.ExportAuditAsync(_shutdown.Token);
+            await File.WriteAllBytesAsync(path, csv, _shutdown.Token);
+            Status = L("AuditExported");
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Forbidden)
+        {
+            Status = L("AuditExportForbidden");
+        }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or UnauthorizedAccessException)
+        {
+            Status = L("AuditExportFailed");
+        }
+
+        await LoadAuditAsync();
+    }
+
+    public async Task<QwsBootstrapLaunch> CreateQwsBootstrapAsync(string entry)
+    {
+        if (!QwsContract.TryResolveEntry(entry, out _, out var expectedRole))
+        {
+            throw new InvalidOperationException("The QWS entry is invalid.");
+        }
+
+        if (entry == "treasury" ? !CanAccessQwsTreasury : !CanAccessQwsLegal)
+        {
+            throw new UnauthorizedAccessException("QWS permission is not granted.");
+        }
+
+        var nonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(BootstrapNonceBytes))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        CreateQwsBootstrapResponse response;
+        try
+        {
+            response = await _apiClient.CreateQwsBootstrapAsync(
+                entry, new CreateQwsBootstrapRequest(QwsContract.ContractVersion, nonce), _shutdown.Token);
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Forbidden)
+        {
+            // The server withdrew the permission: the access flags follow, which closes the module.
+            await RefreshQwsAccessAsync();
+            throw;
+        }
+
+        var observedAtUtc = DateTimeOffset.UtcNow;
+        var expiryAcceptable = QwsContract.IsBootstrapExpiryAcceptable(response.ExpiresAtUtc, observedAtUtc);
+        if (expiryAcceptable && !QwsContract.IsBootstrapExpiryWithinStrictWindow(response.ExpiresAtUtc, observedAtUtc))
+        {
+            QwsLaunchDiagnostics.Write("bootstrap-clock-skew-tolerated");
+        }
+
+        if (response.ContractVersion != QwsContract.ContractVersion ||
+            response.Entry != entry ||
+            response.Role != expectedRole ||
+            response.NativeSessionId == Guid.Empty ||
+            !expiryAcceptable ||
+            string.IsNullOrWhiteSpace(response.BootstrapCode) ||
+            response.BootstrapCode.Length is < BootstrapNonceBytes or > 4096)
+        {
+            if (response.NativeSessionId != Guid.Empty)
+            {
+                await TryRevokeAsync(response.NativeSessionId);
+            }
+
+            throw new InvalidOperationException("CyleRa returned an invalid QWS bootstrap response.");
+        }
+
+        _qwsNativeSessions.Add(response.NativeSessionId);
+        return new QwsBootstrapLaunch(response, nonce);
+    }
+
+    public async Task RevokeQwsSessionAsync(Guid nativeSessionId)
+    {
+        if (!_qwsNativeSessions.Contains(nativeSessionId))
+        {
+            return;
+        }
+
+        try
+        {
+            await _apiClient.RevokeQwsSessionAsync(nativeSessionId, _shutdown.Token);
+            _qwsNativeSessions.Remove(nativeSessionId);
+        }
+        catch (HttpRequestException)
+        {
+            // The id is kept on a transient failure, so disposal tries again.
+        }
+    }
+
+    public void NotifyQwsLaunchFailed() => Status = L("QwsLaunchFailed");
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var id in _qwsNativeSessions.ToArray())
+        {
+            await RevokeQwsSessionAsync(id);
+        }
+
+        await _shutdown.CancelAsync();
+        _shutdown.Dispose();
+        _disposed.TrySetResult();
+    }
+
+    private async Task LoadHistoryAsync(Guid entryId)
+    {
+        HistoryVersions.Clear();
+        HistoryDiffFields.Clear();
+        SelectedHistoryVersion = null;
+        HistoryStatus = L("HistoryLoading");
+        try
+        {
+            var history = await _apiClient.GetHistoryAsync(entryId, 0, 50, _shutdown.Token);
+            foreach (var version in history.Versions)
+            {
+                HistoryVersions.Add(new HistoryVersionItem(version));
+            }
+
+            HistoryStatus = HistoryVersions.Count == 0 ? L("HistoryEmpty") : L("HistoryLoaded", HistoryVersions.Count);
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Forbidden)
+        {
+            HistoryStatus = L("HistoryForbidden");
+        }
+        catch (HttpRequestException)
+        {
+            HistoryStatus = L("HistoryLoadFailed");
+        }
+    }
+
+    private async Task LoadAuditAsync()
+    {
+        try
+        {
+            var page = await _apiClient.GetAuditAsync(0, 100, _shutdown.Token);
+            AuditEvents.Clear();
+            foreach (var item in page.Items)
+            {
+                AuditEvents.Add(new AuditEventItem(item));
+            }
+        }
+        catch (HttpRequestException)
+        {
+            // Without ViewAudit the list stays empty; the other jobs are unaffected.
+        }
+    }
+
+    private async Task TryRevokeAsync(Guid nativeSessionId)
+    {
+        try
+        {
+            await _apiClient.RevokeQwsSessionAsync(nativeSessionId, _shutdown.Token);
+        }
+        catch (HttpRequestException)
+        {
+        }
+    }
+
+    private void MarkConflict(EditorFieldItem item, string? serverValue, long serverVersion)
+    {
+        item.ServerValue = serverValue;
+        item.LastChangedVersion = serverVersion;
+        item.ConflictMessage = serverValue is null && item.IsSecret
+            ? L("ConflictRedacted", serverVersion)
+            : L("ConflictDraft", serverVersion);
+        item.HasConflict = true;
+    }
+
+    private string L(string key, params object[] arguments) => _localization.Get(key, arguments);
+
+    private bool Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value))
+        {
+            return false;
+        }
+
+        field = value;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        return true;
+    }
+
+    private sealed class EntryDraft(Guid entryId, long version, List<EditorFieldItem> fields)
+    {
+        public Guid EntryId { get; } = entryId;
+
+        /// <summary>The entry's server version as last seen; a KeepLocal write expects it.</summary>
+        public long Version { get; set; } = version;
+
+        public List<EditorFieldItem> Fields { get; } = fields;
+    }
+}

@@ -22,6 +22,13 @@ public partial class MainWindow
             return;
         }
 
+        // A repeated click while the launch is pending shows it instead of queueing a second launch.
+        if (IsAwaitingQwsLaunch(entry))
+        {
+            ShowQwsModuleHost(entry);
+            return;
+        }
+
         await _qwsOperationGate.WaitAsync();
         try
         {

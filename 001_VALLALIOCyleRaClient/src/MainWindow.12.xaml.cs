@@ -342,8 +342,8 @@ public partial class MainWindow
         if (wasOpen)
             MessageBox.Show(this, App.LocalizationService.Localization.Get("DrawioAccessRevoked"), "Draw.io",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
-        if (_viewModel.CanAccessDrawio)
-            _ = ReloadDrawioCatalogAsync();
+        // The module grant itself may be gone: the view model's access change then leaves the module.
+        _ = _viewModel.RefreshDrawioAccessAsync();
     }
 
     private async Task ManageDrawioSharingAsync(Guid diagramId, string diagramName)

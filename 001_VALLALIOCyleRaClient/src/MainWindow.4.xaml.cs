@@ -227,10 +227,10 @@ private void DisposeProblemReporting()
                 await OpenBankingAsync();
                 break;
             case StartupService.QwsTreasury:
-                await OpenQwsAsync(@"treasury");
+                await OpenQwsModuleAsync(@"treasury");
                 break;
             case StartupService.QwsLegal:
-                await OpenQwsAsync(@"legal");
+                await OpenQwsModuleAsync(@"legal");
                 break;
             case StartupService.Drawio:
                 await OpenDrawioAsync();

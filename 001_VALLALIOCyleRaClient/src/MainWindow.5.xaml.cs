@@ -521,7 +521,7 @@ public partial class MainWindow : Window
 
     private async void OnCheckForUpdate(object sender, RoutedEventArgs e)
     {
-        await _viewModel.CheckForUpdateAsync();
+        await OfferUpdateAsync(await _viewModel.CheckForUpdateAsync());
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
@@ -592,66 +592,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        await OpenQwsAsync(entry);
-    }
-
-    private async Task OpenQwsAsync(string entry)
-    {
-        await _qwsOperationGate.WaitAsync();
-        try
-        {
-            if (IsAwaitingQwsLaunch(entry))
-            {
-                // Preserve the already selected browser or installed application
-                // instead of treating a repeated click as a new launch decision.
-                ShowQwsModuleHost(entry);
-                return;
-            }
-
-            var module = ResolveQwsModule(entry);
-            if (module == QwsModuleType.Unknown)
-            {
-                FinishQwsLaunch();
-                return;
-            }
-
-            try
-            {
-                var credential = await _viewModel.GetQwsCredentialAsync(module);
-                if (credential is null)
-                {
-                    FinishQwsLaunch();
-                    return;
-                }
-
-                var session = _qwsSessions.Acquire(!ShouldUseWebBrowser(module, credential));
-                try
-                {
-                    if (module == QwsModuleType.WebBrowser)
-                    {
-                        await LaunchQwsBrowserAsync(credential, session);
-                    }
-                    else
-                    {
-                        await LaunchQwsApplicationAsync(credential, module, session);
-                    }
-                }
-                catch
-                {
-                    // Payment and execution are mutually exclusive masters. If one
-                    // side cannot be established, do not leave the other side active.
-                    _qwsSessions.TryReleaseIfCurrent(session);
-                    throw;
-                }
-            }
-            catch (Exception exception) when (!IsExpectedHostCancellation(exception))
-            {
-                FinishQwsLaunch();
-            }
-        }
-        finally
-        {
-            _qwsOperationGate.Release();
-        }
+        await OpenQwsModuleAsync(entry);
     }
 }

@@ -188,7 +188,7 @@ public partial class MainWindow
         {
             await Task.Delay((int)GetDoubleClickTime(), cancellation.Token);
             if (!cancellation.IsCancellationRequested)
-                await _viewModel.OpenHttpsLinkAsync(cell, new WindowInteropHelper(this).Handle);
+                await _viewModel.OpenCellInBrowserAsync(cell, new WindowInteropHelper(this).Handle);
         }
         catch (OperationCanceledException)
         {
@@ -566,7 +566,7 @@ public partial class MainWindow
         if (sender is not MenuItem { Tag: AccessCellViewModel cell })
             return;
 
-        await _viewModel.CopyCellAsync(cell);
+        await _viewModel.CopyMatrixCellAsync(cell);
     }
 
     private async void OnOpenCellInBrowser(object sender, RoutedEventArgs e)
@@ -574,6 +574,6 @@ public partial class MainWindow
         if (sender is not MenuItem { Tag: AccessCellViewModel cell })
             return;
 
-        await _viewModel.OpenHttpsLinkAsync(cell, new WindowInteropHelper(this).Handle);
+        await _viewModel.OpenCellInBrowserAsync(cell, new WindowInteropHelper(this).Handle);
     }
 }

@@ -1,4 +1,5 @@
 using System.Windows;
+using VALLALIO.CyleRa.Client.Startup;
 using VALLALIO.CyleRa.Client.Sync;
 using Forms = System.Windows.Forms;
 
@@ -20,6 +21,8 @@ public sealed class WindowsToastNotificationSink : ISystemNotificationSink, IDis
             ?? System.Drawing.SystemIcons.Application;
         _icon.BalloonTipClicked += OnBalloonTipClicked;
         _icon.BalloonTipClosed += (_, _) => Withdraw();
+        // A notification-area icon left visible would outlive the process until the tray is redrawn.
+        if (Application.Current is { } application) application.Exit += (_, _) => Dispose();
     }
 
     public NotificationDelivery Show(ApplicationNotification notification, bool showDetails)

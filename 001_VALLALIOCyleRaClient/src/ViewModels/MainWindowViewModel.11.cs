@@ -93,7 +93,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         });
     }
 
-    private async Task CopyMatrixCellAsync(AccessCellViewModel cell)
+    public async Task CopyMatrixCellAsync(AccessCellViewModel cell)
     {
         if (!CanCopyMatrix)
         {

@@ -8,13 +8,13 @@ namespace VALLALIO.CyleRa.Client.ViewModels;
 public sealed partial class MainWindowViewModel :
     ObservableObject, IDisposable
 {
-    private async Task<QwsBootstrapLaunch> OpenQwsEntryAsync(string entry)
+    public async Task<QwsBootstrapLaunch> CreateQwsBootstrapAsync(string entry)
     {
         if (!_configuration.Qws.Enabled || !QwsContract.TryResolveEntry(entry, out _, out _))
             throw new InvalidOperationException("QWS integration is disabled or the entry is invalid.");
         if (entry == "treasury" ? !CanAccessQwsTreasury : !CanAccessQwsLegal)
             throw new UnauthorizedAccessException("QWS permission is not granted.");
-        var state = Convert.ToBase64String(RandomNumberGenerator.GetBytes(ExtendedManagePermissions))
+        var state = Convert.ToBase64String(RandomNumberGenerator.GetBytes(BootstrapNonceBytes))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
         var response = await _apiClient.CreateQwsBootstrapAsync(
             entry, new CreateQwsBootstrapRequest("qws-native-sso/1", state), _shutdown.Token);
@@ -29,7 +29,7 @@ public sealed partial class MainWindowViewModel :
             response.NativeSessionId == Guid.Empty ||
             !expiryAcceptable ||
             string.IsNullOrWhiteSpace(response.BootstrapCode) ||
-            response.BootstrapCode.Length is < ExtendedManagePermissions or > 4096)
+            response.BootstrapCode.Length is < BootstrapNonceBytes or > 4096)
         {
             if (response.NativeSessionId != Guid.Empty) await TryRevokeUntrackedQwsSessionAsync(response.NativeSessionId);
             throw new InvalidOperationException("CyleRa returned an invalid QWS bootstrap response.");
@@ -63,7 +63,7 @@ public sealed partial class MainWindowViewModel :
         }
     }
 
-    private async Task<AccessCellViewModel?> ResolveNotificationCellAsync(NotificationTarget target)
+    public async Task<AccessCellViewModel?> ResolveNotificationCellAsync(NotificationTarget target)
     {
         Guid entryId;
         Guid fieldId;
@@ -87,11 +87,11 @@ public sealed partial class MainWindowViewModel :
             completed.Id != entryId)
             return null;
 
-        var block = Blocks.FirstOrDefault(item => item.Entity.EntityId == completed.EntityId);
+        var block = Blocks.FirstOrDefault(item => item.CompanyId == completed.CompanyId);
         var cell = block?.Rows
             .Where(row => row.FieldId == fieldId)
             .SelectMany(row => row.Cells)
-            .FirstOrDefault(item => item.FieldId == fieldId);
+            .FirstOrDefault(item => item.BankId == completed.BankId);
         if (block is null || cell is null || IsEditorOpen || cell.IsInlineEditing ||
             !completed.Fields.Any(field => field.FieldId == fieldId))
             return null;

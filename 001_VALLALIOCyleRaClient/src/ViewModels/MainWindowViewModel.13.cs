@@ -73,6 +73,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(CanExportCurrentMatrix));
     }
 
+    private static string MatrixCellValue(IReadOnlyDictionary<Guid, AccessEntryDto> entries, AccessTargetViewModel target, Guid fieldId) =>
+        target.EntryId is { } entryId && entries.TryGetValue(entryId, out var entry)
+            ? entry.Fields.FirstOrDefault(field => field.FieldId == fieldId)?.Value ?? string.Empty
+            : string.Empty;
+
     private int IndexOfBlock(Guid companyId)
     {
         for (var index = 0; index < Blocks.Count; index++)
@@ -457,8 +462,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private static string SchemaFieldKey(string name)
     {
-        var key = string.Join('_', name.ToLowerInvariant()
-            .Split(static character => !char.IsAsciiLetterOrDigit(character), StringSplitOptions.RemoveEmptyEntries));
+        var key = string.Join('_', new string(name.ToLowerInvariant()
+                .Select(character => char.IsAsciiLetterOrDigit(character) ? character : ' ').ToArray())
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries));
         return key.Length == 0 ? "field_" + Guid.NewGuid().ToString("N")[..8] : key;
     }
 

@@ -92,25 +92,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
     }
 
-    public async Task CopyCellAsync(AccessCellViewModel cell)
-    {
-        try
-        {
-            Clipboard.SetText(cell.CopyValue);
-            EditorStatus = L("EditorCellCopied", new object[0]);
-        }
-        catch (COMException) when (Clipboard.ContainsText())
-        {
-            foreach (var delay in new[] { 25, 75, 175 })
-            {
-                await Task.Delay(delay, _shutdown.Token);
-                try { Clipboard.SetText(cell.CopyValue); EditorStatus = L("EditorCellCopied", new object[0]); return; }
-                catch (COMException) { }
-            }
-            EditorStatus = L("EditorClipboardRetry", new object[0]);
-        }
-    }
-
     public void OpenHttpsLink(AccessRowViewModel row)
     {
         if (!row.IsUrl || string.IsNullOrWhiteSpace(row.EditorValue))
@@ -123,26 +104,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         try
         {
             var opened = SafeBrowserLauncher.Open(row.EditorValue, trustedHost);
-            EditorStatus = L("EditorOpenedHost", new object[] { opened });
-        }
-        catch (InvalidOperationException)
-        {
-            EditorStatus = L("EditorLinkRejected", new object[0]);
-        }
-    }
-
-    public async Task OpenHttpsLinkAsync(AccessCellViewModel cell, IntPtr ownerWindow)
-    {
-        if (!cell.Row.IsUrl || string.IsNullOrWhiteSpace(cell.CopyValue))
-        {
-            EditorStatus = L("EditorInvalidHttps", new object[0]);
-            return;
-        }
-
-        var trustedHost = cell.Target.Cells.SingleOrDefault(item => item.Row.FieldId == BankingDataIds.BrowserField)?.CopyValue;
-        try
-        {
-            var opened = await SafeBrowserLauncher.OpenExternalAsync(cell.CopyValue, trustedHost, ownerWindow);
             EditorStatus = L("EditorOpenedHost", new object[] { opened });
         }
         catch (InvalidOperationException)

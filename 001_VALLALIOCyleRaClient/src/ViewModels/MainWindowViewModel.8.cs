@@ -66,11 +66,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             for (var companyIndex = 0; companyIndex < companyCount; companyIndex++)
             {
                 var company = metadata.Companies[companyIndex];
-                var targets = metadata.Banks.Select(bank => new AccessTargetViewModel(bank.Id, company.Id, bank.Name, true)).ToArray();
+                var targets = metadata.Banks.Select(bank => entries.TryGetValue((company.Id, bank.Id), out var entry)
+                    ? new AccessTargetViewModel(company.Id, bank.Id, bank.Name, entry.Id, loadedEntries[entry.Id].Version, _localization)
+                    : new AccessTargetViewModel(company.Id, bank.Id, bank.Name, null, 0, _localization)).ToArray();
                 var block = new AccessBlockViewModel(company.Id, company.Name, targets, true);
                 foreach (var field in metadata.FieldDefinitions.Where(f => f.CompanyId == company.Id).OrderBy(field => field.DisplayOrder))
                 {
-                    block.Rows.Add(new AccessRowViewModel(field.Id, LocalizedFieldName(field), field.DataType, field.IsSensitive, targets.Select(target => new AccessCellViewModel { Target = target }), _localization));
+                    block.Rows.Add(new AccessRowViewModel(field.Id, LocalizedFieldName(field), field.DataType, field.IsSensitive, targets.Select(target => new AccessCellViewModel(company.Id, field.Id, target, MatrixCellValue(loadedEntries, target, field.Id), _localization,
+                        Banks.First(bank => bank.Id == target.BankId).Width, field.DataType == Sync.SchemaFieldDataType.Url)), _localization));
                 }
                 Blocks.Add(block);
                 SetMatrixLoadingProgress(72 + (int)Math.Round(25d * (companyIndex + 1) / Math.Max(1, companyCount)));
@@ -312,7 +315,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 var normalized = _syncCursor.Apply(page);
                 foreach (var delta in normalized)
                 {
-                    await ApplyDeltaAsync(delta);
+                    await ApplySyncChangeAsync(delta);
                 }
                 hasMore = page.HasMore;
             } while (hasMore);

@@ -190,7 +190,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
             if (!_drafts.TryGetValue(entry.Id, out var draft))
             {
                 draft = new EntryDraft(entry.Id, entry.Version, _fieldDefinitions
-                    .Where(field => field.CompanyId == entry.CompanyId || values.ContainsKey(field.Id))
+                    .Where(field => field.CompanyId == entry.CompanyId)
                     .OrderBy(field => field.DisplayOrder)
                     .Select(field => new EditorFieldItem(field, values.GetValueOrDefault(field.Id), _requiredFieldIds.Contains(field.Id)))
                     .ToList());

@@ -78,15 +78,18 @@ public sealed class EntryEditSession
         }
     }
 
-    /// <summary>Takes a 409's server state; a field whose draft already equals the server value is settled.</summary>
+    /// <summary>
+    /// Takes a 409's server state: a field the user did not edit, or whose draft already equals the
+    /// server value, is settled; the others wait for the user's choice.
+    /// </summary>
     public void ApplyConflict(AccessEntryConflictResponse conflict)
     {
         ServerVersion = Math.Max(ServerVersion, conflict.CurrentVersion);
         foreach (var field in conflict.Conflicts.Where(field => _supportedFieldIds.Contains(field.FieldId)))
         {
-            if (!field.IsRedacted && SameValue(GetLocalValue(field.FieldId), field.ServerValue))
+            if (!IsDirty(field.FieldId) || !field.IsRedacted && SameValue(GetLocalValue(field.FieldId), field.ServerValue))
             {
-                _baseValues[field.FieldId] = field.ServerValue;
+                if (!field.IsRedacted) _baseValues[field.FieldId] = field.ServerValue;
                 _localValues.Remove(field.FieldId);
                 _pendingRemoteChanges.Remove(field.FieldId);
                 continue;

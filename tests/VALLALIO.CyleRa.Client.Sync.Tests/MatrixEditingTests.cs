@@ -42,17 +42,20 @@ public sealed class MatrixEditingTests
     }
 
     [Fact]
-    public void ConflictFromServerKeepsRedactedValuesAndSettlesEqualDrafts()
+    public void ConflictFromServerKeepsRedactedValuesAndSettlesEqualOrUneditedFields()
     {
-        var session = new EntryEditSession(Entry(3, "alice", "one"), [Login, Password]);
+        var note = Guid.NewGuid();
+        var session = new EntryEditSession(Entry(3, "alice", "one"), [Login, Password, note]);
         session.SetLocalValue(Login, "bob");
         session.SetLocalValue(Password, "two");
 
         session.ApplyConflict(new AccessEntryConflictResponse(Guid.NewGuid(), 7, false,
-            [new ConflictingFieldDto(Login, 6, "bob", false), new ConflictingFieldDto(Password, 7, null, true)]));
+            [new ConflictingFieldDto(Login, 6, "bob", false), new ConflictingFieldDto(Password, 7, null, true),
+             new ConflictingFieldDto(note, 5, "theirs", false)]));
 
         Assert.Equal(7, session.ServerVersion);
         Assert.Equal([Password], session.PendingRemoteChanges.Keys);
+        Assert.Equal("theirs", session.GetLocalValue(note));
         Assert.False(session.IsDirty(Login));
         Assert.False(session.AcceptServer(Password));
         Assert.Equal([new FieldChangeDto(Password, "two")], session.CreateChanges([Password]));

@@ -368,7 +368,8 @@ public partial class MainWindow
             _drawioSharingDialog = null;
         }
 
-        if (dialog.AccessRevoked && _openDrawioDiagram is { } open && open.Id == diagramId)
+        // A revocation or an ownership transfer changes the open diagram's role.
+        if (_openDrawioDiagram is { } open && open.Id == diagramId)
         {
             try
             {

@@ -165,6 +165,13 @@ public partial class MainWindow
         NetworkChange.NetworkAddressChanged -= OnVpnNetworkAddressChanged;
     }
 
+    /// <summary>Shows the warnings the VPN Service reported with its last status, or hides the line when there are none.</summary>
+    private void SetVpnWarnings(IReadOnlyList<string>? warnings)
+    {
+        VpnWarningsText.Text = string.Join(Environment.NewLine, warnings ?? []);
+        VpnWarningsText.Visibility = string.IsNullOrWhiteSpace(VpnWarningsText.Text) ? Visibility.Collapsed : Visibility.Visible;
+    }
+
     private void OnVpnNetworkAddressChanged(object? sender, EventArgs e)
     {
         // A new network lets a deferred lease renewal retry at the next status tick instead of a minute later.

@@ -371,8 +371,15 @@ var requestDiagnosticAttempt = _vpnTunnel.Current.State != Sync.VpnTunnelState.C
 if (requestDiagnosticAttempt && MessageBox.Show(this, VpnText(@"VpnCheckAttemptPrompt"),
     VpnText(@"VpnCheckTitle"), MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.No) != MessageBoxResult.Yes)
     return;
-await RunVpnOperationAsync(cancellationToken => RunVpnConnectionCheckAsync(requestDiagnosticAttempt, cancellationToken),
-    progressTextKey: @"VpnProgressCheckingConnection");
+await RunVpnOperationAsync(async cancellationToken =>
+{
+    var report = await RunVpnConnectionCheckAsync(requestDiagnosticAttempt, cancellationToken);
+    var status = _vpnTunnel.Current.ServiceStatus;
+    var checkLine = VpnDiagnosticsCoordinator.ConnectionCheckLine(report.LocalCheck.Steps.FirstOrDefault(check => check.Code == VpnConnectionCheckId.Tunnel), status);
+    CheckVpnText.Text = checkLine;
+    AppendVpnLog(@"VpnLogHealthCheck", checkLine);
+    SetVpnWarnings(status?.Warnings);
+}, progressTextKey: @"VpnProgressCheckingConnection");
 }
 
 private async Task SaveVpnDiagnosticsAsync(VpnDiagnosticReport report, CancellationToken cancellationToken)

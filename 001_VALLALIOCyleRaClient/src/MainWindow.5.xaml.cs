@@ -192,6 +192,7 @@ public partial class MainWindow : Window
     private void DisposeVpn()
     {
         Microsoft.Win32.SystemEvents.PowerModeChanged -= OnClientPowerModeChanged;
+        StopVpnNetworkMonitoring();
         _vpnStatusTimer.Stop();
         if (_vpnTunnel is not null)
         {

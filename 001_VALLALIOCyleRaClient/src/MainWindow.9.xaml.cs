@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task RunVpnConnectionCheckAsync(bool requestDiagnosticAttempt, CancellationToken cancellationToken)
+    private async Task<VpnDiagnosticReport> RunVpnConnectionCheckAsync(bool requestDiagnosticAttempt, CancellationToken cancellationToken)
     {
         VpnDiagnosticsResult result;
         if (!requestDiagnosticAttempt || _vpnTunnel.Current.State == VpnTunnelState.Connected)
@@ -111,6 +111,7 @@ public partial class MainWindow : Window
         {
             Owner = this
         }.ShowDialog();
+        return result.Report;
     }
 
     private async Task ToggleVpnConnectionAsync(bool serviceRecovering, CancellationToken cancellationToken)

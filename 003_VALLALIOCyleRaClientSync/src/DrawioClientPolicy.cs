@@ -13,8 +13,9 @@ public enum DrawioCatalogSection
 /// <summary>What the user may do with one diagram, given the role the server granted.</summary>
 public static class DrawioClientPolicy
 {
+    /// <summary>Any granted role opens a diagram; an archived one opens without a realtime session or profile changes.</summary>
     public static bool CanOpen(DrawioDiagramRole role, bool archived) =>
-        !archived && Enum.IsDefined(role);
+        Enum.IsDefined(role);
 
     public static bool CanEdit(DrawioDiagramRole role, bool archived) =>
         !archived && role is DrawioDiagramRole.Editor or DrawioDiagramRole.Owner;

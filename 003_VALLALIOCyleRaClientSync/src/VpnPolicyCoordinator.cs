@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -40,7 +41,14 @@ public sealed partial class VpnPolicyCoordinator(
             catch (VpnServiceClientException exception) when (exception.ErrorCode is VpnServiceErrorCodes.TunnelResolving or VpnServiceErrorCodes.TunnelRecovering or VpnServiceErrorCodes.TunnelCancelling)
             { return new(VpnPolicyState.Failed, ErrorCode: exception.ErrorCode); }
         }
-        VpnControlPlaneSyncResponse sync = await controlPlane.SyncAsync(identity, cancellationToken);
+        VpnControlPlaneSyncResponse sync;
+        try { sync = await controlPlane.SyncAsync(identity, cancellationToken); }
+        catch (VpnControlPlaneClientException exception) when (exception.StatusCode == HttpStatusCode.Unauthorized)
+        {
+            // The control plane does not know this Device key yet: the device must be enrolled first.
+            await cache.ClearAsync(cancellationToken);
+            return new(VpnPolicyState.EnrollmentRequired);
+        }
         VpnPolicyState? nonReadyState = ResolveNonReadyState(sync);
         if (nonReadyState is { } state)
         {

@@ -9,7 +9,7 @@ namespace VALLALIO.CyleRa.Client.Mac;
 public sealed partial class App : Application
 {
     /// <summary>Set by ExitApplication: from then on closing the window ends the app instead of hiding it.</summary>
-    public static bool IsShuttingDown { get; private set; }
+    public static bool IsShuttingDown { get; internal set; }
 
     public static MacFunctionService? MacFunction { get; internal set; }
 
@@ -49,6 +49,6 @@ public sealed partial class App : Application
         }
 
         IsShuttingDown = true;
-        (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Close();
+        TrayIcon?.Window.Close();
     }
 }

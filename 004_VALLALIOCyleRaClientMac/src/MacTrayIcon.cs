@@ -36,6 +36,8 @@ public sealed class MacTrayIcon : IDisposable
         _notifications = new WindowNotificationManager(window) { Position = NotificationPosition.TopRight };
     }
 
+    public MainWindow Window => _window;
+
     public string ToolTipText => _trayIcon.ToolTipText ?? string.Empty;
 
     /// <summary>Reads the admin lock from the server, then shows it in the tooltip and the window's Lock and Unlock buttons.</summary>

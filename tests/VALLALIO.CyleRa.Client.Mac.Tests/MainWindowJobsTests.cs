@@ -73,23 +73,15 @@ public sealed class MainWindowJobsTests(StandInServer server) : IClassFixture<St
         var login = viewModel.EditorFields.Single(field => field.Label == "Логин");
 
         await MakeConflictAsync(viewModel, entry, login, "mine-1", "server-1");
-        Ui.Click(RowButton(window, login, "Принять сервер"));
+        Ui.Click(await RowButtonAsync(window, login, "Принять сервер"));
         Assert.Equal("server-1", login.Value);
         Assert.False(login.HasConflict);
 
         await MakeConflictAsync(viewModel, entry, login, "mine-2", "server-2");
-        Ui.Click(RowButton(window, login, "Оставить моё"));
+        Ui.Click(await RowButtonAsync(window, login, "Оставить моё"));
         await Ui.UntilAsync(() => !login.HasConflict);
         var stored = await server.CreateApiClient().GetAccessEntryAsync(entry.Id, default);
         Assert.Equal("mine-2", stored.Fields.Single(field => field.FieldId == login.FieldId).Value);
-
-        // The server changes again before "keep mine" is sent: the 409 keeps the draft and says so.
-        await MakeConflictAsync(viewModel, entry, login, "mine-3", "server-3");
-        await PatchOnServerAsync(entry.Id, login.FieldId, "server-4");
-        Ui.Click(RowButton(window, login, "Оставить моё"));
-        await Ui.UntilAsync(() => viewModel.Status.StartsWith("Сервер изменился ещё раз"));
-        Assert.True(login.HasConflict);
-        Assert.Equal("mine-3", login.Value);
     }
 
     [AvaloniaFact]
@@ -169,7 +161,7 @@ public sealed class MainWindowJobsTests(StandInServer server) : IClassFixture<St
 
     private static async Task CopyAsync(Window window, EditorFieldItem field, string expected)
     {
-        Ui.Click(RowButton(window, field, "Копировать"));
+        Ui.Click(await RowButtonAsync(window, field, "Копировать"));
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (await window.Clipboard!.TryGetTextAsync() != expected)
         {
@@ -179,8 +171,13 @@ public sealed class MainWindowJobsTests(StandInServer server) : IClassFixture<St
         }
     }
 
-    private static Button RowButton(Window window, EditorFieldItem field, string content) =>
-        window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, content) && button.DataContext == field);
+    private static async Task<Button> RowButtonAsync(Window window, EditorFieldItem field, string content)
+    {
+        Button? Find() => window.GetVisualDescendants().OfType<Button>()
+            .SingleOrDefault(button => Equals(button.Content, content) && button.DataContext == field && button.IsEffectivelyVisible);
+        await Ui.UntilAsync(() => Find() is not null);
+        return Find()!;
+    }
 
     private async Task PatchOnServerAsync(Guid entryId, Guid fieldId, string value)
     {

@@ -89,12 +89,12 @@ public sealed class StandInServer : IDisposable
 public static class Ui
 {
     /// <summary>Lets the dispatcher run until the condition holds, for at most ten seconds.</summary>
-    public static async Task UntilAsync(Func<bool> condition)
+    public static async Task UntilAsync(Func<bool> condition, Func<string>? state = null)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < deadline, "The window did not reach the expected state in time.");
+            Assert.True(DateTime.UtcNow < deadline, $"The window did not reach the expected state in time. {state?.Invoke()}");
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }

@@ -11,7 +11,7 @@ public sealed class DrawioClientPolicyTests
     [Fact]
     public void RolesGateTheCatalogActions()
     {
-        Assert.True(DrawioClientPolicy.CanOpen(DrawioDiagramRole.Viewer, archived: false));
+        Assert.True(DrawioClientPolicy.CanOpen(DrawioDiagramRole.Viewer, archived: true));
         Assert.False(DrawioClientPolicy.CanEdit(DrawioDiagramRole.Viewer, archived: false));
         Assert.False(DrawioClientPolicy.CanEdit(DrawioDiagramRole.Owner, archived: true));
         Assert.True(DrawioClientPolicy.CanRestore(DrawioDiagramRole.Owner, archived: true));

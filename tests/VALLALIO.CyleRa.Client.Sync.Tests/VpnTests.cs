@@ -163,6 +163,9 @@ public sealed class VpnTests
         Assert.Equal(VpnPolicyState.WaitingForApproval, (await Coordinator(plane, http, cache).RefreshAsync(CancellationToken.None)).State);
         Assert.Null(cache.Snapshot);
 
+        using var unenrolled = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Equal(new VpnPolicyResult(VpnPolicyState.EnrollmentRequired), await Coordinator(plane, http, cache, store: plane.Store(unenrolled)).RefreshAsync(CancellationToken.None));
+
         var busy = new RecordingService { ClearError = VpnServiceErrorCodes.TunnelRecovering };
         var result = await Coordinator(plane, http, cache, busy).RefreshAsync(CancellationToken.None);
         Assert.Equal(new VpnPolicyResult(VpnPolicyState.Failed, null, "tunnel_recovering"), result);
@@ -175,7 +178,8 @@ public sealed class VpnTests
         using var http = plane.Server.CreateClient();
 
         using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var rejected = await Assert.ThrowsAsync<VpnControlPlaneClientException>(() => Coordinator(plane, http, new(), store: plane.Store(stranger)).RefreshAsync(CancellationToken.None));
+        using var strangerIdentity = await plane.Store(stranger).LoadOrCreateAsync(CancellationToken.None);
+        var rejected = await Assert.ThrowsAsync<VpnControlPlaneClientException>(() => new VpnControlPlanePolicyClient(http).SyncAsync(strangerIdentity, CancellationToken.None));
         Assert.Equal((HttpStatusCode.Unauthorized, "device signature rejected"), (rejected.StatusCode, rejected.Message));
 
         plane.SyncPadding = 130 * 1024;

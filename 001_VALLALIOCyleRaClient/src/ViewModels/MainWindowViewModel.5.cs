@@ -54,6 +54,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             }
 
             RebuildUserPermissionRows();
+            RebuildPermissionGrantRows();
             PermissionsStatus = L("UserPermissionsLoaded", UserPermissionRows.Count);
         }
         catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)

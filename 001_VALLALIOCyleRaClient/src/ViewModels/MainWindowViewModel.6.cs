@@ -22,12 +22,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 {
     public async Task ExportSelectedMatrixAsync(string path)
     {
-        if (!ValidateExportSelection()) return;
+        var selection = ResolveExportSelection();
+        if (selection is null) return;
 
         try
         {
             var workbook = await _apiClient.ExportMatrixMetadataAsync(
-                new ExportMatrixMetadataRequest(Guid.NewGuid()),
+                new ExportMatrixMetadataRequest(
+                    Guid.NewGuid(),
+                    selection.Banks.Select(bank => bank.Id).ToArray(),
+                    selection.Companies.Select(block => block.CompanyId).ToArray(),
+                    selection.RowsByCompany.Values.SelectMany(rows => rows).Select(row => row.FieldId).Distinct().ToArray()),
                 _shutdown.Token);
             await WriteExportFileAsync(path, workbook, _shutdown.Token);
             CancelExportSelection();

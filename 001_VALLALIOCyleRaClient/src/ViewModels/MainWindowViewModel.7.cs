@@ -75,6 +75,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 var moduleIndex = PermissionGrants.Select((grant, index) => (grant, index)).Where(item => item.grant.Id == moduleResult.Grant.Id).Select(item => item.index).DefaultIfEmpty(-1).Single();
                 if (moduleIndex >= 0) PermissionGrants[moduleIndex] = moduleResult.Grant; else PermissionGrants.Add(moduleResult.Grant);
                 if (permission == UserPermissionKind.Drawio) row.ApplyDrawioGrant(moduleResult.Grant); else row.ApplyVpnGrant(moduleResult.Grant);
+                RebuildPermissionGrantRows();
                 _permissionRevision = Math.Max(_permissionRevision, moduleResult.PermissionRevision);
                 PermissionsStatus = L("UserPermissionSaved", row.DisplayName);
                 if (string.Equals(row.Principal.ObjectId, _currentObjectId, StringComparison.OrdinalIgnoreCase))
@@ -92,6 +93,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             if (index2 >= 0) PermissionGrants[index2] = result2.Grant;
             else PermissionGrants.Add(result2.Grant);
             row.ApplyGrant(result2.Grant);
+            RebuildPermissionGrantRows();
             _permissionRevision = Math.Max(_permissionRevision, result2.PermissionRevision);
             PermissionsStatus = L("UserPermissionSaved", row.DisplayName);
             if (string.Equals(row.Principal.ObjectId, _currentObjectId, StringComparison.OrdinalIgnoreCase))

@@ -185,6 +185,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         if (IsPermissionsOpen)
         {
             RebuildUserPermissionRows();
+            RebuildPermissionGrantRows();
             PermissionsStatus = L("PermissionsLanguageChanged");
         }
         if (IsSchemaOpen) SchemaStatus = L("SchemaLanguageChanged");

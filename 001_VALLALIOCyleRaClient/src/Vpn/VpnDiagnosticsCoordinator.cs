@@ -119,6 +119,15 @@ public sealed class VpnDiagnosticsCoordinator(
 
     public static string SerializeReport(VpnDiagnosticReport report) => JsonSerializer.Serialize(report, JsonOptions);
 
+    /// <summary>The tunnel step as one line for the VPN page and log: its mark, what the Service found, its time and the engine.</summary>
+    public static string ConnectionCheckLine(VpnConnectionCheckStep? check, VpnServiceStatus? status)
+    {
+        var line = check is null
+            ? "—"
+            : $"{(check.Success ? "✓" : check.Required ? "×" : "!")} {check.Detail} ({check.DurationMs} ms)";
+        return status is null ? line : $"{line} · {status.Engine} {status.Version}";
+    }
+
     /// <summary>Writes the report as a .qtcdiag archive (a zip holding report.json).</summary>
     public static async Task SaveAsync(VpnDiagnosticReport report, string path, CancellationToken cancellationToken)
     {
@@ -221,4 +230,10 @@ public sealed class VpnDiagnosticsCoordinator(
     }
 
     private sealed record ProbeAnswer(string? ObservedIp);
+}
+
+/// <summary>Codes of the steps in the Service's connection check.</summary>
+public static class VpnConnectionCheckId
+{
+    public const string Tunnel = "tunnel";
 }

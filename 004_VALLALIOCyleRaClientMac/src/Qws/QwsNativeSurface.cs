@@ -116,7 +116,7 @@ public sealed partial class QwsNativeSurface : DockPanel, IDisposable
     private static string ToText(string html) =>
         WebUtility.HtmlDecode(Whitespace().Replace(Tags().Replace(Scripts().Replace(html, " "), " "), " ")).Trim();
 
-    [GeneratedRegex("<(script|style)[^>]*>.*?</\\1>", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
+    [GeneratedRegex("<(script|style|head)[^>]*>.*?</\\1>", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
     private static partial Regex Scripts();
 
     [GeneratedRegex("<[^>]+>")]

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 
 namespace VALLALIO.CyleRa.Client.Mac;
 
@@ -67,7 +68,8 @@ public sealed class MacTrayIcon : IDisposable
 
         var held = await App.MacFunction.RefreshLockAsync();
         _trayIcon.ToolTipText = held ? $"VALLALIO CyleRa · admin lock held by {App.MacFunction.Holder}" : "VALLALIO CyleRa";
-        _window.UpdateAdminState(held);
+        // Posted, so the state lands after the Lock or Unlock handler that asked for it has finished.
+        Dispatcher.UIThread.Post(() => _window.UpdateAdminState(held), DispatcherPriority.Background);
     }
 
     private static WindowIcon CreateIcon()

@@ -63,6 +63,13 @@ public sealed class MainWindowJobsTests(StandInServer server) : IClassFixture<St
         await Task.Delay(1500);
         await Ui.UntilAsync(() => true);
         Assert.True(string.IsNullOrEmpty(await clipboard.TryGetTextAsync()));
+
+        // What the user copied since is not the service's to clear.
+        await CopyAsync(window, viewModel.EditorFields.Single(field => field.Label == "Логин"), "dornera.treasury");
+        await clipboard.SetTextAsync("copied elsewhere");
+        await Task.Delay(1500);
+        await Ui.UntilAsync(() => true);
+        Assert.Equal("copied elsewhere", await clipboard.TryGetTextAsync());
     }
 
     [AvaloniaFact]

@@ -104,7 +104,8 @@ public sealed partial class QwsNativeSurface : DockPanel, IDisposable
 
         try
         {
-            await NavigateAsync(new HttpRequestMessage(HttpMethod.Get, _address), CancellationToken.None);
+            using var request = new HttpRequestMessage(HttpMethod.Get, _address);
+            await NavigateAsync(request, CancellationToken.None);
         }
         catch (Exception exception) when (exception is HttpRequestException or InvalidOperationException or OperationCanceledException)
         {

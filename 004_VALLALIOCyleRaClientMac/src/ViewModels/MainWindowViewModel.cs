@@ -101,9 +101,11 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
 
     public string ExportLabel => L("ExportCsv");
 
-    public string ImportLabel => L("ApplyConfirmationTitle");
+    public string ImportLabel => L("ImportCsv");
 
-    public string ExportAuditLabel => L("AuditTitle");
+    public string ExportAuditLabel => L("AuditExportCsv");
+
+    public string AuditTitle => L("AuditTitle");
 
     /// <summary>The last CSV whose preview the server found valid, with that preview; Save applies it.</summary>
     internal (byte[] Csv, MetadataImportPreviewResponse Preview)? LastPreviewedImport { get; private set; }

@@ -1,0 +1,46 @@
+using System.Text;
+using VALLALIO.CyleRa.Client.Sync;
+
+namespace VALLALIO.CyleRa.Client.Mac.Tests;
+
+public sealed class QwsRulesTests
+{
+    [Theory]
+    [InlineData("https://qws.example:8443/qws/treasury/launch", true)]
+    [InlineData("https://qws.example.evil:8443/qws/treasury/launch", false)]
+    [InlineData("https://qws.example/qws/treasury/launch", false)]
+    [InlineData("http://qws.example:8443/qws/treasury/launch", false)]
+    [InlineData("https://user@qws.example:8443/", false)]
+    [InlineData("/qws/treasury/launch", false)]
+    public void Only_pages_of_the_public_origin_may_be_loaded(string uri, bool allowed) =>
+        Assert.Equal(allowed, QwsWebViewPolicy.IsAllowedTopLevelUri(new Uri("https://qws.example:8443/"), uri));
+
+    [Theory]
+    [InlineData(60, true, true)]
+    [InlineData(-10, true, false)]
+    [InlineData(-40, false, false)]
+    [InlineData(140, true, false)]
+    [InlineData(160, false, false)]
+    public void Bootstrap_expiry_is_accepted_within_the_lifetime_and_tolerated_within_the_skew(int secondsFromNow, bool acceptable, bool strict)
+    {
+        var now = DateTimeOffset.UtcNow;
+        Assert.Equal(acceptable, QwsContract.IsBootstrapExpiryAcceptable(now.AddSeconds(secondsFromNow), now));
+        Assert.Equal(strict, QwsContract.IsBootstrapExpiryWithinStrictWindow(now.AddSeconds(secondsFromNow), now));
+    }
+
+    [Fact]
+    public void The_bootstrap_form_encodes_code_and_nonce() =>
+        Assert.Equal("bootstrap_code=a%2Bb%3D&client_nonce=n%26x", Encoding.ASCII.GetString(QwsWebViewPolicy.CreateBootstrapForm("a+b=", "n&x")));
+
+    [Fact]
+    public void Removing_an_entry_returns_its_session_once_and_clears_the_active_entry()
+    {
+        var sessions = new QwsProfileSessions();
+        var id = Guid.NewGuid();
+        sessions.Select("legal");
+        sessions.Bind("legal", id);
+        Assert.Equal(id, sessions.Remove("legal"));
+        Assert.Null(sessions.ActiveEntry);
+        Assert.Null(sessions.Remove("legal"));
+    }
+}

@@ -41,7 +41,7 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    private void ActivateMainWindow()
+    internal void ActivateMainWindow()
     {
         if (MainWindow is not { } window)
             return;

@@ -13,7 +13,7 @@ public enum DrawioCatalogSection
 /// <summary>What the user may do with one diagram, given the role the server granted.</summary>
 public static class DrawioClientPolicy
 {
-    /// <summary>Any granted role opens a diagram; an archived one opens without a realtime session or profile changes.</summary>
+    /// <summary>Any granted role opens a diagram, archived or not.</summary>
     public static bool CanOpen(DrawioDiagramRole role, bool archived) =>
         Enum.IsDefined(role);
 

@@ -39,8 +39,6 @@ public sealed class MacTrayIcon : IDisposable
 
     public MainWindow Window => _window;
 
-    public string ToolTipText => _trayIcon.ToolTipText ?? string.Empty;
-
     /// <summary>Reads the admin lock from the server, then shows it in the tooltip and the window's Lock and Unlock buttons.</summary>
     public void RefreshState() => _ = RefreshStateAsync();
 

@@ -69,7 +69,7 @@ public sealed partial class CyleRaState
         public bool Revoked { get; set; }
     }
 
-    private const long PermissionRevision = 1;
+    public const long PermissionRevision = 1;
     private static readonly JsonSerializerOptions SeedJson = new(JsonSerializerDefaults.Web) { ReadCommentHandling = JsonCommentHandling.Skip };
     private readonly object _gate = new();
     private readonly List<SchemaItem> _schema = [];

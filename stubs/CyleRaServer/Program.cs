@@ -22,14 +22,14 @@ static async Task<byte[]> ReadBodyAsync(HttpRequest request)
 var api = app.MapGroup("api/v1");
 api.MapGet("banking-matrix", (int? offset, int? limit) => state.Has(2, 0) ? state.GetMatrix(offset ?? 0, limit ?? 50) : Denied());
 api.MapPost("banking-matrix/export-metadata", (ExportMatrixMetadataRequest request) => state.Has(0, 4)
-    ? Results.File(state.ExportMetadata(request.OperationId), "text/csv; charset=utf-8", "metadata.csv")
+    ? Results.File(state.ExportMetadata(request), "text/csv; charset=utf-8", "metadata.csv")
     : Denied());
 api.MapGet("access-entries/{id:guid}", (Guid id) => state.Has(2, 0) ? state.GetEntry(id) : Denied());
 api.MapPatch("access-entries/{id:guid}", (Guid id, PatchAccessEntryRequest request) => state.Has(4, 0) ? state.Patch(id, request) : Denied());
 api.MapPost("access-entries/{id:guid}/copy-secret", (Guid id, CopySecretRequest request) => state.Has(2, 128) ? state.CopySecret(id, request) : Denied());
 api.MapGet("access-entries/{id:guid}/history", (Guid id, int? offset, int? limit) => state.Has(2, 0) ? state.GetHistory(id, offset ?? 0, limit ?? 50) : Denied());
 api.MapGet("access-entries/{id:guid}/history/diff", (Guid id, long fromVersion, long toVersion) => state.Has(2, 0) ? state.GetHistoryDiff(id, fromVersion, toVersion) : Denied());
-api.MapGet("administration/capabilities", () => Results.Ok(new CurrentCapabilitiesResponse(state.User.Crud, state.User.Extended, 1)));
+api.MapGet("administration/capabilities", () => Results.Ok(new CurrentCapabilitiesResponse(state.User.Crud, state.User.Extended, CyleRaState.PermissionRevision)));
 api.MapGet("administration/schema", () => state.Has(0, 16) ? state.GetSchema() : Denied());
 api.MapPost("administration/schema/import-preview", async (HttpRequest request) => state.Has(0, 16) ? state.PreviewImport(await ReadBodyAsync(request)) : Denied());
 api.MapPost("administration/schema/import-apply", async (HttpRequest request) =>

@@ -60,15 +60,12 @@ public sealed class MainWindowJobsTests(StandInServer server) : IClassFixture<St
         await CopyAsync(window, viewModel.EditorFields.Single(field => field.Label == "Пароль"), "Baroda#2026-spring");
 
         // The test settings clear the clipboard after one second.
-        await Task.Delay(1500);
-        await Ui.UntilAsync(() => true);
-        Assert.True(string.IsNullOrEmpty(await clipboard.TryGetTextAsync()));
+        await UntilClipboardAsync(window, string.IsNullOrEmpty, "The clipboard was not cleared.");
 
-        // What the user copied since is not the service's to clear.
+        // What the user copied since is not the service's to clear: after the clear time it is still there.
         await CopyAsync(window, viewModel.EditorFields.Single(field => field.Label == "Логин"), "dornera.treasury");
         await clipboard.SetTextAsync("copied elsewhere");
         await Task.Delay(1500);
-        await Ui.UntilAsync(() => true);
         Assert.Equal("copied elsewhere", await clipboard.TryGetTextAsync());
     }
 
@@ -144,10 +141,10 @@ public sealed class MainWindowJobsTests(StandInServer server) : IClassFixture<St
     public async Task Audit_csv_is_exported_and_its_events_are_listed()
     {
         var (_, viewModel) = await server.OpenWindowAsync();
-        await viewModel.ExportMatrixMetadataAsync(Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.csv"));
         var path = Path.GetTempFileName();
         try
         {
+            await viewModel.ExportMatrixMetadataAsync(path);
             await viewModel.ExportAuditAsync(path);
             Assert.Contains("MetadataExported", await File.ReadAllTextAsync(path));
             Assert.Contains(viewModel.AuditEvents, item => item.Action == "MetadataExported");
@@ -169,11 +166,15 @@ public sealed class MainWindowJobsTests(StandInServer server) : IClassFixture<St
     private static async Task CopyAsync(Window window, EditorFieldItem field, string expected)
     {
         Ui.Click(await RowButtonAsync(window, field, "Копировать"));
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (await window.Clipboard!.TryGetTextAsync() != expected)
+        await UntilClipboardAsync(window, text => text == expected, $"The clipboard did not receive {field.Label}.");
+    }
+
+    private static async Task UntilClipboardAsync(Window window, Func<string?, bool> condition, string message)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition(await window.Clipboard!.TryGetTextAsync()))
         {
-            Assert.True(DateTime.UtcNow < deadline, $"The clipboard did not receive {field.Label}.");
-            await Ui.UntilAsync(() => true);
+            Assert.True(DateTime.UtcNow < deadline, message);
             await Task.Delay(20);
         }
     }

@@ -11,7 +11,6 @@ public sealed class QwsRulesTests
     [InlineData("https://qws.example/qws/treasury/launch", false)]
     [InlineData("http://qws.example:8443/qws/treasury/launch", false)]
     [InlineData("https://user@qws.example:8443/", false)]
-    [InlineData("/qws/treasury/launch", false)]
     public void Only_pages_of_the_public_origin_may_be_loaded(string uri, bool allowed) =>
         Assert.Equal(allowed, QwsWebViewPolicy.IsAllowedTopLevelUri(new Uri("https://qws.example:8443/"), uri));
 

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Globalization;
-using System.IO;
-using System.Text.Json;
+using VALLALIO.CyleRa.Client.Security;
 using VALLALIO.CyleRa.Client.Sync;
 
 namespace VALLALIO.CyleRa.Client.Localization;
@@ -13,10 +12,7 @@ namespace VALLALIO.CyleRa.Client.Localization;
 /// </summary>
 public sealed class ClientLocalizationService : INotifyPropertyChanged
 {
-    private readonly string _preferencePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "VALLALIO.CyleRa",
-        "language.json");
+    private readonly string _preferencePath = LocalPreferenceFile.PathFor("language.json");
 
     public ClientLocalizationService()
     {
@@ -34,37 +30,13 @@ public sealed class ClientLocalizationService : INotifyPropertyChanged
     public bool SetLanguage(ClientLanguage language)
     {
         Localization.SetLanguage(language);
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_preferencePath)!);
-            var temporaryPath = _preferencePath + ".tmp";
-            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(new LanguagePreference(language)));
-            File.Move(temporaryPath, _preferencePath, overwrite: true);
-            return true;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            return false;
-        }
+        return LocalPreferenceFile.Save(_preferencePath, new LanguagePreference(language));
     }
 
-    private ClientLanguage LoadLanguage()
-    {
-        try
-        {
-            if (File.Exists(_preferencePath) &&
-                JsonSerializer.Deserialize<LanguagePreference>(File.ReadAllText(_preferencePath)) is { } preference &&
-                Enum.IsDefined(preference.Language))
-            {
-                return preference.Language;
-            }
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
-        {
-        }
-
-        return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? ClientLanguage.English : ClientLanguage.Russian;
-    }
+    private ClientLanguage LoadLanguage() =>
+        LocalPreferenceFile.Load<LanguagePreference>(_preferencePath) is { } preference && Enum.IsDefined(preference.Language)
+            ? preference.Language
+            : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? ClientLanguage.English : ClientLanguage.Russian;
 
     private sealed record LanguagePreference(ClientLanguage Language);
 }

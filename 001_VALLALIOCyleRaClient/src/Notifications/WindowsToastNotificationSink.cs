@@ -77,11 +77,7 @@ public sealed class WindowsToastNotificationSink : ISystemNotificationSink, IDis
         var target = _shown?.Target;
         Withdraw();
         if (target is not null) NotificationActivationQueue.Enqueue([target.ToUri()]);
-        if (Application.Current?.MainWindow is not MainWindow window) return;
-        if (!window.IsVisible) window.Show();
-        if (window.WindowState == WindowState.Minimized) SystemCommands.RestoreWindow(window);
-        window.Activate();
-        _ = window.OpenPendingNotificationActivationAsync();
+        (Application.Current as App)?.ActivateMainWindow();
     }
 
     private sealed record Shown(string Module, string Key, NotificationTarget? Target);

@@ -18,7 +18,7 @@ public static class UsbCollectorRegistration
     public const int MaximumReportedDevices = 64;
 }
 
-public sealed record UsbCollectorIdentity(string CollectorId, string? Version = null);
+public sealed record UsbCollectorIdentity(string CollectorId);
 
 /// <summary>Asks the local USB collector agent (a host program on this machine) who it is.</summary>
 public sealed class LocalUsbCollectorIdentityClient(HttpClient httpClient)

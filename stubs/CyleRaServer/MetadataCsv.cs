@@ -66,14 +66,12 @@ public sealed partial class CyleRaState
     private static readonly string[] SchemaKinds = ["company", "bank", "field"];
     private readonly Dictionary<Guid, MetadataImportApplyResponse> _importReplays = [];
 
-    /// <summary>The active companies, banks and fields as CSV; the request's ids, where given, narrow each kind to the selection.</summary>
-    public byte[] ExportMetadata(ExportMatrixMetadataRequest request)
+    public byte[] ExportMetadata(Guid operationId)
     {
         lock (_gate)
         {
             var builder = new StringBuilder(MetadataCsv.Header).Append("\r\n");
-            Guid[]? Selected(string kind) => kind switch { "company" => request.CompanyIds, "bank" => request.BankIds, _ => request.FieldIds };
-            var items = SchemaKinds.SelectMany(kind => Active(kind).Where(item => Selected(kind) is not { } ids || ids.Contains(item.Id))).ToList();
+            var items = SchemaKinds.SelectMany(Active).ToList();
             foreach (var item in items)
             {
                 var field = item.Kind == "field";
@@ -81,7 +79,7 @@ public sealed partial class CyleRaState
                     item.DisplayOrder.ToString(CultureInfo.InvariantCulture), field ? item.DataType : null,
                     field ? Flag(item.IsRequired) : null, field ? Flag(item.IsSensitive) : null]);
             }
-            Audit("MetadataExported", "Schema", Guid.Empty, request.OperationId, null, $"{items.Count} rows");
+            Audit("MetadataExported", "Schema", Guid.Empty, operationId, null, $"{items.Count} rows");
             return MetadataCsv.Utf8WithBom(builder.ToString());
         }
     }

@@ -22,7 +22,7 @@ static async Task<byte[]> ReadBodyAsync(HttpRequest request)
 var api = app.MapGroup("api/v1");
 api.MapGet("banking-matrix", (int? offset, int? limit) => state.Has(2, 0) ? state.GetMatrix(offset ?? 0, limit ?? 50) : Denied());
 api.MapPost("banking-matrix/export-metadata", (ExportMatrixMetadataRequest request) => state.Has(0, 4)
-    ? Results.File(state.ExportMetadata(request), "text/csv; charset=utf-8", "metadata.csv")
+    ? Results.File(state.ExportMetadata(request.OperationId), "text/csv; charset=utf-8", "metadata.csv")
     : Denied());
 api.MapGet("access-entries/{id:guid}", (Guid id) => state.Has(2, 0) ? state.GetEntry(id) : Denied());
 api.MapPatch("access-entries/{id:guid}", (Guid id, PatchAccessEntryRequest request) => state.Has(4, 0) ? state.Patch(id, request) : Denied());

@@ -43,6 +43,14 @@ public sealed class CyleRaApiClient(HttpClient httpClient)
         return await response.Content.ReadAsByteArrayAsync(cancellationToken);
     }
 
+    public async Task<ExportMatrixResponse> ExportMatrixAsync(Guid[] bankIds, Guid[] companyIds, Guid[] rowIds, CancellationToken cancellationToken)
+    {
+        using var response = await _client.PostAsJsonAsync("api/v1/banking-matrix/export", new ExportMatrixRequest(bankIds, companyIds, rowIds), cancellationToken);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<ExportMatrixResponse>(cancellationToken)
+               ?? throw new InvalidOperationException("Storage API returned an empty matrix export.");
+    }
+
     public async Task<AccessEntryDto> GetAccessEntryAsync(Guid entryId, CancellationToken cancellationToken)
     {
         using var response = await _client.GetAsync($"api/v1/access-entries/{entryId:D}", cancellationToken);

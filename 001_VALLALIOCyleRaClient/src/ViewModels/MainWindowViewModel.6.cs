@@ -27,14 +27,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         try
         {
-            var workbook = await _apiClient.ExportMatrixMetadataAsync(
-                new ExportMatrixMetadataRequest(
-                    Guid.NewGuid(),
-                    selection.Banks.Select(bank => bank.Id).ToArray(),
-                    selection.Companies.Select(block => block.CompanyId).ToArray(),
-                    selection.RowsByCompany.Values.SelectMany(rows => rows).Select(row => row.FieldId).Distinct().ToArray()),
+            var workbook = await _apiClient.ExportMatrixAsync(
+                selection.Banks.Select(bank => bank.Id).ToArray(),
+                selection.Companies.Select(block => block.CompanyId).ToArray(),
+                selection.RowsByCompany.Values.SelectMany(rows => rows).Select(row => row.FieldId).Distinct().ToArray(),
                 _shutdown.Token);
-            await WriteExportFileAsync(path, workbook, _shutdown.Token);
+            await WriteExportFileAsync(path, workbook.Content, _shutdown.Token);
             CancelExportSelection();
             MatrixStatus = L("MatrixExported");
         }

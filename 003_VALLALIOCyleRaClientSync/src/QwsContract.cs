@@ -1,3 +1,5 @@
+using VALLALIO.CyleRa.Contracts;
+
 namespace VALLALIO.CyleRa.Client.Sync;
 
 /// <summary>
@@ -7,6 +9,9 @@ namespace VALLALIO.CyleRa.Client.Sync;
 public static class QwsContract
 {
     public const string ContractVersion = "qws-native-sso/1";
+
+    /// <summary>Random bytes of the QWS client nonce; also the shortest bootstrap code accepted.</summary>
+    public const int BootstrapNonceBytes = 32;
 
     /// <summary>The longest lifetime the server may give a bootstrap code.</summary>
     public static readonly TimeSpan BootstrapLifetime = TimeSpan.FromMinutes(2);
@@ -34,4 +39,24 @@ public static class QwsContract
     public static bool IsBootstrapExpiryWithinStrictWindow(DateTimeOffset expiresAtUtc, DateTimeOffset observedAtUtc) =>
         expiresAtUtc > observedAtUtc &&
         expiresAtUtc <= observedAtUtc + BootstrapLifetime;
+
+    /// <summary>
+    /// The server's answer fits the request: contract, entry, role, a session, an acceptable expiry
+    /// and a plausible code. A tolerated clock skew is logged.
+    /// </summary>
+    public static bool IsAcceptableBootstrap(CreateQwsBootstrapResponse response, string entry)
+    {
+        var observedAtUtc = DateTimeOffset.UtcNow;
+        TryResolveEntry(entry, out _, out var expectedRole);
+        var expiryAcceptable = IsBootstrapExpiryAcceptable(response.ExpiresAtUtc, observedAtUtc);
+        if (expiryAcceptable && !IsBootstrapExpiryWithinStrictWindow(response.ExpiresAtUtc, observedAtUtc))
+            QwsLaunchDiagnostics.Write("bootstrap-clock-skew-tolerated");
+        return !(response.ContractVersion != ContractVersion ||
+            response.Entry != entry ||
+            response.Role != expectedRole ||
+            response.NativeSessionId == Guid.Empty ||
+            !expiryAcceptable ||
+            string.IsNullOrWhiteSpace(response.BootstrapCode) ||
+            response.BootstrapCode.Length is < BootstrapNonceBytes or > 4096);
+    }
 }

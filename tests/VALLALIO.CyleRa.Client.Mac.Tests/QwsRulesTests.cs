@@ -1,5 +1,6 @@
 using System.Text;
 using VALLALIO.CyleRa.Client.Sync;
+using VALLALIO.CyleRa.Contracts;
 
 namespace VALLALIO.CyleRa.Client.Mac.Tests;
 
@@ -25,6 +26,19 @@ public sealed class QwsRulesTests
         var now = DateTimeOffset.UtcNow;
         Assert.Equal(acceptable, QwsContract.IsBootstrapExpiryAcceptable(now.AddSeconds(secondsFromNow), now));
         Assert.Equal(strict, QwsContract.IsBootstrapExpiryWithinStrictWindow(now.AddSeconds(secondsFromNow), now));
+    }
+
+    [Theory]
+    [InlineData("qws-native-sso/1", "legal", true, 32, true)]
+    [InlineData("qws-native-sso/2", "legal", true, 32, false)]
+    [InlineData("qws-native-sso/1", "treasury", true, 32, false)]
+    [InlineData("qws-native-sso/1", "legal", false, 32, false)]
+    [InlineData("qws-native-sso/1", "legal", true, 31, false)]
+    public void A_bootstrap_response_must_match_the_request(string contract, string role, bool hasSession, int codeLength, bool acceptable)
+    {
+        var response = new CreateQwsBootstrapResponse(contract, hasSession ? Guid.NewGuid() : Guid.Empty, "legal", role,
+            "https://qws.example:8443/qws/legal/launch", new string('c', codeLength), DateTimeOffset.UtcNow.AddMinutes(1), 1);
+        Assert.Equal(acceptable, QwsContract.IsAcceptableBootstrap(response, "legal"));
     }
 
     [Fact]

@@ -27,13 +27,18 @@ public sealed class VpnServiceRuntimeTests
 
         public PipeService(Func<JsonElement, object> answer) => _loop = Task.Run(() => RunAsync(answer));
 
+        private NamedPipeServerStream Listen() => new(Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
         private async Task RunAsync(Func<JsonElement, object> answer)
         {
+            var next = Listen();
             while (!_stop.IsCancellationRequested)
             {
-                await using var server = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await using var server = next;
                 try { await server.WaitForConnectionAsync(_stop.Token); }
                 catch (OperationCanceledException) { return; }
+                // The next instance listens before this one closes, so a client that connects in between is not dropped.
+                next = Listen();
                 using var reader = new StreamReader(server, Encoding.UTF8, leaveOpen: true);
                 var request = JsonDocument.Parse((await reader.ReadLineAsync())!).RootElement.Clone();
                 lock (Requests) Requests.Add(request);
@@ -41,6 +46,8 @@ public sealed class VpnServiceRuntimeTests
                 await server.WriteAsync("\n"u8.ToArray());
                 await server.FlushAsync();
             }
+
+            await next.DisposeAsync();
         }
 
         public string[] Commands() { lock (Requests) return Requests.Select(r => r.GetProperty("command").GetString()!).ToArray(); }

@@ -14,22 +14,11 @@ public sealed partial class MainWindowViewModel :
             throw new InvalidOperationException("QWS integration is disabled or the entry is invalid.");
         if (entry == "treasury" ? !CanAccessQwsTreasury : !CanAccessQwsLegal)
             throw new UnauthorizedAccessException("QWS permission is not granted.");
-        var state = Convert.ToBase64String(RandomNumberGenerator.GetBytes(BootstrapNonceBytes))
+        var state = Convert.ToBase64String(RandomNumberGenerator.GetBytes(QwsContract.BootstrapNonceBytes))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
         var response = await _apiClient.CreateQwsBootstrapAsync(
-            entry, new CreateQwsBootstrapRequest("qws-native-sso/1", state), _shutdown.Token);
-        var observedAtUtc = DateTimeOffset.UtcNow;
-        QwsContract.TryResolveEntry(entry, out _, out var expectedRole);
-        var expiryAcceptable = QwsContract.IsBootstrapExpiryAcceptable(response.ExpiresAtUtc, observedAtUtc);
-        if (expiryAcceptable && !QwsContract.IsBootstrapExpiryWithinStrictWindow(response.ExpiresAtUtc, observedAtUtc))
-            QwsLaunchDiagnostics.Write("bootstrap-clock-skew-tolerated");
-        if (response.ContractVersion != "qws-native-sso/1" ||
-            response.Entry != entry ||
-            response.Role != expectedRole ||
-            response.NativeSessionId == Guid.Empty ||
-            !expiryAcceptable ||
-            string.IsNullOrWhiteSpace(response.BootstrapCode) ||
-            response.BootstrapCode.Length is < BootstrapNonceBytes or > 4096)
+            entry, new CreateQwsBootstrapRequest(QwsContract.ContractVersion, state), _shutdown.Token);
+        if (!QwsContract.IsAcceptableBootstrap(response, entry))
         {
             if (response.NativeSessionId != Guid.Empty) await TryRevokeUntrackedQwsSessionAsync(response.NativeSessionId);
             throw new InvalidOperationException("CyleRa returned an invalid QWS bootstrap response.");

@@ -23,7 +23,6 @@ public sealed class EditorFieldItem : INotifyPropertyChanged
         IsSecret = definition.IsSensitive;
         IsRequired = isRequired;
         BaseValue = _value = field?.Value ?? string.Empty;
-        LastChangedVersion = field?.LastChangedVersion ?? 0;
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -43,8 +42,6 @@ public sealed class EditorFieldItem : INotifyPropertyChanged
     public bool IsPlainText => !IsSecret;
 
     public string BaseValue { get; set; }
-
-    public long LastChangedVersion { get; set; }
 
     /// <summary>The server's value of a field in conflict.</summary>
     public string? ServerValue { get; set; }

@@ -18,17 +18,17 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
 {
     private const int CrudEdit = 4;
     private const int ExtendedCopy = 128;
-    private const int BootstrapNonceBytes = 32;
     private readonly CyleRaApiClient _apiClient;
     private readonly MacClientSettings _settings;
     private readonly ClientLocalization _localization = new(ClientLanguage.Russian);
     private readonly CancellationTokenSource _shutdown = new();
     private readonly HashSet<Guid> _qwsNativeSessions = [];
-    private readonly Dictionary<Guid, EntryDraft> _drafts = [];
+    private readonly Dictionary<Guid, LoadedEntry> _drafts = [];
     private readonly TaskCompletionSource _disposed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private IReadOnlyList<FieldDefinitionDto> _fieldDefinitions = [];
     private HashSet<Guid> _requiredFieldIds = [];
-    private EntryDraft? _draft;
+    private LoadedEntry? _draft;
+    private bool _showingSession;
     private EntrySummaryItem? _selectedEntry;
     private HistoryVersionItem? _selectedHistoryVersion;
     private string _status = string.Empty;
@@ -188,41 +188,32 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
             }
 
             var values = entry.Fields.ToDictionary(field => field.FieldId);
-            var conflicts = 0;
             if (!_drafts.TryGetValue(entry.Id, out var draft))
             {
-                draft = new EntryDraft(entry.Id, entry.Version, _fieldDefinitions
+                var fields = _fieldDefinitions
                     .Where(field => field.CompanyId == entry.CompanyId)
                     .OrderBy(field => field.DisplayOrder)
                     .Select(field => new EditorFieldItem(field, values.GetValueOrDefault(field.Id), _requiredFieldIds.Contains(field.Id)))
-                    .ToList());
+                    .ToList();
+                draft = new LoadedEntry(entry.Id, new EntryEditSession(entry, fields.Select(item => item.FieldId)), fields);
+                foreach (var item in fields)
+                {
+                    item.PropertyChanged += (_, args) =>
+                    {
+                        if (args.PropertyName == nameof(EditorFieldItem.Value) && !_showingSession)
+                        {
+                            draft.Session.SetLocalValue(item.FieldId, item.Value);
+                        }
+                    };
+                }
+
                 _drafts.Add(entry.Id, draft);
             }
             else
             {
-                // A field the user edited is a conflict when the server changed it since the draft
-                // was loaded; unedited fields simply take the server's value.
-                foreach (var item in draft.Fields)
-                {
-                    if (!values.TryGetValue(item.FieldId, out var server))
-                    {
-                        continue;
-                    }
-
-                    if (item.IsEdited && server.LastChangedVersion > item.LastChangedVersion &&
-                        !string.Equals(server.Value ?? string.Empty, item.Value, StringComparison.Ordinal))
-                    {
-                        MarkConflict(item, server.Value, entry.Version);
-                        conflicts++;
-                    }
-                    else if (!item.IsEdited)
-                    {
-                        item.BaseValue = item.Value = server.Value ?? string.Empty;
-                        item.LastChangedVersion = server.LastChangedVersion;
-                    }
-                }
-
-                draft.Version = entry.Version;
+                // Unedited fields take the server's value; an edited field the server changed meanwhile is a conflict.
+                draft.Session.ApplyRemote(entry);
+                ShowSession(draft);
             }
 
             _draft = draft;
@@ -232,7 +223,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
                 EditorFields.Add(item);
             }
 
-            Status = conflicts > 0 || draft.Fields.Any(item => item.HasConflict)
+            Status = draft.Session.PendingRemoteChanges.Count > 0
                 ? L("EditorConflict")
                 : L("EditorVersion", entry.Version);
             await LoadHistoryAsync(entry.Id);
@@ -271,7 +262,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
         {
             var response = await _apiClient.CopySecretAsync(
                 _draft.EntryId,
-                new CopySecretRequest(Guid.NewGuid(), field.FieldId, _draft.Version),
+                new CopySecretRequest(Guid.NewGuid(), field.FieldId, _draft.Session.ServerVersion),
                 _shutdown.Token);
             Status = L("EditorSecretCopied", ClipboardClearSeconds);
             return response.Value;
@@ -295,15 +286,13 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
             return Task.CompletedTask;
         }
 
-        if (field.ServerValue is null && field.IsSecret)
+        if (field.ServerValue is null && field.IsSecret || !_draft.Session.AcceptServer(field.FieldId))
         {
             Status = L("EditorServerValueRedacted");
             return Task.CompletedTask;
         }
 
-        field.BaseValue = field.Value = field.ServerValue ?? string.Empty;
-        field.LastChangedVersion = _draft.Version;
-        field.HasConflict = false;
+        ShowSession(_draft);
         Status = L("EditorServerAccepted");
         return Task.CompletedTask;
     }
@@ -315,30 +304,24 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
             return;
         }
 
+        var changes = draft.Session.CreateChanges([field.FieldId]);
         try
         {
             var result = await _apiClient.PatchAccessEntryAsync(
                 draft.EntryId,
-                new PatchAccessEntryRequest(Guid.NewGuid(), draft.Version, [new FieldChangeDto(field.FieldId, field.Value)], KeepLocal: true),
+                new PatchAccessEntryRequest(Guid.NewGuid(), draft.Session.ServerVersion, changes, KeepLocal: true),
                 _shutdown.Token);
-            draft.Version = result.Version;
-            field.BaseValue = field.Value;
-            field.LastChangedVersion = result.Version;
-            field.HasConflict = false;
+            // The server applied the values sent; it echoes a secret's value redacted, so the sent one is taken.
+            draft.Session.CompleteSave(result with { Changes = [.. changes.Select(change => new AppliedFieldChangeDto(change.FieldId, change.Value))] });
+            ShowSession(draft);
             Status = L("EditorKeepLocalSaved", result.Version);
         }
         catch (AccessEntryConflictException exception)
         {
             if (exception.Conflict is { } conflict)
             {
-                draft.Version = conflict.CurrentVersion;
-                foreach (var server in conflict.Conflicts)
-                {
-                    if (draft.Fields.FirstOrDefault(item => item.FieldId == server.FieldId) is { } item)
-                    {
-                        MarkConflict(item, server.IsRedacted ? null : server.ServerValue, conflict.CurrentVersion);
-                    }
-                }
+                draft.Session.ApplyConflict(conflict);
+                ShowSession(draft);
             }
 
             Status = L("EditorKeepLocalStale");
@@ -467,7 +450,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
 
     public async Task<QwsBootstrapLaunch> CreateQwsBootstrapAsync(string entry)
     {
-        if (!QwsContract.TryResolveEntry(entry, out _, out var expectedRole))
+        if (!QwsContract.TryResolveEntry(entry, out _, out _))
         {
             throw new InvalidOperationException("The QWS entry is invalid.");
         }
@@ -477,7 +460,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
             throw new UnauthorizedAccessException("QWS permission is not granted.");
         }
 
-        var nonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(BootstrapNonceBytes))
+        var nonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(QwsContract.BootstrapNonceBytes))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
         CreateQwsBootstrapResponse response;
         try
@@ -492,20 +475,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
             throw;
         }
 
-        var observedAtUtc = DateTimeOffset.UtcNow;
-        var expiryAcceptable = QwsContract.IsBootstrapExpiryAcceptable(response.ExpiresAtUtc, observedAtUtc);
-        if (expiryAcceptable && !QwsContract.IsBootstrapExpiryWithinStrictWindow(response.ExpiresAtUtc, observedAtUtc))
-        {
-            QwsLaunchDiagnostics.Write("bootstrap-clock-skew-tolerated");
-        }
-
-        if (response.ContractVersion != QwsContract.ContractVersion ||
-            response.Entry != entry ||
-            response.Role != expectedRole ||
-            response.NativeSessionId == Guid.Empty ||
-            !expiryAcceptable ||
-            string.IsNullOrWhiteSpace(response.BootstrapCode) ||
-            response.BootstrapCode.Length is < BootstrapNonceBytes or > 4096)
+        if (!QwsContract.IsAcceptableBootstrap(response, entry))
         {
             if (response.NativeSessionId != Guid.Empty)
             {
@@ -605,14 +575,29 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
         }
     }
 
-    private void MarkConflict(EditorFieldItem item, string? serverValue, long serverVersion)
+    /// <summary>Shows the session's draft in the entry's rows: values, base values and conflicts.</summary>
+    private void ShowSession(LoadedEntry draft)
     {
-        item.ServerValue = serverValue;
-        item.LastChangedVersion = serverVersion;
-        item.ConflictMessage = serverValue is null && item.IsSecret
-            ? L("ConflictRedacted", serverVersion)
-            : L("ConflictDraft", serverVersion);
-        item.HasConflict = true;
+        _showingSession = true;
+        foreach (var item in draft.Fields)
+        {
+            item.BaseValue = draft.Session.GetBaseValue(item.FieldId) ?? string.Empty;
+            item.Value = draft.Session.GetLocalValue(item.FieldId) ?? string.Empty;
+            if (!draft.Session.PendingRemoteChanges.TryGetValue(item.FieldId, out var pending))
+            {
+                item.HasConflict = false;
+                continue;
+            }
+
+            var serverValue = pending.IsRedacted ? null : pending.ServerValue;
+            item.ServerValue = serverValue;
+            item.ConflictMessage = serverValue is null && item.IsSecret
+                ? L("ConflictRedacted", draft.Session.ServerVersion)
+                : L("ConflictDraft", draft.Session.ServerVersion);
+            item.HasConflict = true;
+        }
+
+        _showingSession = false;
     }
 
     private string L(string key, params object[] arguments) => _localization.Get(key, arguments);
@@ -629,13 +614,6 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
         return true;
     }
 
-    private sealed class EntryDraft(Guid entryId, long version, List<EditorFieldItem> fields)
-    {
-        public Guid EntryId { get; } = entryId;
-
-        /// <summary>The entry's server version as last seen; a KeepLocal write expects it.</summary>
-        public long Version { get; set; } = version;
-
-        public List<EditorFieldItem> Fields { get; } = fields;
-    }
+    /// <summary>A loaded entry: its editor session and the rows that show it.</summary>
+    private sealed record LoadedEntry(Guid EntryId, EntryEditSession Session, IReadOnlyList<EditorFieldItem> Fields);
 }

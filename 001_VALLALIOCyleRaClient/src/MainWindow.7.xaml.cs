@@ -271,6 +271,7 @@ public partial class MainWindow
         await CloseAllQwsAsync();
         await DisconnectVpnForSignOutAsync();
         await _viewModel.SignOutAsync();
+        DeactivateServiceNavigation();
     }
     private async void OnOpenHistory(object sender, RoutedEventArgs e) =>
         await _viewModel.OpenEditorHistoryAsync();
@@ -350,9 +351,6 @@ public partial class MainWindow
         if (ReferenceEquals(e.OriginalSource, sender))
             _viewModel.ClearSchemaEditor();
     }
-    private async void OnSaveCompany(object sender, RoutedEventArgs e) => await _viewModel.SaveCompanyAsync();
-    private async void OnSaveBank(object sender, RoutedEventArgs e) => await _viewModel.SaveBankAsync();
-    private async void OnSaveField(object sender, RoutedEventArgs e) => await _viewModel.SaveFieldAsync();
     private async void OnCreateGlobalField(object sender, RoutedEventArgs e)
     {
         if (ConfirmSchemaMutation("SchemaCreateFieldConfirmation"))

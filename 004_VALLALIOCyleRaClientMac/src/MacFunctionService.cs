@@ -83,6 +83,7 @@ public sealed class MacFunctionService(Uri apiBaseUrl, MainWindowViewModel viewM
             var result = await new CyleRaApiClient(client).ApplyMetadataImportAsync(import.Csv, Guid.NewGuid(), import.Preview, CancellationToken.None);
             LastUsername = username;
             HasCredentials = true;
+            await viewModel.RefreshAfterImportAsync();
             return new MacFunctionResult(true, $"Imported {result.RowCount} rows: {result.ChangedEntityCount} changes saved on the server (cursor {result.Cursor}).");
         }
         catch (HttpRequestException exception)

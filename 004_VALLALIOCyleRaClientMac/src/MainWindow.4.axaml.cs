@@ -22,6 +22,7 @@ public sealed partial class MainWindow : Window
     private TextBlock? _toastText;
     private TextBox? _commitComment;
     private TextBlock? _statusText;
+    private int _toastGeneration;
 
     private void InitializeAdminControls()
     {
@@ -118,14 +119,14 @@ public sealed partial class MainWindow : Window
 
         _toast.Classes.Add(level switch { StatusLevel.Success => "success", StatusLevel.Error => "error", _ => "info" });
         _toastText.Text = $"{icon} {text}"; _toast.IsVisible = true;
-        _ = AutoHideAsync();
+        _ = AutoHideAsync(++_toastGeneration);
     }
 
     /// <summary>
-    /// Every ShowMessage starts its own timer, and none is cancelled when a newer message arrives.
-    /// So an earlier timer can hide a later message before that message's own six seconds are up.
+    /// Hides the toast six seconds after a message, unless a newer message has been shown since:
+    /// then only the newer message's own timer hides it.
     /// </summary>
-    private async Task AutoHideAsync() { await Task.Delay(6000); if (_toast is not null) _toast.IsVisible = false; }
+    private async Task AutoHideAsync(int generation) { await Task.Delay(6000); if (_toast is not null && generation == _toastGeneration) _toast.IsVisible = false; }
 
     // Item layout: a semibold title line followed by two small, muted detail lines.
     private static FuncDataTemplate<object> CreateEntryTemplate(string titlePath, string detailPath, string notePath) =>

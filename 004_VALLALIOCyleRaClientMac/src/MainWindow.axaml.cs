@@ -372,6 +372,14 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    private async void OnSaveEntry(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainWindowViewModel viewModel)
+        {
+            await viewModel.SaveEntryAsync();
+        }
+    }
+
     private async void OnHistoryVersionSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (DataContext is MainWindowViewModel { SelectedHistoryVersion: not null } viewModel)

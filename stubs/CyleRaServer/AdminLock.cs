@@ -77,10 +77,10 @@ public static class AdminLock
         app.MapGet("qws/{entry}/launch", (string entry, HttpRequest request) =>
         {
             var open = Guid.TryParse(request.Cookies["qws_session"], out var sessionId) && state.IsQwsSessionOpen(sessionId, entry);
-            var title = WebUtility.HtmlEncode(entry);
+            var title = WebUtility.HtmlEncode(state.QwsTitle(entry));
             return open
-                ? Results.Content($"<!DOCTYPE html><html><body><h1>QWS {title}</h1><p>{WebUtility.HtmlEncode(state.User.DisplayName)}</p><p>Session {sessionId:D}</p></body></html>", "text/html; charset=utf-8")
-                : Results.Content($"<!DOCTYPE html><html><body><h1>QWS {title}</h1><p>The session has ended.</p></body></html>", "text/html; charset=utf-8", statusCode: StatusCodes.Status401Unauthorized);
+                ? Results.Content($"<!DOCTYPE html><html><body><h1>{title}</h1><p>{WebUtility.HtmlEncode(state.User.DisplayName)}</p><p>Session {sessionId:D}</p></body></html>", "text/html; charset=utf-8")
+                : Results.Content($"<!DOCTYPE html><html><body><h1>{title}</h1><p>The session has ended.</p></body></html>", "text/html; charset=utf-8", statusCode: StatusCodes.Status401Unauthorized);
         });
     }
 

@@ -75,7 +75,6 @@ public sealed partial class CyleRaState
     private readonly List<SchemaItem> _schema = [];
     private readonly Dictionary<Guid, Entry> _entries = [];
     private readonly List<AuditEventDto> _audit = [];
-    private readonly Dictionary<Guid, PatchAccessEntryResponse> _patchReplays = [];
     private readonly Dictionary<Guid, QwsSession> _qwsSessions = [];
     private readonly IHttpContextAccessor _http;
     private readonly Dictionary<string, QwsEntryOptions> _qwsEntries;
@@ -180,7 +179,6 @@ public sealed partial class CyleRaState
         lock (_gate)
         {
             if (!_entries.TryGetValue(id, out var entry)) return Results.NotFound();
-            if (_patchReplays.TryGetValue(request.OperationId, out var replay)) return Results.Ok(replay with { IsReplay = true });
             var errors = new Dictionary<string, string[]>();
             foreach (var change in request.Changes ?? [])
             {
@@ -217,11 +215,9 @@ public sealed partial class CyleRaState
                     $"v{previous}->v{entry.Version}: " + string.Join(", ", changes.Select(change => Field(change.FieldId)!.Name)));
             }
 
-            var response = new PatchAccessEntryResponse(entry.Id, previous, entry.Version, false,
+            return Results.Ok(new PatchAccessEntryResponse(entry.Id, previous, entry.Version, false,
                 changes.Select(change => new AppliedFieldChangeDto(change.FieldId, Field(change.FieldId)!.IsSensitive ? null : change.After)).ToList(),
-                _cursor);
-            _patchReplays[request.OperationId] = response;
-            return Results.Ok(response);
+                _cursor));
         }
     }
 
@@ -368,7 +364,7 @@ public sealed partial class CyleRaState
     {
         lock (_gate)
         {
-            var title = _qwsEntries.GetValueOrDefault(entry)?.Title ?? entry;
+            var title = QwsTitle(entry);
             var session = _qwsSessions.Values.FirstOrDefault(item => item.Code == code);
             if (session is null || session.Entry != entry) return (false, Guid.Empty, title);
             var fresh = !session.Used && !session.Revoked && session.ExpiresAtUtc > DateTimeOffset.UtcNow;
@@ -378,6 +374,8 @@ public sealed partial class CyleRaState
             return (accepted, session.Id, title);
         }
     }
+
+    public string QwsTitle(string entry) => _qwsEntries.GetValueOrDefault(entry)?.Title ?? entry;
 
     private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -64,7 +64,6 @@ public static class MetadataCsv
 public sealed partial class CyleRaState
 {
     private static readonly string[] SchemaKinds = ["company", "bank", "field"];
-    private readonly Dictionary<Guid, MetadataImportApplyResponse> _importReplays = [];
 
     public byte[] ExportMetadata(Guid operationId)
     {
@@ -201,7 +200,6 @@ public sealed partial class CyleRaState
     {
         lock (_gate)
         {
-            if (_importReplays.TryGetValue(operationId, out var replay)) return Results.Ok(replay with { IsReplay = true });
             var (preview, changes) = Plan(csv);
             if (!preview.IsValid) return Results.Problem("The file has issues; preview it to see them.", statusCode: StatusCodes.Status400BadRequest);
             if (preview.ContentFingerprint != contentFingerprint) return Results.Problem("The file differs from the previewed one.", statusCode: StatusCodes.Status400BadRequest);
@@ -224,10 +222,8 @@ public sealed partial class CyleRaState
                 Audit(action, proposed.Kind, proposed.Id, operationId, proposed.Name, null);
             }
             if (changes.Count > 0) _cursor++;
-            var response = new MetadataImportApplyResponse(operationId, preview.RowCount, preview.Companies, preview.Banks, preview.FieldDefinitions,
-                changes.Count, _cursor, false, changes.Count > 0);
-            _importReplays[operationId] = response;
-            return Results.Ok(response);
+            return Results.Ok(new MetadataImportApplyResponse(operationId, preview.RowCount, preview.Companies, preview.Banks, preview.FieldDefinitions,
+                changes.Count, _cursor, false, changes.Count > 0));
         }
     }
 }

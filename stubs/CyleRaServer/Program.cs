@@ -1,5 +1,6 @@
 // Stands in for the CyleRa API server: the endpoints that the clients' CyleRaApiClient calls for the Avalonia
-// client's jobs, and the QWS module's launch page. No sign-in: every request acts as the user in appsettings.json.
+// client's jobs, and the QWS module's launch page. Every request acts as the user in appsettings.json; only the
+// metadata import apply is signed in, with HTTP Basic against SignIn:Users (AdminLock.cs).
 using System.Net;
 using VALLALIO.CyleRa.Contracts;
 using VALLALIO.CyleRa.Stubs.Server;

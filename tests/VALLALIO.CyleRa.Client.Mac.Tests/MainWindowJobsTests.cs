@@ -89,6 +89,32 @@ public sealed class MainWindowJobsTests(StandInServer server) : IClassFixture<St
     }
 
     [AvaloniaFact]
+    public async Task An_edit_is_saved_at_the_next_version_and_a_stale_save_shows_the_conflict()
+    {
+        var (window, viewModel) = await server.OpenWindowAsync();
+        var entry = await SelectAsync(viewModel, "Nordic Trust Bank", "Dornera Trading");
+        var login = viewModel.EditorFields.Single(field => field.Label == "Логин");
+        var api = server.CreateApiClient();
+        var version = (await api.GetAccessEntryAsync(entry.Id, default)).Version;
+        var save = window.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, viewModel.SaveLabel));
+
+        login.Value = "saved-login";
+        Ui.Click(save);
+        await Ui.UntilAsync(() => viewModel.HistoryVersions.Any(item => item.Version == version + 1), () => viewModel.Status);
+        var stored = await api.GetAccessEntryAsync(entry.Id, default);
+        Assert.Equal((version + 1, "saved-login"), (stored.Version, stored.Fields.Single(field => field.FieldId == login.FieldId).Value));
+        Assert.EndsWith($" {version + 1}", entry.Detail);
+        Assert.Contains(viewModel.AuditEvents, item => item.Action == "AccessEntryUpdated");
+
+        login.Value = "mine";
+        await PatchOnServerAsync(entry.Id, login.FieldId, "theirs");
+        Ui.Click(save);
+        await Ui.UntilAsync(() => login.HasConflict);
+        await RowButtonAsync(window, login, "Оставить моё");
+        Assert.Equal("theirs", (await api.GetAccessEntryAsync(entry.Id, default)).Fields.Single(field => field.FieldId == login.FieldId).Value);
+    }
+
+    [AvaloniaFact]
     public async Task Picking_a_history_version_shows_its_diff_with_secrets_hidden()
     {
         var (_, viewModel) = await server.OpenWindowAsync();

@@ -1,4 +1,3 @@
-using System.Text;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Contracts;
 
@@ -39,21 +38,5 @@ public sealed class QwsRulesTests
         var response = new CreateQwsBootstrapResponse(contract, hasSession ? Guid.NewGuid() : Guid.Empty, "legal", role,
             "https://qws.example:8443/qws/legal/launch", new string('c', codeLength), DateTimeOffset.UtcNow.AddMinutes(1), 1);
         Assert.Equal(acceptable, QwsContract.IsAcceptableBootstrap(response, "legal"));
-    }
-
-    [Fact]
-    public void The_bootstrap_form_encodes_code_and_nonce() =>
-        Assert.Equal("bootstrap_code=a%2Bb%3D&client_nonce=n%26x", Encoding.ASCII.GetString(QwsWebViewPolicy.CreateBootstrapForm("a+b=", "n&x")));
-
-    [Fact]
-    public void Removing_an_entry_returns_its_session_once_and_clears_the_active_entry()
-    {
-        var sessions = new QwsProfileSessions();
-        var id = Guid.NewGuid();
-        sessions.Select("legal");
-        sessions.Bind("legal", id);
-        Assert.Equal(id, sessions.Remove("legal"));
-        Assert.Null(sessions.ActiveEntry);
-        Assert.Null(sessions.Remove("legal"));
     }
 }

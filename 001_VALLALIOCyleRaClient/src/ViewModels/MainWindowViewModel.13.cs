@@ -71,6 +71,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         OnPropertyChanged(nameof(CompanyHeaderWidth));
         OnPropertyChanged(nameof(CanExportCurrentMatrix));
+        MatrixStatus = visibleCompanies.Count == 0
+            ? L("MatrixNoMatches")
+            : L("MatrixCounts", visibleCompanies.Count, visibleBanks.Count, visibleFields.Count, _syncCursor.Cursor);
     }
 
     private static string MatrixCellValue(IReadOnlyDictionary<Guid, AccessEntryDto> entries, AccessTargetViewModel target, Guid fieldId) =>
@@ -314,7 +317,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             AuditStatus = L("AuditExportForbidden");
         }
-        catch (Exception exception) when (exception is HttpRequestException or IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception exception) when (exception is HttpRequestException or InvalidDataException or IOException or UnauthorizedAccessException or ArgumentException)
         {
             AuditStatus = L("AuditExportFailed");
         }

@@ -432,6 +432,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         CanAccessDrawio = false;
         CanAccessQwsTreasury = false;
         CanAccessQwsLegal = false;
+        CanAccessVpn = false;
         CloseHistory();
         ClosePermissions();
         CloseSchema();

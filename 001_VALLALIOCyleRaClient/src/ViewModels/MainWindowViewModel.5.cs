@@ -347,6 +347,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                     name,
                     NextDisplayOrder(schema.Companies.Where(item => !item.IsArchived).Select(item => item.DisplayOrder)),
                     name, name), _shutdown.Token));
+            MatrixStatus = SchemaStatus ?? string.Empty;
             if (success)
             {
                 CancelSchemaNamePrompt();

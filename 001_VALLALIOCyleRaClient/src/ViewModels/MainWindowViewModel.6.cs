@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using VALLALIO.CyleRa.Client.Api;
+using VALLALIO.CyleRa.Client.Authentication;
 using VALLALIO.CyleRa.Client.Security;
 using VALLALIO.CyleRa.Client.Sync;
 using VALLALIO.CyleRa.Client.Update;
@@ -378,6 +379,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                     await EnsureChangeSyncConnectedAsync(cancellationToken);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { break; }
+            catch (AuthenticationRequiredException) { RequireInteractiveAuthentication(); }
             catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
             {
                 SetConnectionState(ConnectionState.Disconnected);

@@ -339,7 +339,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         await Application.Current.Dispatcher.InvokeAsync(() => ReplaceNotificationsForPermissionRevision(revision));
         _permissionRevision = revision;
         // Always reconcile administrator tabs first so the matrix reload below uses the final capability state.
-        await RefreshAdministrativeCapabilityAsync();
+        await Application.Current.Dispatcher.InvokeAsync(() => RefreshAdministrativeCapabilityAsync()).Task.Unwrap();
         if (IsPermissionsOpen && CanManagePermissions) await Application.Current.Dispatcher.InvokeAsync(RefreshPermissionsAsync).Task.Unwrap();
         var readRevoked = false;
         if (IsEditorOpen && Guid.TryParse(_selectedTarget?.EntryId?.ToString(), out var entryId))

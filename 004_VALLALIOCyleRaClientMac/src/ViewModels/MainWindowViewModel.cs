@@ -11,8 +11,29 @@ namespace VALLALIO.CyleRa.Client.Mac.ViewModels;
 
 public sealed record QwsBootstrapLaunch(CreateQwsBootstrapResponse Response, string ClientNonce);
 
-/// <summary>One access entry in the entry list: the bank, its company and the stored version.</summary>
-public sealed record EntrySummaryItem(Guid Id, string Title, string Subtitle, string Detail);
+/// <summary>One access entry in the entry list: the bank, its company and the stored version, which a write moves on.</summary>
+public sealed class EntrySummaryItem(Guid id, string title, string subtitle, string detail) : INotifyPropertyChanged
+{
+    private string _detail = detail;
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public Guid Id { get; } = id;
+
+    public string Title { get; } = title;
+
+    public string Subtitle { get; } = subtitle;
+
+    public string Detail
+    {
+        get => _detail;
+        set
+        {
+            _detail = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Detail)));
+        }
+    }
+}
 
 public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposable
 {
@@ -107,6 +128,14 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
 
     public string AuditTitle => L("AuditTitle");
 
+    public string HistoryTitle => L("History");
+
+    public string SaveLabel => L("SettingsSave");
+
+    public string QwsCloseLabel => L("QwsClose");
+
+    public string QwsLoadingLabel => L("QwsLoading");
+
     /// <summary>The last CSV whose preview the server found valid, with that preview; Save applies it.</summary>
     internal (byte[] Csv, MetadataImportPreviewResponse Preview)? LastPreviewedImport { get; private set; }
 
@@ -122,17 +151,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
             CanCopy = (capabilities.Extended & ExtendedCopy) != 0;
             var matrix = await _apiClient.GetMatrixAsync(0, 500, _shutdown.Token);
             _fieldDefinitions = matrix.FieldDefinitions;
-            try
-            {
-                var schema = await _apiClient.GetSchemaAsync(_shutdown.Token);
-                _requiredFieldIds = schema.FieldDefinitions.Where(field => field.IsRequired).Select(field => field.Id).ToHashSet();
-            }
-            catch (HttpRequestException)
-            {
-                // Without the schema no field is marked required; the values still load.
-                _requiredFieldIds = [];
-            }
-
+            await LoadRequiredFieldsAsync();
             var companies = matrix.Companies.ToDictionary(company => company.Id, company => company.Name);
             var banks = matrix.Banks.ToDictionary(bank => bank.Id, bank => bank.Name);
             Entries.Clear();
@@ -155,6 +174,32 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
 
         await LoadAuditAsync();
         await RefreshQwsAccessAsync();
+    }
+
+    /// <summary>
+    /// After a metadata import: the field names and required marks are read again, and the open
+    /// entry is shown with them. A draft with unsaved values keeps its rows.
+    /// </summary>
+    public async Task RefreshAfterImportAsync()
+    {
+        try
+        {
+            _fieldDefinitions = (await _apiClient.GetMatrixAsync(0, 500, _shutdown.Token)).FieldDefinitions;
+            await LoadRequiredFieldsAsync();
+        }
+        catch (HttpRequestException)
+        {
+            Status = L("ConnectionDisconnected");
+            return;
+        }
+
+        foreach (var (entryId, _) in _drafts.Where(item => item.Value.Session.DirtyFields.Count == 0).ToArray())
+        {
+            _drafts.Remove(entryId);
+        }
+
+        await LoadSelectedEntryAsync();
+        await LoadAuditAsync();
     }
 
     public async Task RefreshQwsAccessAsync()
@@ -311,10 +356,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
                 draft.EntryId,
                 new PatchAccessEntryRequest(Guid.NewGuid(), draft.Session.ServerVersion, changes, KeepLocal: true),
                 _shutdown.Token);
-            // The server applied the values sent; it echoes a secret's value redacted, so the sent one is taken.
-            draft.Session.CompleteSave(result with { Changes = [.. changes.Select(change => new AppliedFieldChangeDto(change.FieldId, change.Value))] });
-            ShowSession(draft);
             Status = L("EditorKeepLocalSaved", result.Version);
+            await CompleteWriteAsync(draft, changes, result);
         }
         catch (AccessEntryConflictException exception)
         {
@@ -329,6 +372,60 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
         catch (HttpRequestException)
         {
             Status = L("EditorConflictSendFailed");
+        }
+    }
+
+    /// <summary>
+    /// Sends the entry's edited fields at the session's server version. A field that another client
+    /// changed meanwhile comes back as a conflict, which the row's banner then shows.
+    /// </summary>
+    public async Task SaveEntryAsync()
+    {
+        if (!CanEdit || _draft is not { } draft)
+        {
+            return;
+        }
+
+        if (draft.Session.PendingRemoteChanges.Count > 0)
+        {
+            Status = L("EditorResolveConflicts");
+            return;
+        }
+
+        var changes = draft.Session.CreateChanges([]);
+        // A required field left empty is not sent; its row already says why.
+        if (changes.Count == 0 || draft.Fields.Any(field => field.ShowRequiredError))
+        {
+            return;
+        }
+
+        Status = L("EditorSaving");
+        try
+        {
+            var result = await _apiClient.PatchAccessEntryAsync(
+                draft.EntryId,
+                new PatchAccessEntryRequest(Guid.NewGuid(), draft.Session.ServerVersion, changes),
+                _shutdown.Token);
+            Status = L("EditorVersion", result.Version);
+            await CompleteWriteAsync(draft, changes, result);
+        }
+        catch (AccessEntryConflictException exception)
+        {
+            if (exception.Conflict is { } conflict)
+            {
+                draft.Session.ApplyConflict(conflict);
+                ShowSession(draft);
+            }
+
+            Status = L("EditorConflict");
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Forbidden)
+        {
+            Status = L("EditorEditRevoked");
+        }
+        catch (HttpRequestException)
+        {
+            Status = L("EditorStorageUnavailable");
         }
     }
 
@@ -519,6 +616,42 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IAsyncDisposab
         await _shutdown.CancelAsync();
         _shutdown.Dispose();
         _disposed.TrySetResult();
+    }
+
+    /// <summary>
+    /// Takes a write the server applied into the entry's session, then re-reads what it changed:
+    /// the entry's version in the list, its history while it is open, and the audit list.
+    /// </summary>
+    private async Task CompleteWriteAsync(LoadedEntry draft, IReadOnlyList<FieldChangeDto> changes, PatchAccessEntryResponse result)
+    {
+        // The server applied the values sent; it echoes a secret's value redacted, so the sent one is taken.
+        draft.Session.CompleteSave(result with { Changes = [.. changes.Select(change => new AppliedFieldChangeDto(change.FieldId, change.Value))] });
+        ShowSession(draft);
+        if (Entries.FirstOrDefault(item => item.Id == draft.EntryId) is { } listed)
+        {
+            listed.Detail = L("EditorVersion", result.Version);
+        }
+
+        if (_draft == draft)
+        {
+            await LoadHistoryAsync(draft.EntryId);
+        }
+
+        await LoadAuditAsync();
+    }
+
+    private async Task LoadRequiredFieldsAsync()
+    {
+        try
+        {
+            var schema = await _apiClient.GetSchemaAsync(_shutdown.Token);
+            _requiredFieldIds = schema.FieldDefinitions.Where(field => field.IsRequired).Select(field => field.Id).ToHashSet();
+        }
+        catch (HttpRequestException)
+        {
+            // Without the schema no field is marked required; the values still load.
+            _requiredFieldIds = [];
+        }
     }
 
     private async Task LoadHistoryAsync(Guid entryId)

@@ -47,8 +47,11 @@ public sealed class AdminJobsTests(StandInServer server) : IClassFixture<StandIn
         try
         {
             await viewModel.ExportMatrixMetadataAsync(csv);
-            await File.AppendAllTextAsync(csv, "bank,,Baltic Cargo Bank,,,3,,,\r\n");
+            var renamed = (await File.ReadAllTextAsync(csv)).Replace(",Браузер,", ",Браузер по умолчанию,");
+            await File.WriteAllTextAsync(csv, renamed + "bank,,Baltic Cargo Bank,,,3,,,\r\n");
             await viewModel.PreviewMetadataImportAsync(csv);
+            viewModel.SelectedEntry = viewModel.Entries[0];
+            await Ui.UntilAsync(() => viewModel.EditorFields.Count > 0);
 
             // Dismissed: nothing is sent and Save stays usable.
             Ui.Click(btnSave);
@@ -62,6 +65,7 @@ public sealed class AdminJobsTests(StandInServer server) : IClassFixture<StandIn
             await SignInAsync(window, btnSave, "admin", "cylera-admin");
             await Ui.UntilAsync(() => Toast(window).StartsWith("OK Imported"));
             Assert.Contains((await server.CreateApiClient().GetSchemaAsync(default)).Banks, bank => bank.Name == "Baltic Cargo Bank");
+            Assert.Contains(viewModel.EditorFields, field => field.Label == "Браузер по умолчанию");
             Assert.Equal("admin", App.MacFunction!.LastUsername);
         }
         finally

@@ -74,7 +74,7 @@ public partial class MainWindow
                 MessageBoxImage.Question,
                 MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
-        if (await _viewModel.DownloadAndLaunchUpdateAsync(update) && await CloseDrawioEditorForNavigationAsync())
+        if (await CloseDrawioEditorForNavigationAsync() && await _viewModel.DownloadAndLaunchUpdateAsync(update))
             Application.Current.Shutdown();
     }
 

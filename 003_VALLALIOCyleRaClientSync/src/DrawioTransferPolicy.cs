@@ -135,13 +135,25 @@ public static class DrawioTransferPolicy
 
         var document = LoadXml(svg, MaxRenderedExportBytes, "The draw.io SVG export is malformed.");
         var svg_root_is_valid = string.Equals(document.Root?.Name.LocalName, "svg", StringComparison.Ordinal);
-        var has_script = document.Descendants().Any(element => string.Equals(element.Name.LocalName, "script", StringComparison.OrdinalIgnoreCase));
+        var has_script = document.Descendants().Any(element =>
+            element.Name.LocalName.ToLowerInvariant() is "script" or "iframe" or "object" or "embed"
+            || element.Attributes().Any(attribute =>
+                attribute.Name.LocalName.StartsWith("on", StringComparison.OrdinalIgnoreCase)
+                || IsScriptableLink(attribute.Value)));
         if (!svg_root_is_valid || has_script)
         {
             throw new ArgumentException("The draw.io SVG export is not allowed.", nameof(data));
         }
 
         return new DrawioExportPayload("svg", bytes);
+    }
+
+    // Browsers drop white space and control characters inside a URL's scheme before they read it.
+    private static bool IsScriptableLink(string value)
+    {
+        var scheme = new string(value.Where(character => !char.IsWhiteSpace(character) && !char.IsControl(character)).Take(11).ToArray());
+        return scheme.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase)
+            || scheme.StartsWith("vbscript:", StringComparison.OrdinalIgnoreCase);
     }
 
     private static byte[] DecodeDataUri(string? data, string prefix)

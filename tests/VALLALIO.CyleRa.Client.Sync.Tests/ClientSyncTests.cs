@@ -82,15 +82,25 @@ public sealed class ClientSyncTests
         Assert.Equal(Encoding.UTF8.GetBytes(xml), DrawioTransferPolicy.DecodeExport("xml", "", xml).Content);
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2];
         Assert.Equal(png, DrawioTransferPolicy.DecodeEmbeddedMenuExport("xmlpng", "data:image/png;base64," + Convert.ToBase64String(png), xml).Content);
-        string svg = "data:image/svg+xml;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes("<svg><g/></svg>"));
-        Assert.Equal("svg", DrawioTransferPolicy.DecodeExport("svg", svg, xml).Extension);
+        string Svg(string text) => "data:image/svg+xml;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+        Assert.Equal("svg", DrawioTransferPolicy.DecodeExport("svg", Svg("<svg><g/></svg>"), xml).Extension);
+        // An HTML label goes out as foreignObject; it is no active content.
+        Assert.Equal("svg", DrawioTransferPolicy.DecodeExport("svg", Svg("<svg><foreignObject><div xmlns=\"http://www.w3.org/1999/xhtml\">Label</div></foreignObject></svg>"), xml).Extension);
 
         Assert.Throws<ArgumentException>(() => DrawioTransferPolicy.DecodeImport(new byte[10485761]));
         Assert.Throws<ArgumentException>(() => DrawioTransferPolicy.DecodeImport([0xC3, 0x28]));
         Assert.Throws<ArgumentException>(() => DrawioTransferPolicy.ValidateDrawioXml("<mxfile/>"));
         Assert.Throws<ArgumentException>(() => DrawioTransferPolicy.ValidateDrawioXml("<!DOCTYPE x [<!ENTITY e \"e\">]><mxGraphModel>&e;</mxGraphModel>"));
         Assert.Throws<ArgumentException>(() => DrawioTransferPolicy.DecodeExport("png", "data:image/png;base64," + Convert.ToBase64String([1, 2, 3]), xml));
-        Assert.Throws<ArgumentException>(() => DrawioTransferPolicy.DecodeExport("svg", "data:image/svg+xml;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes("<svg><script/></svg>")), xml));
+        foreach (var unsafeSvg in new[]
+        {
+            "<svg><script/></svg>", "<svg onload=\"x()\"><g/></svg>",
+            "<svg xmlns:l=\"http://www.w3.org/1999/xlink\"><a l:href=\" java&#9;script:x()\">t</a></svg>",
+            "<svg><foreignObject><iframe xmlns=\"http://www.w3.org/1999/xhtml\" src=\"https://example.com\"/></foreignObject></svg>"
+        })
+        {
+            Assert.Throws<ArgumentException>(() => DrawioTransferPolicy.DecodeExport("svg", Svg(unsafeSvg), xml));
+        }
         Assert.Throws<ArgumentException>(() => DrawioTransferPolicy.DecodeExport("pdf", "", xml));
     }
 

@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
     {
         if (App.MacFunction is null) return;
         // The button stays disabled while the request is in flight so repeated clicks cannot send
-        // overlapping lock requests. It is re-enabled whatever the result.
+        // overlapping lock requests. Afterwards the Lock and Unlock buttons follow the result.
         _btnLock!.IsEnabled = false; ShowMessage("*", StatusLevel.Info, "Acquiring admin lock on the server...");
         var r = await App.MacFunction.LockAsync();
         if (r.Success) { ShowMessage("*", StatusLevel.Success, r.Message ?? "Locked."); App.TrayIcon?.RefreshState(); App.TrayIcon?.ShowNotification("Admin Lock Acquired", r.Message ?? ""); }
@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
             var holder = App.MacFunction.LastLockConflictHolder;
             ShowMessage("*", StatusLevel.Error, (r.Message ?? "Lock failed.") + (string.IsNullOrEmpty(holder) ? "" : $" Lock held by: {holder}"));
         }
-        _btnLock.IsEnabled = true;
+        UpdateAdminState(r.Success);
     }
 
     private async Task OnUnlockAsync()
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
         var r = await App.MacFunction.UnlockAsync();
         if (r.Success) { ShowMessage("-", StatusLevel.Info, r.Message ?? "Released."); App.TrayIcon?.RefreshState(); App.TrayIcon?.ShowNotification("Admin Lock Released", "Admin configuration editing is now available."); }
         else ShowMessage("*", StatusLevel.Error, r.Message ?? "Unlock failed.");
-        _btnUnlock.IsEnabled = true;
+        UpdateAdminState(!r.Success);
     }
 
     private async Task OnSaveAsync()

@@ -424,7 +424,7 @@ private async void OnToggleVpn(object sender, RoutedEventArgs e)
         await ToggleVpnConnectionAsync(serviceRecovering, cancellationToken);
         if (_vpnTunnel.Current.State == Sync.VpnTunnelState.Connected) StartVpnNetworkMonitoring();
         else StopVpnNetworkMonitoring();
-    }, progressTextKey: state == Sync.VpnTunnelState.Connected ? @"VpnProgressDisconnecting" : @"VpnProgressPreparing");
+    }, progressTextKey: state == Sync.VpnTunnelState.Connected || serviceRecovering ? @"VpnProgressDisconnecting" : @"VpnProgressPreparing");
 }
 
 private async void OnVpnProfileSelectionChanged(object sender, SelectionChangedEventArgs e)

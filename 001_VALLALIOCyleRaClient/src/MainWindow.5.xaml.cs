@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var previous = Interlocked.Exchange(ref _lastUsbCollectorDevices, 0);
+            var previous = Volatile.Read(ref _lastUsbCollectorDevices);
             var retryDelay = TimeSpan.FromSeconds(2);
             while (!_vpnShutdown.IsCancellationRequested)
             {
@@ -69,7 +69,6 @@ public partial class MainWindow : Window
                     Interlocked.CompareExchange(ref _lastUsbCollectorDevices, current, previous);
                     return;
                 }
-                previous = current;
                 await Task.Delay(retryDelay, _vpnShutdown.Token);
                 retryDelay = TimeSpan.FromMinutes(1);
             }

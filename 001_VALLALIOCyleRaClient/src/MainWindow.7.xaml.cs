@@ -97,8 +97,8 @@ public partial class MainWindow
         }
         else if (e.Key == Key.Escape && _viewModel.IsEditorOpen)
         {
-            await _viewModel.CloseEditorAsync(false);
             e.Handled = true;
+            await _viewModel.CloseEditorAsync(false);
         }
         else if (e.Key == Key.Escape && _viewModel.InlineEditingCell is { } inlineEditingCell)
         {

@@ -536,9 +536,25 @@ public partial class MainWindow : Window
             _drawioRealtimePendingSessionId = null;
             _drawioRealtimeOpenOperationId = null;
             _drawioRealtimeHeartbeatOperationId = null;
-            await _viewModel.RefreshDrawioAccessAsync();
-            await MaintainDrawioRealtimeSessionAsync();
-        });
+            try
+            {
+                await _viewModel.RefreshDrawioAccessAsync();
+                await MaintainDrawioRealtimeSessionAsync();
+            }
+            catch (DrawioRealtimeLeaseConflictException)
+            {
+                ResetDrawioRealtimeClientState();
+            }
+            catch (HttpRequestException exception)
+                when (exception.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.NotFound)
+            {
+                CloseDrawioForRevocation(withdrewAccess: true);
+            }
+            catch (Exception exception) when (exception is HttpRequestException or InvalidOperationException)
+            {
+                _viewModel.SetDrawioRealtimeState(DrawioRealtimeConnectionState.Offline);
+            }
+        }).Task.Unwrap();
     }
 
     private async Task BootstrapDrawioOperationSyncAsync()

@@ -38,16 +38,25 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var block = Blocks.SingleOrDefault(item => item.CompanyId == change.CompanyId.Value);
-        var target = block?.Targets.SingleOrDefault(item => item.BankId == change.BankId.Value);
-        if (block is null || target is null || change.Version < target.Version)
+        // The matrix collections belong to the UI thread; the delta arrives on the sync thread.
+        var (block, target, previousValues) = await Application.Current.Dispatcher.InvokeAsync(() =>
+        {
+            var block = Blocks.SingleOrDefault(item => item.CompanyId == change.CompanyId.Value);
+            var target = block?.Targets.SingleOrDefault(item => item.BankId == change.BankId.Value);
+            if (block is null || target is null || change.Version < target.Version)
+            {
+                return (block, target, null);
+            }
+
+            return (block, target, block.Rows.ToDictionary(
+                row => row.FieldId,
+                row => row.Cells.Single(cell => cell.Target == target).Value));
+        });
+        if (previousValues is null)
         {
             return;
         }
 
-        var previousValues = block.Rows.ToDictionary(
-            row => row.FieldId,
-            row => row.Cells.Single(cell => cell.Target == target).Value);
         var entry = await _apiClient.GetAccessEntryAsync(change.EntryId.Value, _shutdown.Token);
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
@@ -73,13 +82,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         });
 
         await SubscribeTrackedEntriesAsync(_shutdown.Token);
-        if (!IsEditorOpen || SelectedBlock != block || _selectedTarget != target || _editSession is null || IsEditorSaving)
-        {
-            return;
-        }
-
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
+            if (!IsEditorOpen || SelectedBlock != block || _selectedTarget != target || _editSession is null || IsEditorSaving)
+            {
+                return;
+            }
+
             var result = _editSession.ApplyRemote(entry);
             if (result == RemoteApplyResult.NoChange)
             {

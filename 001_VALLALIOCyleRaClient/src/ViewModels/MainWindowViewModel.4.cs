@@ -266,7 +266,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         HistoryVersions.Clear();
         HistoryDiffFields.Clear();
         SelectedHistoryVersion = null;
-        HistoryStatus = HistoryRecordOptions.Count == 0
+        HistoryStatus = HistoryRecordOptions.Count == 1
             ? L("HistorySelectExistingRecord", new object[0])
             : L("HistoryChooseRecord", new object[0]);
         IsHistoryOpen = true;

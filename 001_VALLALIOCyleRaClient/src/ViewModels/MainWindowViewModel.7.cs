@@ -102,10 +102,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 await LoadMatrixAsync();
             }
         }
-        catch (HttpRequestException)
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or AuthenticationRequiredException)
         {
             row.Restore(snapshot);
             PermissionsStatus = L("UserPermissionSaveFailed", row.DisplayName);
+            if (exception is AuthenticationRequiredException) RequireInteractiveAuthentication();
         }
         finally { row.IsSaving = false; }
     }

@@ -257,8 +257,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         if (_changeSyncClient is null) return;
         // Permission changes can introduce a subset that was not already visible; entry notifications alone are insufficient.
-        var entryIds = Blocks.SelectMany(block => block.Targets).Where(target => target.EntryId.HasValue)
-            .Select(target => target.EntryId!.Value).Distinct().ToArray();
+        var entryIds = await Application.Current.Dispatcher.InvokeAsync(() => Blocks.SelectMany(block => block.Targets)
+            .Where(target => target.EntryId.HasValue).Select(target => target.EntryId!.Value).Distinct().ToArray());
         await _changeSyncClient.SubscribeEntriesAsync(entryIds, cancellationToken);
     }
 
